@@ -1,0 +1,8 @@
+namespace HandHeldApp
+{
+    public enum RotationDirection
+    {
+        ClockWise,
+        AntiClockWise
+    }
+}

@@ -1,0 +1,8 @@
+namespace HandHeldApp
+{
+    public enum YesNo
+    {
+        Yes,
+        No
+    }
+}
