@@ -6,7 +6,7 @@ using System.IO;
 using System.Diagnostics;
 using RaltaVik.Geometry;
 using RaltaVik.Render;
-using RaltaVik.TyreAnalysis.BaseFile;
+using static RaltaVik.TyreAnalysis.BaseFile;
 using static RaltaVik.HandHeld.Analysis;
 
 namespace RaltaVik.HandHeld

@@ -1,0 +1,12 @@
+namespace LanneVia
+{
+	public enum MeasurementUnits
+	{
+		Millimetres,
+		mm = Millimetres,
+		Inches,
+		Imperial = Inches,
+		Kilometres,
+		Miles,
+	}
+}

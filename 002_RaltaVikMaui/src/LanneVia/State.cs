@@ -1,0 +1,8 @@
+namespace LanneVia
+{
+	public enum State
+	{
+		Active,
+		Inactive,
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace RaltaVik.Events;
+
+public class BatteryReceivedEventArgs : EventArgs
+{
+    public int Level;
+
+    public BatteryReceivedEventArgs(int level)
+    {
+        Level = level;
+    }
+}

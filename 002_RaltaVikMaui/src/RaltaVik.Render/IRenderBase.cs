@@ -1,0 +1,6 @@
+namespace RaltaVik.Render;
+
+public interface IRenderBase
+{
+    void Initialize(RenderConfig config);
+}

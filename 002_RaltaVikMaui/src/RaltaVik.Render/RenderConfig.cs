@@ -1,0 +1,6 @@
+namespace RaltaVik.Render;
+
+public class RenderConfig
+{
+    public static RenderConfig Default => new RenderConfig();
+}
