@@ -283,7 +283,7 @@ namespace HandHeldApp {
         public static async Task TryConnectToInternet() {
             // Disconnect bluetooth when try connect in Airplane mode.
             try {
-                if (ConnectedHandHeld?.Type == HandHeldType.Bluetooth) {
+                if (ConnectedHandHeld?.Type == Controls.HandHeldDevice.CommType.Ble) {
                     await Task.Run(() => {
                         try {
                             HandHeldDriver.Shutdown();

@@ -26,7 +26,7 @@ public partial class ScanSettingsPage : Template
         {
             // Initial copy mode
             CopyTyreInfoOncePerAxle.SelectedSide =
-                AppSettings.Current.CopyAcrossTyreOncePerAxle == YesNo.No
+                AppSettings.Current.CopyAcrossTyreOncePerAxle == YesNo.Yes
                 ? SwitchButtonView.SwitchSide.Left
                 : SwitchButtonView.SwitchSide.Right;
 
@@ -72,8 +72,8 @@ public partial class ScanSettingsPage : Template
         {
             AppSettings.Current.CopyAcrossTyreOncePerAxle =
                 (e.SelectedSide == SwitchButtonView.SwitchSide.Left)
-                    ? YesNo.No
-                    : YesNo.Yes;
+                    ? YesNo.Yes
+                    : YesNo.No;
             SaveSettingsOnDisappearing = true;
         };
     }

@@ -6,7 +6,7 @@ using System;
 using Microsoft.Maui.Controls.Xaml;
 using RaltaVik;
 using RaltaVik._Xamarin;
-using RaltaVik.HandHeld.DeviceDriver;
+using static RaltaVik.HandHeld.DeviceDriver;
 using Microsoft.Maui.Controls;
 using System.IO;
 using System.Threading.Tasks;
@@ -299,7 +299,7 @@ public partial class TyreScanPage : Template
             {
                 var buttonPress = await Task.Run(() => App.HandHeldDriver.WaitButtonPress(600000));
 
-                if (buttonPress == ButtonPress.Cancel)
+                if (buttonPress == ButtonPress.Battery)
                 {
                     StartNewScan();
                 }
@@ -308,7 +308,7 @@ public partial class TyreScanPage : Template
                 {
                     return;
                 }
-                else if (buttonPress == ButtonPress.OK)
+                else if (buttonPress == ButtonPress.Power)
                 {
                     App.ContinueScan();
                 }

@@ -45,7 +45,7 @@ public partial class SettingsPage : Template
 
         ConnectionsRow.AddTappedEvent(async (o, e) =>
         {
-            await PageExtensions.Push(new SelectDevicePage(async () => await PageExtensions.Push(this), false));
+            await PageExtensions.Push(new SelectDevicePage(async () => await PageExtensions.Push(new SettingsPage()), false));
         });
 
         ReportsRow.AddTappedEvent(async (o, e) =>

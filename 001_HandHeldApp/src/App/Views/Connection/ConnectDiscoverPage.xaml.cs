@@ -9,7 +9,7 @@ public partial class ConnectDiscoverPage : Template
 {
     string _deviceIP, _deviceName;
 
-    public ConnectDiscoverPage() : base(connectElements: false) { InitializeComponent(); }
+    public ConnectDiscoverPage() : base(false) { InitializeComponent(); }
     public ConnectDiscoverPage(string deviceIP, string deviceName) : this()
     {
 		_deviceIP = deviceIP;
@@ -39,7 +39,7 @@ public partial class ConnectDiscoverPage : Template
             await App.HandHeldDriver!.DeviceCommunication.Connect(_deviceIP);
             Controls.HandHeldDevice.Connected(new() { Name = _deviceName, Type = Controls.HandHeldDevice.CommType.Network, NetworkCredentials = new() { Ssid = AppSettings.Current.LastNetworkSSID, Password = AppSettings.Current.LastNetworkPassword, Ip = _deviceIP } });
             AppSettings.Current.Save();
-            await App.FirmwareLimitedSplashOrContinue(showPopupsOnFailure: true);
+            await App.FirmwareLimitedSplashOrContinue();
         }
         catch (Exception ex) when (ex is PermissionException)
         {

@@ -4,7 +4,7 @@ namespace HandHeldApp.Views;
 public partial class FirmwareLimitedPage : Template
 {
     public FirmwareLimitedPage()
-        : base(showBack: false)
+        : base(true)
     {
         InitializeComponent();
         Appearing += FirmwareLimitedPage_Appearing;
