@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 
 namespace LanneVia
 {
-	public class Tyre
+	public partial class Tyre
 	{
 		public int Axle { get; set; }
 		public int Hub { get; set; }

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace LanneVia
 {
@@ -63,5 +64,30 @@ namespace LanneVia
 
 		[JsonProperty("showClientMetaInReports")]
 		public bool ShowClientMetaInReports { get; set; }
+
+		// API.GetWorkshop reads the whole GraphQL answer {"data":{"group":{..., "groupMeta":{"resolved":{...}}}}}:
+		// the group's own fields and its resolved settings land on this object.
+		[JsonProperty("data")]
+		private JObject Data
+		{
+			set
+			{
+				if (value?["group"] is not JObject group)
+					return;
+				JsonConvert.PopulateObject(group.ToString(), this);
+				if (group["groupMeta"]?["resolved"] is JObject resolved)
+					JsonConvert.PopulateObject(resolved.ToString(), this);
+			}
+		}
+
+		public static string VariableGetWorkshop(int groupId)
+		{
+			return JsonConvert.SerializeObject(new { id = groupId.ToString() });
+		}
+
+		public static string VariableGetWorkshopScanListByConstruction(int groupId, int count)
+		{
+			return JsonConvert.SerializeObject(new { group = groupId.ToString(), order = new { by = "id", direction = "desc", limit = count } });
+		}
 	}
 }

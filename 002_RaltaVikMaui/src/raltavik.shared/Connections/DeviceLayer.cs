@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 using System.Collections.Generic;
 using System.Net;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using RaltaVik;

@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 using RaltaVik;
 using RaltaVik.Helpers;
 using RaltaVik.Interfaces;
-using RaltaVik.RaltaVikHelpers;
+using static RaltaVik.RaltaVikHelpers;
 
 namespace LanneVia
 {
@@ -83,7 +83,7 @@ namespace LanneVia
 		public static Workshop GetWorkshop()
 		{
 			Logger.AddLog("API.GetWorkshop", true);
-			ApiSettings.Workshop = JSON.FromJson<Workshop>(GraphQL("query getGroupAsStaff($id: ID) { group(group: $id) { id, name, status, type, groupMeta { resolved { address, email, logoUrl, misalignedThreshold, misinflatedThreshold, phone, qrUrl, treadDepthFailThresholdSummer, treadDepthFailThresholdWinter, treadDepthWarningThresholdSummer, treadDepthWarningThresholdWinter, unevenWearThreshold, website, treadDepthUnit, showStoppingDistanceGraphic, showClientMetaInReports } } } }", Workshop.VariableGetWorkshop(ApiSettings.Whoami.GroupId)));
+			ApiSettings.Workshop = JSON.FromJson<Workshop>(GraphQL("query getGroupAsStaff($id: ID) { group(group: $id) { id, name, status, type, groupMeta { resolved { address, email, logoUrl, misalignedThreshold, misinflatedThreshold, phone, qrUrl, treadDepthFailThresholdSummer, treadDepthFailThresholdWinter, treadDepthWarningThresholdSummer, treadDepthWarningThresholdWinter, unevenWearThreshold, website, treadDepthUnit, showStoppingDistanceGraphic, showClientMetaInReports } } } }", Workshop.VariableGetWorkshop(ApiSettings.Whoami.GroupId))) ?? ApiSettings.Workshop;
 			return ApiSettings.Workshop;
 		}
 
@@ -180,7 +180,7 @@ namespace LanneVia
 			if (!scan.ShouldUpload && !force)
 				return scan.UploadResult;
 
-			if (!string.IsNullOrWhiteSpace(scan.Vehicle.LayoutConstruction))
+			if (string.IsNullOrWhiteSpace(scan.Vehicle.LayoutConstruction))
 				scan.Vehicle.LayoutConstruction = ScanFileMeta.MakeFileName(scan, ".xml");
 
 
@@ -384,11 +384,11 @@ namespace LanneVia
 	public class Credentials
 	{
 		public string Cookie { get; set; } = "";
-		public string LoginEndpoint { get; set; } = "https://scanportal.example/api/graphql/endpoint";
+		public string LoginEndpoint { get; set; } = (Environment.GetEnvironmentVariable("LANNEVIA_BASE_URL") ?? "https://scanportal.example") + "/api/graphql/endpoint";
 		public string LoginName { get; set; } = "";
 		public string LoginUser { get; set; } = "";
 		public string LoginPassword { get; set; } = "";
-		public string UploadEndPoint { get; set; } = "https://scanportal.example/api/scan/upload";
+		public string UploadEndPoint { get; set; } = (Environment.GetEnvironmentVariable("LANNEVIA_BASE_URL") ?? "https://scanportal.example") + "/api/scan/upload";
 
 		public Credentials()
 		{

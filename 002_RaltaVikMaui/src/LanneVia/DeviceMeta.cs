@@ -1,0 +1,8 @@
+namespace LanneVia
+{
+	public class DeviceMeta
+	{
+		public string appVersion { get; set; }
+		public string firmwareVersion { get; set; }
+	}
+}
