@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Numerics;
 using RaltaVik.Geometry;
 using RaltaVik.HandHeld;
 using RaltaVik.Render;
@@ -838,7 +839,14 @@ public partial class BaseFile
     public void LoadRawFile(string path)
     {
         byte[] raw = File.ReadAllBytes(path);
-        LoadRawFile(raw);
+        BaseFile loaded = LoadRawFile(raw);
+        MillimiterData = loaded.MillimiterData;
+        MaskData = loaded.MaskData;
+        DepthsList = loaded.DepthsList;
+        _all_d_fw = loaded._all_d_fw;
+        hasScanSpeedInfo = loaded.hasScanSpeedInfo;
+        slowScanSpeed = loaded.slowScanSpeed;
+        averageScanSpeed = loaded.averageScanSpeed;
     }
 
     public static BaseFile LoadRawFile(byte[] raw)
@@ -2172,7 +2180,7 @@ public partial class BaseFile
         // add tread depths
         for (int i = 0; i < max_groovewidth; i++)
         {
-            DepthsList.Add(new TreadDepth(averagTreadDepth[i] / averagCount[i], n_cols_per_blk, 0, 0));
+            DepthsList.Add(new TreadDepth(averagCount[i] > 0 ? averagTreadDepth[i] / averagCount[i] : 0, n_cols_per_blk, 0, 0));
         }
 
         // do other analysis functions

@@ -84,6 +84,9 @@ public class LineROI
                 Logger.AddLog(e, true);
             }
 
+        if (roi.Length > minSurfWidth)
+            rois.Add(roi);
+
         return rois;
     }
 }
