@@ -1,4 +1,3 @@
-using HandHeldApp.Resx;
 using HandHeldApp.Views;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;

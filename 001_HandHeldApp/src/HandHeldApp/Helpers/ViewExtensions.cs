@@ -1,5 +1,4 @@
 using Microsoft.Maui.Controls;
-using CommunityToolkit.Maui.Behaviors;
 using System;
 
 namespace HandHeldApp.Helpers

@@ -1,6 +1,5 @@
 using System.Xml;
 using System.Xml.Serialization;
-using HandHeldApp.LanneVia;
 using LanneVia;
 using ReportTranslation = LanneVia.ReportTranslation;
 

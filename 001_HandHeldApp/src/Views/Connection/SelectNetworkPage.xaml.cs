@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Views;
 using FFImageLoading;
 using HandHeldApp.Controls;
 using HandHeldApp.Helpers;

@@ -1,13 +1,9 @@
 using BarcodeScanning;
-using HtmlToPdf.Maui.Renderer;
 using HandHeldApp.Helpers;
 using HandHeldApp.Models;
 using HandHeldApp.Services;
 using RaltaVik;
 using RaltaVik._Xamarin;
-using RaltaVik.Comms;
-using RaltaVik.Maui;
-using static RaltaVik.TyreConnect;
 
 namespace HandHeldApp.Views;
 

@@ -529,7 +529,7 @@ public partial class TyreScanPage : Template
             catch { }
             try { if (double.TryParse(TyreLoadIndexPicker.SelectedItem?.ToString(), out double index)) { CurrentTyre.Meta.LoadRating = index; } } catch { }
 
-            if (App.Current.Settings.CopyAcrossTyreOncePerAxle == CopyAcrossTyres.OncePerAxle)
+            if (App.Current.Settings.CopyAcrossTyreOncePerAxle == YesNo.Yes)
             {
                 var axle = CurrentTyre.Axle;
                 var hub = CurrentTyre.Hub;

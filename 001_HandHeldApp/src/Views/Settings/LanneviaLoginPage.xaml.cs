@@ -1,5 +1,4 @@
 using RaltaVik._Xamarin;
-using CommunityToolkit.Maui.Core.Extensions;
 using HandHeldApp.Controls;
 using HandHeldApp.Helpers;
 using System.Text;

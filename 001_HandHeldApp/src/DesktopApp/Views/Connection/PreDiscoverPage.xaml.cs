@@ -1,4 +1,3 @@
-using HandHeldApp.Resources.Translations;
 using Microsoft.Maui.Controls.Xaml;
 
 namespace HandHeldApp.Views

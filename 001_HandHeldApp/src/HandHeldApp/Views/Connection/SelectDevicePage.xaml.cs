@@ -1,8 +1,5 @@
-using CommunityToolkit.Maui.Core;
 using HandHeldApp.Controls;
 using HandHeldApp.Helpers;
-using HandHeldApp.Popup;
-using HandHeldApp.Views.Controls;
 using Microsoft.Maui.Controls.Xaml;
 using RaltaVik._Xamarin;
 

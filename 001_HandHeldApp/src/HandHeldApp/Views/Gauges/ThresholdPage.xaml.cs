@@ -2,7 +2,6 @@ using HandHeldApp.Helpers;
 using LanneVia;
 using RaltaVik;
 using RaltaVik._Xamarin;
-using RaltaVik.Maui;
 
 namespace HandHeldApp.Views;
 

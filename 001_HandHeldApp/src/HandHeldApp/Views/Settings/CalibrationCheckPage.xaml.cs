@@ -2,7 +2,6 @@ using HandHeldApp.Helpers;
 using RaltaVik;
 using RaltaVik._Xamarin;
 using RaltaVik.HandHeld;
-using RaltaVik.Models;
 
 namespace HandHeldApp.Views
 {

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Maui.Controls.Xaml;
 using LanneVia;
-using LanneVia.Cloud;
 using RaltaVik._Xamarin;
 
 namespace HandHeldApp.Views
