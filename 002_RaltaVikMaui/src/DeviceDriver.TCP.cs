@@ -6,7 +6,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using System.IO.Compression;
 using RaltaVik.Interfaces;
-using DeviceManagerLibrary;
 
 /// <summary>
 /// DeviceDriver.TCP.cs
@@ -79,6 +78,8 @@ namespace RaltaVik.HandHeld
       int timesReconnected                          = 0;
 
       const int WifiHeaderSize                     = 16;
+      const int frameHeaderSize                     = WifiHeaderSize;
+      enum frameTrailerIndicies { TrailerSize = 4 } // the OK status that ends a reply
       const uint HeaderSignature                    = 0x5F76735F; // "_sv_"
       int handheldMinorVersion                      = 0;
       public double fwUpdPercent                    = 0.0;
@@ -135,23 +136,6 @@ namespace RaltaVik.HandHeld
       int[] dataSizes = new int[MAX_TX_FRAMES];
       byte[] missingFramesTable = new byte[MAX_TX_FRAMES];
       byte[] txFramesBuf;
-
-      // Received data/command/response sequence state machine
-      enum LastCompletedState
-      {
-        ReceiveIdle,
-        ReceivePause,
-        ReceiveBegin,
-        ReceivedStartCmdAck,
-        ReceivedProcessing,
-        ReceivedExtCmdAck,
-        ReceivedResponse,
-        ReceiveComplete,
-        CmdSequenceTimeout,
-        CommsFailure,
-        CmdAborted,
-        CmdInvalid
-      }
 
       LastCompletedState lastCompletedState         = LastCompletedState.ReceiveIdle;
       int lastCompletedStateByteIndex               = 0;

@@ -11,6 +11,7 @@ namespace RaltaVik.HandHeld
 
 		public ButtonBoardInfo(byte[] data)
         {
+            if (data == null) return; // no reply: no versions
             if (data.Length < 64)
 			{
 				throw new InvalidDataException("Data to small for button board information");

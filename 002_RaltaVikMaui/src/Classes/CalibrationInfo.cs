@@ -24,6 +24,7 @@ namespace RaltaVik.HandHeld
 
         public static explicit operator CalibrationInfo(byte[] data)
         {            
+            if (data == null) return null; // no reply
             CalibrationInfo info = new CalibrationInfo();
 
             if (data.Length < 28)

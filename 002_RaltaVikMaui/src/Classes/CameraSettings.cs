@@ -28,6 +28,7 @@ namespace RaltaVik.HandHeld
 
         public static explicit operator CameraSettings(byte[] data)
         {
+            if (data == null) return null; // no reply
             if (data.Length < 36) throw new InvalidDataException("Data to small for CameraSettings");
             try
             {

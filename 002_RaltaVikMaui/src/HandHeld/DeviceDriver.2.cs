@@ -222,21 +222,5 @@ namespace RaltaVik.HandHeld
                 }
             }
         }
-
-        async void RetryScanData(LanneVia.Tyre tyre) {
-            try
-            {
-                CancelOtherWaits();
-                Logger.AddLog(this, "RetryScanData");
-                tyre.ClearScan();
-                SendBytes(CMD_RETRY_SCAN_DATA_WITH_STRINGS);
-                Logger.AddLog("Retry scan data");
-                ReceiveScan(tyre);
-            }
-            catch (Exception e)
-            {
-                Logger.AddLog(this, e);
-            }
-        }
     }
 }

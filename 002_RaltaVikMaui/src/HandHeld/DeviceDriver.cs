@@ -7,7 +7,6 @@ using RaltaVik.Events;
 using System.Linq;
 using System.Buffers.Binary;
 using RaltaVik.Helpers;
-using RaltaVik.HandHeld.Models;
 using RaltaVik.TyreAnalysis;
 using System.Security.Authentication;
 using ComponentAce.Compression.Libs.zlib;
@@ -142,6 +141,10 @@ namespace RaltaVik.HandHeld
                             Logger.AddLog(this, "ReceiveScan Error: InvalidScan");
                             break;
                         }
+                    }
+                    else if (!DeviceCommunication.Connected)
+                    {
+                        break; // the handheld is gone: no message will come
                     }
                 }
             }
@@ -331,6 +334,10 @@ namespace RaltaVik.HandHeld
                             ResponseReceived?.Invoke(this, new ResponseReceivedEventArgs(message));
                         }
                     }
+                    else if (!DeviceCommunication.Connected)
+                    {
+                        break; // the handheld is gone: no message will come
+                    }
                 }
             }
             catch (Exception ex)
@@ -462,6 +469,7 @@ namespace RaltaVik.HandHeld
         public void AllowEnhancedMode(bool bAllow)
         {
             bUseEnhancedMode = bAllow;
+            TcpDeviceCommunication.bUseEnhancedMode = bAllow; // Connect then starts, Disconnect stops, the receive thread
         }
 
         private void EnhancedModeFirmwareUpdateThread(byte[] firmware)

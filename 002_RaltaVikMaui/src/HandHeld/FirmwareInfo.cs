@@ -15,6 +15,7 @@ namespace RaltaVik.HandHeld
 
         public FirmwareInfo(byte[] data)
         {
+            if (data == null) return; // no reply: version 0.0
             if (data != null && data.Length < 52)
                 throw new InvalidDataException("Data to small for firmware information");
 

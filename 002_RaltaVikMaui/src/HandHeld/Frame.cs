@@ -15,6 +15,7 @@ namespace RaltaVik.HandHeld
         public Frame() { }
         public static explicit operator Frame(byte[] data)
         {
+            if (data == null) return null; // no reply
             if (data.Length < Size)
                 throw new System.IO.InvalidDataException("Data to small for Frame");
             

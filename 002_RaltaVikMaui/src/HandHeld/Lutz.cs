@@ -25,6 +25,7 @@ namespace RaltaVik.HandHeld
 
         public static explicit operator Lutz(byte[] data)
         {
+            if (data == null) return null; // no reply
             if (data.Length < Size)
                 throw new InvalidDataException("Data to small for Lutz");
             

@@ -19,6 +19,7 @@ namespace RaltaVik.HandHeld
 
         public SerialsInfo(byte[] data)
         {
+            if (data == null) return; // no reply: serials 0
             if (data != null && data.Length < 36)
                 throw new InvalidDataException("Data to small for serials information");
 

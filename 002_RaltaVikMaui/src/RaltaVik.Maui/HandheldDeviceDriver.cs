@@ -3,9 +3,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Text;
 using System.IO.Compression;
-using zlib;
 using System.Reflection.PortableExecutable;
-using RaltaVik.Data;
 using RaltaVik.Interfaces;
 
 namespace RaltaVik.HandHeld
@@ -518,7 +516,7 @@ namespace RaltaVik.HandHeld
                                             }
 
                                             statusInfo.Set(StatusInfo.CmdStatus.Complete, StatusInfo.CmdProcessingStatus.CmdComplete, 
-                                                StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Previous, bResetProgress: false);
+                                                StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Previous, false);
                                         }
                                         else if (rxd_status == BitConverter.ToInt32(RESPCMD_ERR, 0))
                                         {
@@ -527,7 +525,7 @@ namespace RaltaVik.HandHeld
                                                 Logger.AddLog("fw update, received ERR status", true);
                                             }
                                             statusInfo.Set(StatusInfo.CmdStatus.Failed, StatusInfo.CmdProcessingStatus.Previous, 
-                                                StatusInfo.CmdErrorStatus.DataError, StatusInfo.ConnectionStatus.Previous, bResetProgress: false);
+                                                StatusInfo.CmdErrorStatus.DataError, StatusInfo.ConnectionStatus.Previous, false);
                                         }
                                         else
                                         {
@@ -537,7 +535,7 @@ namespace RaltaVik.HandHeld
                                             }
 
                                             statusInfo.Set(StatusInfo.CmdStatus.Failed, StatusInfo.CmdProcessingStatus.Previous, 
-                                                StatusInfo.CmdErrorStatus.DataError, StatusInfo.ConnectionStatus.Previous, bResetProgress: false);
+                                                StatusInfo.CmdErrorStatus.DataError, StatusInfo.ConnectionStatus.Previous, false);
                                         }
 
                                     }
@@ -586,6 +584,7 @@ namespace RaltaVik.HandHeld
                             {
                                 Logger.AddLog("Stopping due to cmd error", true);
                             }
+                            statusInfo.Set(StatusInfo.CmdStatus.Failed, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Previous); // ends the waits, e.g. an invalid scan whose rest comes in later reads
                             StopCommandSequence();
                         }
                         Thread.Sleep(MaxDepthsPerTread);
@@ -658,7 +657,7 @@ namespace RaltaVik.HandHeld
                 lastCompletedStateByteIndex = 0;
 
                 statusInfo.Set(StatusInfo.CmdStatus.Processing, StatusInfo.CmdProcessingStatus.SendingCmd,
-                    StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Previous, bResetProgress: false);
+                    StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Previous, false);
 
                 if ((debugVerbosity & (uint)DebugBits.Mask.enhancedModeComms) != 0)
                 {

@@ -1,4 +1,4 @@
-using DeviceDriver;
+using static RaltaVik.HandHeld.DeviceDriver;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
@@ -18,7 +18,7 @@ namespace RaltaVik.HandHeld
         public event EventHandler<StatusChangedEventArgs>? StatusChanged;
 
         internal string? ipAddress;
-        public const string DefaultTCPIP = "192.168.12.105";
+        public static readonly string DefaultTCPIP = Environment.GetEnvironmentVariable("RALTAVIK_HANDHELD_IP") ?? "192.168.12.105";
 
         internal const int DefaultTCPPort = 5000;
         internal static bool TcpNoDelay = true;
@@ -76,7 +76,7 @@ namespace RaltaVik.HandHeld
             stream!.ReadTimeout = timeout;
         }
 
-        public async Task Connect(string ip, int retry, CancellationToken? cancellationToken = null)
+        public async Task Connect(string ip, int retry = 5, CancellationToken? cancellationToken = null)
         {
             connectionAttempts++;
             Logger.AddLog(null, $"Connection attempt {connectionAttempts} of {retry}", true);
@@ -161,18 +161,18 @@ namespace RaltaVik.HandHeld
         {
             enhancedModeComms.ResetConnectionStats();
         }
-        public static PingReply Ping(string ip = DefaultTCPIP)
+        public static PingReply Ping(string ip = null)
         {
             Logger.AddLog(null, "Ping", true);
             var myPing = new System.Net.NetworkInformation.Ping();
-            String host = ip;
+            String host = ip ?? DefaultTCPIP;
             byte[] buffer = System.Text.Encoding.ASCII.GetBytes("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa");
             int timeout = 1000;
             PingOptions pingOptions = new (128, true);
             return myPing.Send(host, timeout, buffer, pingOptions);
         }
 
-        public static bool WaitPing(string ip = DefaultTCPIP, int maxTries = 60)
+        public static bool WaitPing(string ip = null, int maxTries = 60)
         {
             Logger.AddLog(null, "WaitPing", true);
             for (int i = 0; i < maxTries; i++)

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Windows;
-using Microsoft.Maui.Graphics;
 
 namespace RaltaVik.HandHeld
 {
@@ -68,7 +67,7 @@ namespace RaltaVik.HandHeld
 					else
 					{
 						CmdArray = new byte[4];
-						Buffer.BlockCopy(CMD_START, 0, CmdArray, 0, 4);
+						Buffer.BlockCopy(CMD_START_NO_ANALYSIS, 0, CmdArray, 0, 4);
 					}
 				}
 				else if (cmd == "StartNoAnalysisWithSpeed")
@@ -80,7 +79,7 @@ namespace RaltaVik.HandHeld
 					else
 					{
 						CmdArray = new byte[4];
-						Buffer.BlockCopy(CMD_START, 0, CmdArray, 0, 4);
+						Buffer.BlockCopy(CMD_START_NO_ANALYSIS_WITH_SPEED, 0, CmdArray, 0, 4);
 					}
 				}
 				else if (cmd == "Battery")
@@ -579,7 +578,7 @@ namespace RaltaVik.HandHeld
 							Logger.AddLog("WaitForHandshake: failed, general timeout", flush: true);
 						return false;
 					}
-					if (statusInfo.CommandErrorStatus != StatusInfo.CmdErrorStatus.NoError)
+					if (statusInfo.CommandErrorStatus != StatusInfo.CmdErrorStatus.None)
 					{
 						if ((debugVerbosity & 1u) != 0)
 							Logger.AddLog("WaitForHandshake: failed, cmd error status", flush: true);
@@ -693,7 +692,7 @@ namespace RaltaVik.HandHeld
 				if (!bSkipDisconnectMsg)
 				{
 					// Show a disconnection / connection status message right away
-					statusInfo.Set(StatusInfo.CmdStatus.Previous, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.DisconnectedRetryingConnect, updateMessageBoxOnly: true);
+					statusInfo.Set(StatusInfo.CmdStatus.Previous, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.DisconnectedRetryingConnect, true);
 				}
 				try
 				{
@@ -729,11 +728,11 @@ namespace RaltaVik.HandHeld
 					}
 					if ((debugVerbosity & 4u) != 0)
 						Logger.AddLog("Reconnection attempt successful", flush: true);
-					statusInfo.Set(StatusInfo.CmdStatus.Previous, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Reconnected, updateMessageBoxOnly: true);
+					statusInfo.Set(StatusInfo.CmdStatus.Previous, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Reconnected, true);
 				}
 				catch (Exception ex)
 				{
-					statusInfo.Set(StatusInfo.CmdStatus.Previous, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Disconnected, updateMessageBoxOnly: true);
+					statusInfo.Set(StatusInfo.CmdStatus.Previous, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Disconnected, true);
 					if ((debugVerbosity & 1u) != 0)
 						Logger.AddLog("Reconnection attempt failed : " + ex.ToString(), flush: true);
 				}

@@ -303,6 +303,7 @@ namespace RaltaVik.HandHeld
                 GetSensorSerial = 21,
                 ExtendedCmd = 22,
                 Nak = 23,
+                CmdProcessingCode = Nak,
                 GetTimings = 24,
                 SetFeatures = 25,
                 GetFeatures = 26,

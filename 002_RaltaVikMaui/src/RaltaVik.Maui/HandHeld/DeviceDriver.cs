@@ -7,8 +7,6 @@ using RaltaVik.Calibration;
 using RaltaVik.Events;
 using RaltaVik.Interfaces;
 using RaltaVik.Render;
-using RaltaVik.Render.SkiaSharp;
-using static RaltaVik.DataCastHelpers;
 using static RaltaVik.HandHeld.DeviceDriver.StatusInfo;
 
 namespace RaltaVik.HandHeld
@@ -33,13 +31,6 @@ namespace RaltaVik.HandHeld
         public Lutz LastLutz;
         public Frame LastFrame;
         public CameraSettings LastCameraSettings;
-
-        public enum ButtonPress
-        {
-            None,
-            Power,
-            Battery
-        }
 
         public event EventHandler<FirmwareUpdateStatusChangedEventArgs> FirmwareUpdateStatusChanged = delegate { };
         public event EventHandler<ResponseReceivedEventArgs> ResponseReceived = delegate { };
@@ -108,8 +99,8 @@ namespace RaltaVik.HandHeld
             if (!bUseEnhancedMode && bSwitchedToEnhancedMode)
             {
                 if ((debugVerbosity & DebugVerbosityDetailed) == DebugVerbosityDetailed) Logger.AddLog("Disabling enh mode", true);
-                enhancedModeComms.EnhancedReceivePause();
-                enhancedModeComms.bEnhancedModeSupported = true;
+                enhancedModeComms.OnDisconnect(); // ends the receive thread that SwitchToEnhancedModeForFWUpdate started
+                enhancedModeComms.bEnhancedModeSupported = false;
                 bSwitchedToEnhancedMode = false;
             }
         }
@@ -163,7 +154,7 @@ namespace RaltaVik.HandHeld
             Logger.AddLog(this, "GetCameraSettings", true);
             this.SendBytes(CMD_GET_CAM_SETTINGS);
 
-            LastCameraSettings = this.ReadBytes(36, 10000, false, true, false, 50);
+            LastCameraSettings = (CameraSettings)this.ReadBytes(36, 10000, false, true, false, 50);
 
             return LastCameraSettings;
         }
@@ -171,7 +162,7 @@ namespace RaltaVik.HandHeld
         public bool SetCameraSettings(CameraSettings cameraSettings)
         {
             Logger.AddLog(this, "SetCameraSettings", true);
-            byte[] cameraSettingsBytes = cameraSettings;
+            byte[] cameraSettingsBytes = (byte[])cameraSettings;
 
             byte[] cmd_SetCameraSettings = new byte[CMD_SET_CAM_SETTINGS.Length + cameraSettingsBytes.Length];
             Buffer.BlockCopy(CMD_SET_CAM_SETTINGS, 0, cmd_SetCameraSettings, 0, CMD_SET_CAM_SETTINGS.Length);
@@ -311,7 +302,7 @@ namespace RaltaVik.HandHeld
             Logger.AddLog(this, "GetLutz", true);
             this.SendBytes(CMD_SEND_LUTZ);
 
-            LastLutz = this.ReadBytes(15444, 10000, false, true, false, 50);
+            LastLutz = (Lutz)this.ReadBytes(15444, 10000, false, true, false, 50);
 
             return LastLutz;
         }
@@ -328,7 +319,7 @@ namespace RaltaVik.HandHeld
 
             int size = DeviceDriver.IMG_HEIGHT * DeviceDriver.IMG_WIDTH;
 
-            LastFrame = this.ReadBytes(size, 30000, false, true, false, 50);
+            LastFrame = (Frame)this.ReadBytes(size, 30000, false, true, false, 50);
             if (CurrentFirmwareInfo.MajorVersion != FIRMWARE_MAJOR_VERSION_RS9116)
             {
                 this.SendBytes(CMD_STOP);
@@ -344,7 +335,7 @@ namespace RaltaVik.HandHeld
                 this.CancelOtherWaits(true);
                 this.SendBytes(CMD_SET_SCAN_INFO);
 
-                this.SendBytes(calibrationInfo);
+                this.SendBytes((byte[])calibrationInfo);
 
                 return this.GetCommandResponse(15000);
             }
@@ -371,7 +362,7 @@ namespace RaltaVik.HandHeld
             var data = this.ReadBytes(28, 10000, false, true, false, 50);
 
             ReceiveMessage(15000);
-            LastCalibrationInfo = data;
+            LastCalibrationInfo = (CalibrationInfo)data;
 
             if(bUseEnhancedMode)
             {
@@ -968,7 +959,7 @@ namespace RaltaVik.HandHeld
             byte[] readData = new byte[50000];
             if(waitTime>0)
             {
-                bytesRead = ReadWithCancel(readData, waitTime, finishCancel: true);
+                bytesRead = ReadWithCancel(readData, waitTime, cancelOtherWaits: true);
             }
             else
             {
@@ -979,6 +970,19 @@ namespace RaltaVik.HandHeld
 
         public async void RetryScanData(Tyre tyre, bool skipVersionCheck = false)
         {
+            try
+            {
+                CancelOtherWaits();
+                Logger.AddLog(this, "RetryScanData");
+                tyre.ClearScan();
+                SendBytes(CMD_RETRY_SCAN_DATA_WITH_STRINGS);
+                Logger.AddLog("Retry scan data");
+                ReceiveScan(tyre);
+            }
+            catch (Exception e)
+            {
+                Logger.AddLog(this, e);
+            }
         }
     }
 }
