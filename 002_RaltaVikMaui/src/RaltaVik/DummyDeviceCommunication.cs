@@ -36,8 +36,21 @@ public class DummyDeviceCommunication : IDeviceCommunication
     private long lastDue;
     private bool connected;
     private byte[] lastRaw;
-    private byte[] camera = Bytes(w => { w.Write(1000u); w.Write((ushort)149); w.Write((ushort)0); w.Write((ushort)1279); w.Write((ushort)0); w.Write((ushort)0x123); w.Write((ushort)32); w.Write(new byte[20]); });
-    private byte[] calibration = Bytes(w => { w.Write(Encoding.ASCII.GetBytes("0101202401012024")); w.Write(1); w.Write(0L); });
+    // camera settings: frame length, y to/from, x to/from, pedestal, gain 32, frames and GPIOs
+    private byte[] camera = Bytes(w =>
+    {
+        w.Write(1000u);
+        foreach (ushort value in new ushort[] { 149, 0, 1279, 0, 0x123, 32 })
+            w.Write(value);
+        w.Write(new byte[20]);
+    });
+    // calibration record: factory and last field calibration dates, passed, no scans yet
+    private byte[] calibration = Bytes(w =>
+    {
+        w.Write(Encoding.ASCII.GetBytes("0101202401012024"));
+        w.Write(1);
+        w.Write(0L);
+    });
     private readonly Dictionary<short, byte[]> fwData = new(); // enhanced firmware frames by frame number
     private readonly List<short> fwAcks = new();
     private byte fwSeq;
