@@ -175,7 +175,7 @@ public class DummyDeviceCommunication : IDeviceCommunication
             case 0x77727473:                                                                        // "strw" extended command
                 if (c.Length < 16 || c.Length < 16 + BinaryPrimitives.ReadInt32LittleEndian(c[4..])) return 0;
                 int size = 16 + BinaryPrimitives.ReadInt32LittleEndian(c[4..]);
-                if (Crc(c[..size]) == BinaryPrimitives.ReadUInt16LittleEndian(c[14..]))
+                if (new HandHeld.DeviceDriver.CRC().Check(c[..size].ToArray(), size))
                     Extended(c[16..size].ToArray());
                 return size;
             default: return 4;                                                                      // stop and unknown commands
@@ -348,23 +348,8 @@ public class DummyDeviceCommunication : IDeviceCommunication
         m[12] = (byte)frame;
         m[13] = (byte)total;
         payload.CopyTo(m, 16);
-        BinaryPrimitives.WriteUInt16LittleEndian(m.AsSpan(14), Crc(m));
+        new HandHeld.DeviceDriver.CRC().Set(m, m.Length);
         return m;
-    }
-
-    // CRC-16/CCITT-FALSE over header and payload, without the CRC bytes 14 and 15
-    private static ushort Crc(ReadOnlySpan<byte> data)
-    {
-        ushort crc = 0xFFFF;
-        for (int i = 0; i < data.Length; i++)
-        {
-            if (i == 14 || i == 15)
-                continue;
-            crc ^= (ushort)(data[i] << 8);
-            for (int bit = 0; bit < 8; bit++)
-                crc = (crc & 0x8000) != 0 ? (ushort)(crc << 1 ^ 0x1021) : (ushort)(crc << 1);
-        }
-        return crc;
     }
 
     private static byte[] Inflate(byte[] data)
