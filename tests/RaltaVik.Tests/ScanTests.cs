@@ -164,4 +164,40 @@ public class ScanTests : IDisposable
         Assert.Contains(">8<", imperial);
         Assert.DoesNotContain(">6.4<", imperial);
     }
+
+    [Fact]
+    public void ReportShowsTheChosenLogoTheVoucherOnItsLastPageAndTheOdometerInTheChosenUnit()
+    {
+        Scan scan = MakeScan("VAN 6", [5], [5], [5], [5], [5], [5]);
+        scan.Vehicle.ODO = 48210;
+        try
+        {
+            ApiSettings.LogoImage = [1, 2, 3];
+            ApiSettings.VoucherImage = [4, 5, 6];
+            ApiSettings.Whoami = new Me { DistanceUnits = MeasurementUnits.Kilometres };
+            Report(scan, false, -1);
+            string first = Report(scan, false, 0);
+            ApiSettings.Workshop.LogoUrl = "https://shop.test/logo.png";
+            string last = ReportMaker.MakeHTMLCar(scan, false, 1);
+
+            Assert.Contains("src=\"data:image/png;base64,AQID\"", first);
+            Assert.Contains("src=\"data:image/png;base64,AQID\"", last);
+            Assert.DoesNotContain("shop.test/logo.png", last);
+            Assert.DoesNotContain("base64,BAUG", first);
+            Assert.Contains("src=\"data:image/png;base64,BAUG\"", last);
+            Assert.Contains("<td>48210 km</td>", first);
+
+            ApiSettings.Whoami.DistanceUnits = MeasurementUnits.Miles;
+            ApiSettings.LogoImage = ApiSettings.VoucherImage = null;
+            string plain = ReportMaker.MakeHTMLCar(scan, false, 1);
+            Assert.Contains("<td>48210 miles</td>", plain);
+            Assert.Contains("src=\"https://shop.test/logo.png\"", plain);
+            Assert.DoesNotContain("base64", plain);
+        }
+        finally
+        {
+            ApiSettings.LogoImage = ApiSettings.VoucherImage = null;
+            ApiSettings.Whoami = new Me();
+        }
+    }
 }

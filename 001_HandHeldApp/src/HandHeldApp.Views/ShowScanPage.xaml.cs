@@ -31,6 +31,10 @@ public partial class ShowScanPage : Template
         }
         catch (Exception ex) { XamarinHelpers.Log(ex); }
 
+        // LanneviaLoginPage lets go of App.WorkingScan: back on the overview, it is this scan again
+        var scan = App.WorkingScan;
+        Appearing += (s, e) => App.WorkingScan ??= scan;
+
         AddTapEvents();
     }
 

@@ -37,11 +37,19 @@ namespace HandHeldApp
 
         public YesNo Delete3DRenderFileAfterCreatingPdfReport { get; set; } = YesNo.No;
 
-        public byte[] LogoImage { get; set; }
+        // The cloud client and the report read these through ApiSettings: both names hold the same objects.
+        public byte[] LogoImage
+        {
+            get => ApiSettings.LogoImage;
+            set => ApiSettings.LogoImage = value;
+        }
 
-        public byte[] VoucherImage { get; set; }
+        public byte[] VoucherImage
+        {
+            get => ApiSettings.VoucherImage;
+            set => ApiSettings.VoucherImage = value;
+        }
 
-        // The cloud client reads these through ApiSettings: both names hold the same objects.
         public Credentials Credentials
         {
             get => ApiSettings.Credentials;

@@ -34,7 +34,9 @@ namespace LanneVia
 				+ ".pass{color:#7AC943}.advisory{color:orange}.fail{color:red}.result{font-weight:bold}.bar{height:18px}footer{font-size:smaller;margin-top:16px}"
 				+ "</style></head><body><header>");
 
-			if (!string.IsNullOrWhiteSpace(workshop.LogoUrl))
+			if (ApiSettings.LogoImage?.Length > 0)
+				html.Append("<img style=\"max-height:60px\" src=\"").Append(DataUri(ApiSettings.LogoImage)).Append("\">");
+			else if (!string.IsNullOrWhiteSpace(workshop.LogoUrl))
 				html.Append("<img style=\"max-height:60px\" src=\"").Append(E(workshop.LogoUrl)).Append("\">");
 			html.Append("<h2>").Append(E(workshop.Name)).Append("</h2><div>")
 				.Append(string.Join(" &middot; ", new[] { workshop.Address, workshop.Phone, workshop.Email, workshop.Website }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(E)))
@@ -44,7 +46,8 @@ namespace LanneVia
 			Row(html, t.VehicleMake, scan.Vehicle.Manufacturer);
 			Row(html, t.VehicleModel, scan.Vehicle.Model);
 			Row(html, t.VehicleYear, scan.Vehicle.Year > 0 ? scan.Vehicle.Year.ToString() : null);
-			Row(html, t.Odometer, scan.Vehicle.ODO > 0 ? scan.Vehicle.ODO.ToString() : null);
+			string distanceUnit = ApiSettings.Whoami?.DistanceUnits == MeasurementUnits.Kilometres ? t.KmUnit : t.MilesUnit;
+			Row(html, t.Odometer, scan.Vehicle.ODO > 0 ? scan.Vehicle.ODO + " " + distanceUnit : null);
 			Row(html, t.ReportDate, scan.Date.ToString("g"));
 			Row(html, t.Operator, ApiSettings.Whoami?.Name);
 			if (workshop.ShowClientMetaInReports)
@@ -75,6 +78,9 @@ namespace LanneVia
 					.Append(" (").Append(((yours / NewTreadStop - 1) * 100).ToString("0")).Append(" %) ")
 					.Append(E(t.StoppingDistanceIncreaseMsgEnd)).Append("</p><p>").Append(E(t.StoppingDistanceMessage)).Append("</p>");
 			}
+
+			if (ApiSettings.VoucherImage?.Length > 0 && pageIndex == reportPages.Count - 1)
+				html.Append("<p><img style=\"max-width:100%\" src=\"").Append(DataUri(ApiSettings.VoucherImage)).Append("\"></p>");
 
 			html.Append("<footer><p>").Append(E(t.InfoFooter1)).Append("</p><p>").Append(E(t.InfoFooter2)).Append("</p><p>")
 				.Append(pageIndex + 1).Append('/').Append(reportPages.Count).Append("</p></footer></body></html>");
@@ -147,5 +153,8 @@ namespace LanneVia
 		}
 
 		private static string E(string text) => WebUtility.HtmlEncode(text);
+
+		// App.ChoosePicture hands the pictures on as PNG
+		private static string DataUri(byte[] png) => "data:image/png;base64," + Convert.ToBase64String(png);
 	}
 }

@@ -9,7 +9,9 @@ namespace LanneVia
 		public string ImperialUnit { get; set; } = "32nds";
 		public string InfoFooter1 { get; set; } = "The legal minimum tread depth is 1.6 mm across the central three quarters of the tread.";
 		public string InfoFooter2 { get; set; } = "Tread depths were measured with a handheld laser scanner.";
+		public string KmUnit { get; set; } = "km";
 		public string MetricUnit { get; set; } = "mm";
+		public string MilesUnit { get; set; } = "miles";
 		public string Odometer { get; set; } = "Mileage";
 		public string Operator { get; set; } = "Operator";
 		public string ReportDate { get; set; } = "Date";
