@@ -54,7 +54,7 @@ public partial class SelectNetworkPage
 
 	void DisplayList(object sender = null, EventArgs e = null)
 	{
-		MyListView.ItemsSource = wifiEntries;
+		MyListView.ItemsSource = wifiEntries.ToList();
 	}
 
 	async void Handle_ItemTapped(object sender, SelectedItemChangedEventArgs e)
@@ -67,6 +67,7 @@ public partial class SelectNetworkPage
 				App.Current.Translations.SelectNetwork.EnterPasswordPrompt,
 				App.Current.Translations.OkPopup, App.Current.Translations.CancelPopup,
 				maxLength: 32, keyboard: Keyboard.Plain);
+			if (password == null) { MyListView.SelectedItem = null; return; }
 			HandHeldDevice device = new()
 			{
 				Type = HandHeldDevice.CommType.Network,

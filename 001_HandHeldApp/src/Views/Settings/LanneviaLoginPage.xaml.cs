@@ -159,6 +159,11 @@ public partial class LanneviaLoginPage : Template
                 AppSettings.Current.Save();
                 DownloadButton.IsVisible = false;
             }
+            catch (Exception ex)
+            {
+                XamarinHelpers.Log(ex);
+                await DisplayAlert(App.Current.Translations.LanneviaLogin.Failed, ex.Message, App.Current.Translations.OkPopup);
+            }
             finally
             {
                 ClosePopup();
@@ -180,7 +185,7 @@ public partial class LanneviaLoginPage : Template
                         {
                             AppSettings.Current.Save();
                             ChangeLayout(true);
-                            await Send();
+                            await MainThread.InvokeOnMainThreadAsync(() => Send());
                         }
                         else
                         {

@@ -300,6 +300,10 @@ namespace HandHeldApp.Views
             catch (Exception ex)
             {
                 XamarinHelpers.Log(ex);
+                App.HandHeldDriver.SwitchBackFromEnhancedMode();
+                await this.DisplayAlert(App.Current.Translations.SystemInfo.UpdateResultPopup,
+                    App.Current.Translations.FailedPopup,
+                    App.Current.Translations.OkPopup);
             }
             finally
             {

@@ -49,6 +49,7 @@ namespace HandHeldApp.Views
 					if (await DisplayAlert("Delete", sfm.Vrn, App.Current.Translations.OkPopup, App.Current.Translations.CancelPopup))
 					{
 						File.Delete(sfm.FullPath);
+						await DisplayList();
 					}
 				}
 			}
