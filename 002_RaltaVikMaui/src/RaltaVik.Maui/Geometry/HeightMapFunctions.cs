@@ -53,10 +53,9 @@ public class HeightMap
 
             if (filledCols >= minCols)
             {
-                if (newOffsetRow == 0)
+                if (newRows == 0)
                     newOffsetRow = row;
-                else
-                    newRows++;
+                newRows = row - newOffsetRow + 1;
 
                 for (int col = 0; col < newOffsetCol; col++)
                     if (rowData[col] > minVal)
@@ -66,7 +65,7 @@ public class HeightMap
                         newCols = col;
             }
         }
-        ResizeData(data, newRows, newCols - newOffsetCol, newOffsetRow, newOffsetCol);
+        ResizeData(data, newRows, newCols - newOffsetCol + 1, newOffsetRow, newOffsetCol);
     }
 
     public void RemovePeaks(float[][] data, int minCols = 10, float maxDiffFromAvg = 40)
@@ -241,7 +240,7 @@ public class HeightMap
                     float v3 = line[i + 1];
                     float v4 = line[i + 2];
                     if (v0 > 0 && v1 > 0 && v2 > 0 && v3 > 0 && v4 > 0)
-                        newLine[i] = (avgA + v0 + (v1 + v2 + v3) * 2 + v4) / 8;
+                        newLine[i] = (avgA + v0 + (v1 + v2 + v3) * 2 + v4) / 9;
                 }
             }
         }
@@ -340,7 +339,7 @@ public class HeightMap
             {
                 int cnt = 0;
                 int maxIdx = srcCols;
-                maxIdx -= 5;
+                maxIdx -= 6;
                 int col = 0;
                 float val0, val1, val2, val3, val4, val5;
                 float avg0, avg1, avg2;
@@ -348,7 +347,7 @@ public class HeightMap
                 {
                     val0 = val1; val1 = val2;
                     val2 = val3; val3 = val4;
-                    val4 = val5; val5 = line[col + 5];
+                    val4 = val5; val5 = line[col + 6];
                     avg0 = (val0 + val1) / 2f;
                     avg1 = (val2 + val3) / 2f;
                     avg2 = (val4 + val5) / 2f;
@@ -463,7 +462,7 @@ public class HeightMap
                     float endVal1 = line[end];
                     int width = end - start;
                     _ = (endVal0 - endVal1) / width;
-                    float maxDepth = endVal0;
+                    float maxDepth = 0;
                     int depthPos = start;
                     for (int c = start + 1; c < end; c++)
                     {
@@ -484,6 +483,7 @@ public class HeightMap
                         if (line[c] > eraseThresh)
                         {
                             s0 = c;
+                            s1 = srcCols - 1;
                             break;
                         }
 

@@ -139,7 +139,7 @@ public class Matrix<T> where T : struct
         for (var row = 0; row < new_rows; row++)
         {
             result[row] = new T[cols];
-            if (row > row_offset && row < rows - row_offset)
+            if (row >= row_offset && row < rows + row_offset)
                 Array.Copy(data[row - row_offset], 0, result[row], 0, cols);
         }
 

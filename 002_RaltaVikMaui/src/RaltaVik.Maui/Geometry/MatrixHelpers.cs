@@ -29,46 +29,46 @@ public static class MatrixHelpers
                 srcCol = (int)Math.Floor(destCol * ratioCols);
                 var val = source.data[srcRow][srcCol];
                 var cnt = 1;
-                if (destRow > 0)
+                if (srcRow > 0)
                 {
                     val += source.data[srcRow - 1][srcCol];
                     cnt++;
                 }
 
-                if (destRow < destMat.cols)
+                if (srcRow < source.rows - 1)
                 {
                     val += source.data[srcRow + 1][srcCol];
                     cnt++;
                 }
 
-                if (destCol > 0)
+                if (srcCol > 0)
                 {
-                    val += source.data[srcRow][srcCol + 1];
+                    val += source.data[srcRow][srcCol - 1];
                     cnt++;
-                    if (destRow > 0)
+                    if (srcRow > 0)
                     {
                         val += source.data[srcRow - 1][srcCol - 1];
                         cnt++;
                     }
 
-                    if (destRow < destMat.cols)
+                    if (srcRow < source.rows - 1)
                     {
                         val += source.data[srcRow + 1][srcCol - 1];
                         cnt++;
                     }
                 }
 
-                if (destCol < destMat.rows)
+                if (srcCol < source.cols - 1)
                 {
                     val += source.data[srcRow][srcCol + 1];
                     cnt++;
-                    if (destRow > 0)
+                    if (srcRow > 0)
                     {
                         val += source.data[srcRow - 1][srcCol + 1];
                         cnt++;
                     }
 
-                    if (destRow < destMat.cols)
+                    if (srcRow < source.rows - 1)
                     {
                         val += source.data[srcRow + 1][srcCol + 1];
                         cnt++;
@@ -89,8 +89,8 @@ public static class MatrixHelpers
         var ratioRows = source.rows / (double)destMat.rows;
         var ratioCols = source.cols / (double)destMat.cols;
 
-        var halfX = (int)(ratioRows / 2);
-        var halfY = (int)(ratioCols / 2);
+        var halfX = Math.Max(1, (int)(ratioRows / 2));
+        var halfY = Math.Max(1, (int)(ratioCols / 2));
         int srcRow;
         int srcCol;
         for (var destRow = 0; destRow < destMat.rows; destRow++)
@@ -177,7 +177,7 @@ public static class MatrixHelpers
                 pos++;
                 var val = line[c];
                 if (val > 0)
-                    final_arr[pos] = Convert.ToByte(val * multiplier);
+                    final_arr[pos] = Convert.ToByte(Math.Min(val * multiplier, 255));
                 else
                     final_arr[pos] = 255;
             }
@@ -200,7 +200,7 @@ public static class MatrixHelpers
                 pos++;
                 var val = line[c];
                 if (val > 0)
-                    final_arr[pos] = Convert.ToByte(val * multiplier);
+                    final_arr[pos] = Convert.ToByte(Math.Min(val * multiplier, 255));
                 else
                     final_arr[pos] = 255;
             }
