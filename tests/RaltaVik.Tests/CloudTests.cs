@@ -140,6 +140,22 @@ public class CloudTests(CloudFixture cloud) : IDisposable
     }
 
     [Fact]
+    public void UploadRefusedForAnExpiredSessionStaysPendingAndIsRetriedAfterLoggingInAgain()
+    {
+        Assert.True(LoginAnn());
+        ApiSettings.Credentials.Cookie = "sid=expired";
+        Scan scan = SavedScan();
+
+        Assert.Equal("not logged in", scan.Send());
+        Assert.True(scan.ShouldUpload);
+
+        Assert.True(SpinWait.SpinUntil(() => int.TryParse(scan.UploadResult, out _), 15000), scan.UploadResult);
+        Assert.False(scan.ShouldUpload);
+        Assert.StartsWith("sid=", ApiSettings.Credentials.Cookie);
+        Assert.NotEqual("sid=expired", ApiSettings.Credentials.Cookie);
+    }
+
+    [Fact]
     public void HeartbeatReachesTheCloudOnlyWithAKnownKey()
     {
         int flushed = 0;

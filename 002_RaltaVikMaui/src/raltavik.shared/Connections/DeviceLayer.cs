@@ -14,6 +14,7 @@ namespace LanneVia
 	public class DeviceLayer : IDisposable
 	{
 		private static DeviceLayer Current;
+		private static readonly object MessageLock = new object();
 
 		private readonly List<HeartBeatMessage> messageList;
 		private readonly Timer timer;
@@ -51,9 +52,12 @@ namespace LanneVia
 			try
 			{
 				Flushing?.Invoke();
-				var body = JsonConvert.SerializeObject(Current.messageList);
-				var response = HTTP.GetBody(HTTP.Post(Current.endpoint, "application/json", Current.header, body));
-				Current.messageList.Clear();
+				lock (MessageLock)
+				{
+					var body = JsonConvert.SerializeObject(Current.messageList);
+					var response = HTTP.GetBody(HTTP.Post(Current.endpoint, "application/json", Current.header, body));
+					Current.messageList.Clear();
+				}
 				Flushed?.Invoke();
 			}
 			catch (Exception ex)
@@ -95,14 +99,16 @@ namespace LanneVia
 
 		public static void ImmediateMessage(string message, MessageType type, Serial serial = Serial.GUI)
 		{
-			Current?.messageList.Add(new HeartBeatMessage {type = type, value = message, serial = serial});
+			lock (MessageLock)
+				Current?.messageList.Add(new HeartBeatMessage {type = type, value = message, serial = serial});
 			Flush();
 		}
 
 		public static void Message(string message, MessageType type, Serial serial = Serial.GUI)
 		{
 			Logger.DeviceLayer(message, true);
-			Current?.messageList.Add(new HeartBeatMessage {type = type, value = message, serial = serial});
+			lock (MessageLock)
+				Current?.messageList.Add(new HeartBeatMessage {type = type, value = message, serial = serial});
 		}
 
 		public void Dispose()

@@ -143,8 +143,9 @@ namespace LanneVia
 
 				return GetBody(response);
 			}
-			catch
+			catch (Exception ex)
 			{
+				Logger.Log(ex);
 			}
 
 			return string.Empty;
@@ -356,6 +357,7 @@ namespace LanneVia
 							{
 								Logger.AddLog("API.Send unauthorized", true);
 								Logout();
+								ApiSettings.Credentials.Cookie = string.Empty;
 								if (retry)
 									System.Threading.Tasks.Task.Run((() =>
 									{
@@ -374,7 +376,6 @@ namespace LanneVia
 				}
 			}
 
-			scan.ShouldUpload = false;
 			scan.Touch();
 			return scan.UploadResult;
 		}
@@ -423,7 +424,7 @@ namespace LanneVia
 			catch (Exception ex)
 			{
 				Logger.AddLog("httpWebResponse ex: " + ex.ToString(), true);
-				Version = string.Empty;
+				throw;
 			}
 			finally
 			{
