@@ -298,9 +298,9 @@ namespace RaltaVik.HandHeld
                         if ((debugVerbosity & (uint)DebugBits.Mask.handHeldErrorMessage) != 0)
                         {
                             Logger.AddLog("Network stream check data available exception: " + e.ToString(), true);
-                            statusInfo.Set(StatusInfo.CmdStatus.Previous, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.CommsError,
-                                StatusInfo.ConnectionStatus.Previous, false);
                         }
+                        statusInfo.Set(StatusInfo.CmdStatus.Previous, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.CommsError,
+                            StatusInfo.ConnectionStatus.Previous, false);
                     }
                 }
 

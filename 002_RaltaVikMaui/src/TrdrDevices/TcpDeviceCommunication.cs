@@ -389,9 +389,10 @@ namespace RaltaVik.HandHeld
         public static explicit operator byte[](WifiSettings data)
         {
             byte[] retdata = new byte[WifiSettings.Size];
-            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.link_name), 0, retdata, 4, data.link_name.Length);
-            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.ip_address), 0, retdata, 36, data.ip_address.Length);
-            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.sec_key), 0, retdata, 52, data.sec_key.Length);
+            System.Array.Copy(data.mode, 0, retdata, 0, 4);
+            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.link_name), 0, retdata, 4, System.Math.Min(System.Text.Encoding.UTF8.GetByteCount(data.link_name), 32));
+            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.ip_address), 0, retdata, 36, System.Math.Min(System.Text.Encoding.UTF8.GetByteCount(data.ip_address), 16));
+            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.sec_key), 0, retdata, 52, System.Math.Min(System.Text.Encoding.UTF8.GetByteCount(data.sec_key), 32));
             System.Array.Copy(System.BitConverter.GetBytes(data.version), 0, retdata, 84, 4);
             return retdata;
         }
@@ -411,11 +412,12 @@ namespace RaltaVik.HandHeld
         public static explicit operator byte[](WifiSettingsV2 data)
         {
             byte[] retdata = new byte[WifiSettingsV2.Size];
-            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.link_name), 0, retdata, 4, data.link_name.Length);
-            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.ip_address), 0, retdata, 36, data.ip_address.Length);
-            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.sec_key), 0, retdata, 52, data.sec_key.Length);
+            System.Array.Copy(data.mode, 0, retdata, 0, 4);
+            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.link_name), 0, retdata, 4, System.Math.Min(System.Text.Encoding.UTF8.GetByteCount(data.link_name), 32));
+            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.ip_address), 0, retdata, 36, System.Math.Min(System.Text.Encoding.UTF8.GetByteCount(data.ip_address), 16));
+            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.sec_key), 0, retdata, 52, System.Math.Min(System.Text.Encoding.UTF8.GetByteCount(data.sec_key), 32));
             System.Array.Copy(System.BitConverter.GetBytes(data.version), 0, retdata, 84, 4);
-            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.sec_key_v2), 0, retdata, 88, data.sec_key_v2.Length);
+            System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(data.sec_key_v2), 0, retdata, 88, System.Math.Min(System.Text.Encoding.UTF8.GetByteCount(data.sec_key_v2), 64));
             return retdata;
         }
 

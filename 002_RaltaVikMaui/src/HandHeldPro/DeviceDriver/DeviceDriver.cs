@@ -366,7 +366,7 @@ namespace RaltaVik.HandHeld
 							Logger.AddLog("Invalid battery status length, length=" + handshakeStatus.handshakeMsg.Length, flush: true);
 					}
 					if (!bReplyValid)
-						statusInfo.Set(StatusInfo.CmdStatus.Failed, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.DataError, StatusInfo.ConnectionStatus.Previous);
+						bSuccess = false;
 				}
 				else if (cmd == "FW_Version")
 				{
@@ -390,6 +390,7 @@ namespace RaltaVik.HandHeld
 					}
 					else
 					{
+						bSuccess = false;
 						if ((debugVerbosity & 1u) != 0)
 						{
                             byte[] subArray = handshakeStatus.handshakeMsg.Skip(0).Take(16).ToArray();
@@ -409,6 +410,7 @@ namespace RaltaVik.HandHeld
 					}
 					else
 					{
+						bSuccess = false;
 						if ((debugVerbosity & 1u) != 0)
 							Logger.AddLog("Failed to get BB versions", flush: true);
 					}
@@ -446,7 +448,10 @@ namespace RaltaVik.HandHeld
 				if (!IsCmdScan(cmd))
 				{
 					bWaitingForCmdResponse = false;
-					statusInfo.Set(StatusInfo.CmdStatus.Complete, StatusInfo.CmdProcessingStatus.CmdComplete, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Previous);
+					if (bSuccess)
+						statusInfo.Set(StatusInfo.CmdStatus.Complete, StatusInfo.CmdProcessingStatus.CmdComplete, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Previous);
+					else
+						statusInfo.Set(StatusInfo.CmdStatus.Failed, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.DataError, StatusInfo.ConnectionStatus.Previous);
 				}
 				return bSuccess;
 		    }
@@ -698,8 +703,8 @@ namespace RaltaVik.HandHeld
 				{
 					if ((debugVerbosity & 4u) != 0)
 						Logger.AddLog("Attempting reconnection", flush: true);
-					((TcpDeviceCommunication)DeviceCommunication).stream.Close();
-					((TcpDeviceCommunication)DeviceCommunication).tcp.Close();
+					((TcpDeviceCommunication)DeviceCommunication).stream?.Close();
+					((TcpDeviceCommunication)DeviceCommunication).tcp?.Close();
 
 					((TcpDeviceCommunication)DeviceCommunication).stream = null;
 					((TcpDeviceCommunication)DeviceCommunication).tcp = null;

@@ -79,6 +79,10 @@ namespace RaltaVik.HandHeld
             {
                 if ((debugVerbosity & DebugVerbosityDetailed) == DebugVerbosityDetailed) Logger.AddLog("Switching to enh mode", true);
                 bSwitchedToEnhancedMode = enhancedModeComms.EnableHHEnhancedModeIfSupported(true);
+                if (bSwitchedToEnhancedMode)
+                {
+                    enhancedModeComms.EnhancedReceiveResume();
+                }
                 if ((debugVerbosity & DebugVerbosityDetailed) == DebugVerbosityDetailed){ 
                     if(!bSwitchedToEnhancedMode)
                     {
@@ -86,7 +90,6 @@ namespace RaltaVik.HandHeld
                     }
                     else
                     {
-                        enhancedModeComms.EnhancedReceiveResume();
                         Logger.AddLog("Switch to enh mode success", true);
                     }
                 }
@@ -351,6 +354,7 @@ namespace RaltaVik.HandHeld
         {
             Logger.AddLog(this, "GetCalibrationCheck", true);
 
+            bool bWasPaused = enhancedModeComms.IsEnhancedReceivePaused(); // e.g. by CheckCalibration, which resumes it itself
             if(bUseEnhancedMode)
             {
                 enhancedModeComms.EnhancedReceivePause();
@@ -364,7 +368,7 @@ namespace RaltaVik.HandHeld
             ReceiveMessage(15000);
             LastCalibrationInfo = (CalibrationInfo)data;
 
-            if(bUseEnhancedMode)
+            if(bUseEnhancedMode && !bWasPaused)
             {
                 enhancedModeComms.EnhancedReceiveResume();
             }
@@ -576,8 +580,8 @@ namespace RaltaVik.HandHeld
         private bool IsScanSpeedInfoSupported()
         {
             FirmwareInfo myFirmwareInfo = this.CurrentFirmwareInfo;
-            if ((myFirmwareInfo.MajorVersion == FIRMWARE_MAJOR_VERSION_WIZFI && myFirmwareInfo.MinorVersion == FIRMWARE_MINOR_VERSION_WIZFI_SCAN_SPEED_INFO) ||
-                 (myFirmwareInfo.MajorVersion == FIRMWARE_MAJOR_VERSION_BGX220 && myFirmwareInfo.MinorVersion == FIRMWARE_MINOR_VERSION_BT_SCAN_SPEED_INFO)) return true;
+            if ((myFirmwareInfo.MajorVersion == FIRMWARE_MAJOR_VERSION_WIZFI && myFirmwareInfo.MinorVersion >= FIRMWARE_MINOR_VERSION_WIZFI_SCAN_SPEED_INFO) ||
+                 (myFirmwareInfo.MajorVersion == FIRMWARE_MAJOR_VERSION_BGX220 && myFirmwareInfo.MinorVersion >= FIRMWARE_MINOR_VERSION_BT_SCAN_SPEED_INFO)) return true;
             return false;
         }
 
