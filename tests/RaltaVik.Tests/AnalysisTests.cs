@@ -1,3 +1,4 @@
+using System.Globalization;
 using LanneVia;
 using RaltaVik.Geometry;
 using RaltaVik.HandHeld;
@@ -187,6 +188,60 @@ public class AnalysisTests
             var tyre = new Tyre();
             baseFile.GetDepths(tyre);
             AssertDepths(tyre.Depths, depths);
+        }
+    }
+
+    [Fact]
+    public void AnalysisMeasuresTheGroovesBesideAWideHollowAndThroughTheRollingMedian()
+    {
+        List<double> Depths(float[][] map, AnalysisSettings settings)
+        {
+            var mm = new Matrix<float>(map.Length, map[0].Length);
+            mm.data = map;
+            var regionDepths = new List<TreadDepth>();
+            var allDepths = new List<List<TreadDepth>>();
+            new Analysis().RunAnalysis(mm, settings, new Matrix<byte>(mm.rows, mm.cols), ref regionDepths, ref allDepths);
+            return regionDepths.Select(d => d.depth).ToList();
+        }
+
+        // a rounded hollow 50 columns wide is no groove; the grooves after it still are
+        var map = RawScan.HeightMap(64, 300, 6, 5, 4);
+        for (int r = 0; r < 64; r++)
+            for (int c = 90; c < 140; c++)
+                map[r][c] = 2 + 18 * (c - 114.5f) * (c - 114.5f) / (25 * 25);
+        AssertDepths(Depths(map, new AnalysisSettings()), 6, 5, 4);
+
+        var settings = new AnalysisSettings();
+        settings.preprocessing.bApplyRollingMedian = true;
+        AssertDepths(Depths(RawScan.HeightMap(64, 200, 8, 6, 4), settings), 8, 6, 4);
+    }
+
+    [Fact]
+    public void GrooveWithoutADepthIsDrawnAsTreadSurface()
+    {
+        var baseFile = new BaseFile(3, 3);
+        baseFile.MaskData.data[0][0] = 2;
+
+        baseFile.ToVBO();
+
+        Assert.All(Enumerable.Range(0, baseFile.Vbo.Length / 8).Select(v => baseFile.Vbo[v * 8 + 6]), colour => Assert.True(colour <= 1));
+    }
+
+    [Fact]
+    public void SvFileWithDotDecimalsLoadsOnACommaDecimalDevice()
+    {
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, "0.000,20.000,12.500,\n20.000,13.250,0.000,\n");
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.Equal(new[] { new[] { 0f, 20f, 12.5f }, new[] { 20f, 13.25f, 0f } }, BaseFile.LoadSvFile(path).MillimiterData.data);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            File.Delete(path);
         }
     }
 

@@ -305,10 +305,10 @@ namespace RaltaVik.HandHeld
 
             for (int col = 0; col < mmMatrix.cols - medianLength; col++)
             {
-                int medianIdx = MedianIdx_float(row, medianLength, mmMatrix);
+                int medianIdx = MedianIdx_float(row, col, medianLength, mmMatrix);
                 if (medianIdx >= 0 && col + medianIdx < mmMatrix.cols)
                 {
-                    mmNewMatrix.data[row][col + offset] = mmMatrix.data[row][medianIdx];
+                    mmNewMatrix.data[row][col + offset] = mmMatrix.data[row][col + medianIdx];
                 }
                 else
                 {
@@ -934,6 +934,7 @@ namespace RaltaVik.HandHeld
                                 iRightX[r][i] = iRightX[r][i + 1];
                             }
                             iNumOfGrooves[r]--;
+                            roiCount--;
                         }
                         else
                         {
@@ -1302,7 +1303,7 @@ namespace RaltaVik.HandHeld
                         int lengthOfFilling = roiEnd[k] - roiStart[k];
                         if (lengthOfFilling < minLengthOfFilling)
                         {
-                            for (int j = roiStart[k]; j < lengthOfFilling; j++)
+                            for (int j = roiStart[k]; j < roiEnd[k]; j++)
                             {
                                 tempImage.data[row][j] = 0;
                             }
@@ -3244,6 +3245,7 @@ namespace RaltaVik.HandHeld
                     nRemoved++;
                     regionDepths.RemoveAt(i);
                     i--;
+                    bRemove = false;
                 }
             }
         }

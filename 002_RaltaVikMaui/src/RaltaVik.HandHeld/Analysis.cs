@@ -21,23 +21,23 @@ namespace RaltaVik.HandHeld
         }
 
         /// <summary>
-        /// Index of the median of the first medianLength values of the row (values of 0 have no data and are skipped), or -1
+        /// Offset from col of the median of the medianLength values of the row from col (values of 0 have no data and are skipped), or -1
         /// </summary>
-        private int MedianIdx_float(int row, int medianLength, Matrix<float> mmMatrix)
+        private int MedianIdx_float(int row, int col, int medianLength, Matrix<float> mmMatrix)
         {
             List<int> idx = new List<int>();
-            for (int col = 0; col < medianLength && col < mmMatrix.cols; col++)
+            for (int i = 0; i < medianLength && col + i < mmMatrix.cols; i++)
             {
-                if (mmMatrix.data[row][col] != 0.0f)
+                if (mmMatrix.data[row][col + i] != 0.0f)
                 {
-                    idx.Add(col);
+                    idx.Add(i);
                 }
             }
             if (idx.Count == 0)
             {
                 return -1;
             }
-            idx.Sort((a, b) => mmMatrix.data[row][a].CompareTo(mmMatrix.data[row][b]));
+            idx.Sort((a, b) => mmMatrix.data[row][col + a].CompareTo(mmMatrix.data[row][col + b]));
             return idx[idx.Count / 2];
         }
 

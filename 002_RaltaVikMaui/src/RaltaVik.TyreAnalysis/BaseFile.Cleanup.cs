@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using RaltaVik.Geometry;
@@ -202,7 +203,7 @@ public partial class BaseFile
                 string[] values = line.Split(new[] { ',', ';', ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 if (values.Length > 0)
                 {
-                    rows.Add(values.Select(float.Parse).ToArray());
+                    rows.Add(values.Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray());
                 }
             }
         }

@@ -177,7 +177,7 @@ public partial class BaseFile
                 // as well as the height
                 int colorInt = MaskArrayRow[col];
                 float height = MmArrayRow[col];
-                if (colorInt >= 2)
+                if (colorInt >= 2 && colorInt - 2 < DepthsList.Count)
                 {
                     double depthVal = DepthsList[colorInt - 2].depth;
                     if (depthVal >= advisory)
@@ -1221,6 +1221,7 @@ public partial class BaseFile
             }
             if (actualGrooves == numGrooves)
             {
+                DepthsList.Clear();
                 for (int i = 0; i < numGrooves; i++)
                 {
                     var l_depths_cm = new List<double>();
@@ -2314,7 +2315,7 @@ public partial class BaseFile
                     }
                     else
                     {
-                        newRoiRight = roi.Right - endIndex;
+                        newRoiRight = mmData.cols - 1 - endIndex;
                     }
 
                     found = true;
