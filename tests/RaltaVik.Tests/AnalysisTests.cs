@@ -228,7 +228,7 @@ public class AnalysisTests
     }
 
     [Fact]
-    public void SvFileWithDotDecimalsLoadsOnACommaDecimalDevice()
+    public void SvFileWithDotDecimalsLoadsAndSavesOnACommaDecimalDevice()
     {
         string path = Path.GetTempFileName();
         File.WriteAllText(path, "0.000,20.000,12.500,\n20.000,13.250,0.000,\n");
@@ -236,6 +236,8 @@ public class AnalysisTests
         try
         {
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.Equal(new[] { new[] { 0f, 20f, 12.5f }, new[] { 20f, 13.25f, 0f } }, BaseFile.LoadSvFile(path).MillimiterData.data);
+            BaseFile.LoadSvFile(path).MillimiterData.SaveToCsvFormatted(path);
             Assert.Equal(new[] { new[] { 0f, 20f, 12.5f }, new[] { 20f, 13.25f, 0f } }, BaseFile.LoadSvFile(path).MillimiterData.data);
         }
         finally
