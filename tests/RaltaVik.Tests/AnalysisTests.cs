@@ -213,7 +213,10 @@ public class AnalysisTests
 
         var settings = new AnalysisSettings();
         settings.preprocessing.bApplyRollingMedian = true;
-        AssertDepths(Depths(RawScan.HeightMap(64, 200, 8, 6, 4), settings), 8, 6, 4);
+        var wide = RawScan.HeightMap(64, 200, 8, 6, 4);
+        foreach (var row in wide) Array.Fill(row, 20f, 190, 10);
+        AssertDepths(Depths(wide, settings), 8, 6, 4);
+        Assert.All(wide, row => Assert.Equal(20f, row[198]));
     }
 
     [Fact]

@@ -303,7 +303,7 @@ namespace RaltaVik.HandHeld
                 return;
             }
 
-            for (int col = 0; col < mmMatrix.cols - medianLength; col++)
+            for (int col = 0; col <= mmMatrix.cols - medianLength; col++)
             {
                 int medianIdx = MedianIdx_float(row, col, medianLength, mmMatrix);
                 if (medianIdx >= 0 && col + medianIdx < mmMatrix.cols)
