@@ -720,16 +720,16 @@ namespace RaltaVik.HandHeld
 					bReconnected = true;
 					timesReconnected++;
 					bSuccess = true;
-					int msElapsed = (int)(generalTimeout.ElapsedMilliseconds / 1000);
+					int secondsElapsed = (int)(generalTimeout.ElapsedMilliseconds / 1000);
 					if (txCmdCode == ExtendedCommandCode.StartScanNoAnalysis || txCmdCode == ExtendedCommandCode.StartScanNoAnalysisWithSpeedInfo)
 					{
-						if (msElapsed > longestSuccessfulReconnect[0])
-							longestSuccessfulReconnect[0] = msElapsed;
+						if (secondsElapsed > longestSuccessfulReconnect[0])
+							longestSuccessfulReconnect[0] = secondsElapsed;
 					}
 					else
 					{
-						if (msElapsed > longestSuccessfulReconnect[1])
-							longestSuccessfulReconnect[1] = msElapsed;
+						if (secondsElapsed > longestSuccessfulReconnect[1])
+							longestSuccessfulReconnect[1] = secondsElapsed;
 					}
 					if ((debugVerbosity & 4u) != 0)
 						Logger.AddLog("Reconnection attempt successful", flush: true);
