@@ -101,7 +101,7 @@ namespace RaltaVik.HandHeld
                     System.Buffer.BlockCopy(new byte[8] { 0, 0, 0, 0, 0, 0, 0, 0 }, 0, txFramesBuf, index, 8); // additional 8 bytes (reserved for future use)
                     index += 8;
                     // Copy Frame Command Bytes -extended command and frame data
-                    txFramesBuf[index] = nxpVersionIdSize;// external flash command N25 is a 1s4s4s command so the command itself takes a single byte whereas the rest of the data are quad bytes
+                    txFramesBuf[index] = (byte)ExtendedCommandCode.FWUpdateCompressed;// external flash command N25 is a 1s4s4s command so the command itself takes a single byte whereas the rest of the data are quad bytes
                     txFramesBuf[index + 1] = frames.expectedCmdSequenceNum;
                     System.Buffer.BlockCopy(BitConverter.GetBytes((short)(i + 1)), 0, txFramesBuf, index + 2, 2); //frame number
                     //Total frames
