@@ -237,7 +237,7 @@ namespace RaltaVik.HandHeld
             private void UpdatePercentageSent()
             {
                 int nSent = CountFramesSent();
-                double newfwUpdPercent = nSent * MaxDepthsPerTread / totalFramesToTx;
+                double newfwUpdPercent = nSent * 100 / totalFramesToTx;
 
                 if (fwUpdPercent != newfwUpdPercent)
                 {

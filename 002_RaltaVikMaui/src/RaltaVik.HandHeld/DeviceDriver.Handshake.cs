@@ -340,7 +340,7 @@ namespace RaltaVik.HandHeld
 								Logger.AddLog("Battery valid status = " + replyStatus.ToString("X4"), flush: true);
 							int batteryStatus = (int)GetUintValueFromArray(handshakeStatus.handshakeMsg, 0);
 							// Sanity check
-							if (batteryStatus < 0 || batteryStatus > MaxDepthsPerTread)
+							if (batteryStatus < 0 || batteryStatus > 100)
 							{
 								if ((debugVerbosity & 1u) != 0)
 									Logger.AddLog("Invalid battery percentage (" + batteryStatus + "), setting to 0", flush: true);
@@ -494,7 +494,7 @@ namespace RaltaVik.HandHeld
 							Logger.AddLog("Ext Cmd: status OK", flush: true);
 					}
 					batteryStatus = (int)GetUintValueFromArray(msg, 52);
-					if (batteryStatus < 0 || batteryStatus > MaxDepthsPerTread)
+					if (batteryStatus < 0 || batteryStatus > 100)
 					{
 						if ((debugVerbosity & 1u) != 0)
 							Logger.AddLog("Ext Cmd Invalid battery percentage (" + batteryStatus + "), setting to 0", flush: true);
@@ -571,7 +571,7 @@ namespace RaltaVik.HandHeld
 			// Waiting for handshake/reply from HH.
 			private bool WaitForHandshake()
 			{
-				int waitTime = MaxDepthsPerTread;
+				int waitTime = 100;
 
 				// Waiting for the handshake to be done
 				while (!handshakeStatus.handshakeDone)

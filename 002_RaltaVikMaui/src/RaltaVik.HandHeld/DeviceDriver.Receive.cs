@@ -42,7 +42,7 @@ namespace RaltaVik.HandHeld
                         }
                         break;
                     }
-                    Thread.Sleep(MaxDepthsPerTread);
+                    Thread.Sleep(100);
                 }
 
                 return retVal;
@@ -571,7 +571,7 @@ namespace RaltaVik.HandHeld
                             }
 
                             StopCommandSequence();
-                            Thread.Sleep(MaxDepthsPerTread);
+                            Thread.Sleep(100);
                         }
                     }
                     else
@@ -587,7 +587,7 @@ namespace RaltaVik.HandHeld
                             statusInfo.Set(StatusInfo.CmdStatus.Failed, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Previous); // ends the waits, e.g. an invalid scan whose rest comes in later reads
                             StopCommandSequence();
                         }
-                        Thread.Sleep(MaxDepthsPerTread);
+                        Thread.Sleep(100);
                     }
                 }
                 if ((debugVerbosity & (uint)DebugBits.Mask.enhancedModeComms) != 0)

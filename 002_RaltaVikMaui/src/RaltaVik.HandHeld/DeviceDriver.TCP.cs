@@ -726,7 +726,7 @@ namespace RaltaVik.HandHeld
                 }
               }
             }
-            Thread.Sleep(MaxDepthsPerTread);
+            Thread.Sleep(100);
           }
         }
 
