@@ -44,7 +44,7 @@ namespace RaltaVik.HandHeld
                 int bytesToTransfer;
                 int nBytesTransferred = 0;
                 int i = 0;
-                int frameDataTxLen = TX_MTU_SIZE - 16 - EXT_CMD_PARAMS_SIZE;
+                int frameDataTxLen = TX_MTU_SIZE - frameHeaderSize - EXT_CMD_PARAMS_SIZE;
                    //16 bytes are reserved for the packet header // extended command params will find their way in
                 ResetFirmwareUpdateData();
 
@@ -53,12 +53,12 @@ namespace RaltaVik.HandHeld
                 // Calculate total frames for the MTU size: each frame holds a 16-byte header, the extended command params and the firmware data
                 totalFramesToTx = firmware.Length / frameDataTxLen;
 
-                long txFramesBytes = totalFramesToTx * (frameDataTxLen + 16 + EXT_CMD_PARAMS_SIZE); // total length of command bytes
+                long txFramesBytes = totalFramesToTx * (frameDataTxLen + frameHeaderSize + EXT_CMD_PARAMS_SIZE); // total length of command bytes
 
                 // Last frame holds the remaining firmware bytes
                 if ((firmware.Length % frameDataTxLen) > 0)
                 {
-                    txFramesBytes += 16 + EXT_CMD_PARAMS_SIZE + (firmware.Length % frameDataTxLen); // remaining bytes + header + extended command params;
+                    txFramesBytes += frameHeaderSize + EXT_CMD_PARAMS_SIZE + (firmware.Length % frameDataTxLen); // remaining bytes + header + extended command params;
                     totalFramesToTx++;
                 }
 
@@ -78,7 +78,7 @@ namespace RaltaVik.HandHeld
                     }
 
                     missingFramesTable[i] = 1;
-                    frameSizes[i] = (short)(bytesToTransfer + 16 + EXT_CMD_PARAMS_SIZE);
+                    frameSizes[i] = (short)(bytesToTransfer + frameHeaderSize + EXT_CMD_PARAMS_SIZE);
                     dataSizes[i] = bytesToTransfer;
                     if (i == 0)
                     {
@@ -92,7 +92,7 @@ namespace RaltaVik.HandHeld
 
                     // Copy Frame header Bytes
                     int frameOffset = frameOffsets[i];
-                    int frameDataLength = frameSizes[i] - 16;
+                    int frameDataLength = frameSizes[i] - frameHeaderSize;
                     int index = frameOffset;
                     System.Buffer.BlockCopy(CMD_EXTENDED_CMD, 0, txFramesBuf, index, 4); //Extended Command code
                     index += 4;

@@ -216,10 +216,10 @@ namespace RaltaVik.HandHeld
 					if (inData != null)
 						ArrayLength += inData.Length;
 
-					CmdArray = new byte[16 + ArrayLength];
+					CmdArray = new byte[WifiHeaderSize + ArrayLength];
 					Buffer.BlockCopy(CMD_EXTENDED_CMD, 0, CmdArray, 0, 4);
 					Buffer.BlockCopy(BitConverter.GetBytes(ArrayLength), 0, CmdArray, 4, 4);
-					offsetIntoCmdArray = 16;
+					offsetIntoCmdArray = WifiHeaderSize;
 
 					CmdArray[offsetIntoCmdArray++] = (byte)txCmdCode;	// cmdCode
 					CmdArray[offsetIntoCmdArray++] = frames.expectedCmdSequenceNum; // cmdSequenceNum;
@@ -227,7 +227,7 @@ namespace RaltaVik.HandHeld
 					if (inData != null)
 						Buffer.BlockCopy(inData, 0, CmdArray, offsetIntoCmdArray, inData.Length);
 
-					frames.crc.Set(CmdArray, (16 + ArrayLength));
+					frames.crc.Set(CmdArray, (WifiHeaderSize + ArrayLength));
 				}
 
 				// Start command sequence

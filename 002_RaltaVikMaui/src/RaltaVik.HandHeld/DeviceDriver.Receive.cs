@@ -620,9 +620,9 @@ namespace RaltaVik.HandHeld
                             || txCmdCode == ExtendedCommandCode.None)
                         {
                             // look for power button press
-                            if (bytes_read == (16 + ("PowerButtonPress".Length)))
+                            if (bytes_read == (frameHeaderSize + ("PowerButtonPress".Length)))
                             {
-                                if (Encoding.UTF8.GetString(netBuffer, 16,
+                                if (Encoding.UTF8.GetString(netBuffer, frameHeaderSize,
                                                 "PowerButtonPress".Length) == "PowerButtonPress")
                                 {
                                     if ((debugVerbosity & (uint)DebugBits.Mask.enhancedModeComms) != 0)

@@ -775,7 +775,7 @@ namespace RaltaVik.HandHeld
         Buffer.BlockCopy(CMD_EXTENDED_CMD, 0, missingFramesNakBuffer, 0, 4);
         Buffer.BlockCopy(BitConverter.GetBytes(dataCountBytes), 0, missingFramesNakBuffer, 4, 4);
 
-        bufIdx = 16;
+        bufIdx = WifiHeaderSize;
         missingFramesNakBuffer[bufIdx++] = (byte)ExtendedCommandCode.CmdProcessingCode;
         missingFramesNakBuffer[bufIdx++] = frames.expectedCmdSequenceNum;
         missingFramesNakBuffer[bufIdx++] = (byte)txCmdCode;
@@ -889,7 +889,7 @@ namespace RaltaVik.HandHeld
         byte[] cmdWifiFrameControls = new byte[WifiHeaderSize + dataCountBytes];
         Buffer.BlockCopy(CMD_EXTENDED_CMD, 0, cmdWifiFrameControls, 0, 4);
         Buffer.BlockCopy(BitConverter.GetBytes(dataCountBytes), 0, cmdWifiFrameControls, 4, 4);
-        bufIdx = 16;
+        bufIdx = WifiHeaderSize;
         cmdWifiFrameControls[bufIdx++] = (byte)txCmdCode;
         cmdWifiFrameControls[bufIdx++] = frames.expectedCmdSequenceNum;
         if (cmdSetFeatures != null)
