@@ -195,7 +195,7 @@ namespace RaltaVik.HandHeld
 
                 try
                 {
-                    total = DeviceCommunication.ReadCurrent(netBuffer, currentNetRxBytes, 300000 - currentNetRxBytes);
+                    total = DeviceCommunication.ReadCurrent(netBuffer, currentNetRxBytes, networkRxBufferSize - currentNetRxBytes);
                 }
                 catch(Exception ex)
                 {
