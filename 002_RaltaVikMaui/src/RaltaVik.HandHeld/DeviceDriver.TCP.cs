@@ -419,12 +419,12 @@ namespace RaltaVik.HandHeld
       /// <returns></returns>
       public bool DisableHHEnhancedMode()
       {
-        byte[] cr = new byte[0];
+        byte[] features = new byte[0];
         byte[] dummy = new byte[0];
         frames.bUsingFrameNumbers = true;
         frames.bUsingCRC = true;
-        cr = BitConverter.GetBytes((uint)0); // no flags to use compression, frame number or CRC
-        return SendCommandHandshake("SetFeatures", cr, ref dummy);
+        features = BitConverter.GetBytes((uint)0); // no flags to use compression, frame number or CRC
+        return SendCommandHandshake("SetFeatures", features, ref dummy);
       }
 
       private void InitReconnectTimer()
@@ -745,8 +745,7 @@ namespace RaltaVik.HandHeld
             }
             if (hhResponseStartIndex >= 0 && hhResponseSize > 0)
             {
-              byte[] temp = frames.srcBuffer.Skip(hhResponseStartIndex).Take(hhResponseSize).ToArray();
-              response = temp;
+              response = frames.srcBuffer.Skip(hhResponseStartIndex).Take(hhResponseSize).ToArray();
             }
           }
         }
