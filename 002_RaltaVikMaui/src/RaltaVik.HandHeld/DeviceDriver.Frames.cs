@@ -266,7 +266,7 @@ namespace RaltaVik.HandHeld
                     }
                     else
                     {
-                        if (bufInputLength < ((int)payloadSize + headerSize))
+                        if (bufInputLength < (payloadSize + headerSize))
                         {
                             if (lenNewConsecutive == 0)
                             {
@@ -291,13 +291,13 @@ namespace RaltaVik.HandHeld
 
                         // Reasonable data and count. Check the CRC
 
-                        if (bUsingCRC && crc.Check(bufInput, headerSize + (Int32)payloadSize) == false) // check the whole thing, header & payload
+                        if (bUsingCRC && crc.Check(bufInput, headerSize + payloadSize) == false) // check the whole thing, header & payload
                         {
                             if ((debugVerbosity & (uint)DebugVerbositySettings.DebugCritical) != 0) Logger.AddLog("consecutive: invalid CRC found on iteration " + iterations.ToString(), true);
                             if ((debugVerbosity & (uint)DebugVerbositySettings.DebugVerbose) != 0 && payloadSize <= 100)
                             {
-                                StringBuilder debugAsHex = new StringBuilder(headerSize + (Int32)payloadSize);
-                                for (Int32 j = 0; j < (headerSize + (Int32)payloadSize); j++)
+                                StringBuilder debugAsHex = new StringBuilder(headerSize + payloadSize);
+                                for (Int32 j = 0; j < (headerSize + payloadSize); j++)
                                 {
                                     debugAsHex.Append(bufInput[j].ToString("X2"));
                                 }
@@ -313,8 +313,8 @@ namespace RaltaVik.HandHeld
                                 if (frameCounter == 0 || totalFrameCount == 0) // Can't do anything with this frame because it's corrupt or it's the wrong layout to this pod; drop it and move on.
                                 {
                                     if ((debugVerbosity & (uint)DebugVerbositySettings.DebugCritical) != 0) Logger.AddLog("consecutive: Invalid frame numbering, frame num = " + frameCounter.ToString() + ", total frames = " + totalFrameCount.ToString(), true);
-                                    bufInputLength = bufInputLength - ((int)payloadSize + headerSize);
-                                    System.Buffer.BlockCopy(bufInput, (int)(payloadSize + headerSize), bufInput, 0, bufInputLength); // close the gaps in the buffer in one pass
+                                    bufInputLength = bufInputLength - (payloadSize + headerSize);
+                                    System.Buffer.BlockCopy(bufInput, payloadSize + headerSize, bufInput, 0, bufInputLength); // close the gaps in the buffer in one pass
                                     continue;
                                 }
                             }
@@ -323,8 +323,8 @@ namespace RaltaVik.HandHeld
                             if (bUsingFrameNumbers && sequenceNumber != expectedCmdSequenceNum)
                             {
                                 if ((debugVerbosity & (uint)DebugVerbositySettings.DebugCritical) != 0) Logger.AddLog("consecutive: Invalid frame sequence numbering, frame seq num = " + sequenceNumber.ToString() + ", expected = " + expectedCmdSequenceNum.ToString(), true);
-                                bufInputLength = bufInputLength - ((int)payloadSize + headerSize);
-                                System.Buffer.BlockCopy(bufInput, (int)(payloadSize + headerSize), bufInput, 0, bufInputLength); // close the gaps in the buffer in one pass
+                                bufInputLength = bufInputLength - (payloadSize + headerSize);
+                                System.Buffer.BlockCopy(bufInput, payloadSize + headerSize, bufInput, 0, bufInputLength); // close the gaps in the buffer in one pass
                             }
                             else
                             {
@@ -336,8 +336,8 @@ namespace RaltaVik.HandHeld
                                     {
                                         bRepeatedFirstFrame = true;
                                     }
-                                    bufInputLength = bufInputLength - ((int)payloadSize + headerSize);
-                                    System.Buffer.BlockCopy(bufInput, (int)(payloadSize + headerSize), bufInput, 0, bufInputLength); // close the gaps in the buffer in one pass
+                                    bufInputLength = bufInputLength - (payloadSize + headerSize);
+                                    System.Buffer.BlockCopy(bufInput, payloadSize + headerSize, bufInput, 0, bufInputLength); // close the gaps in the buffer in one pass
 
                                     continue;
                                 }
@@ -349,18 +349,18 @@ namespace RaltaVik.HandHeld
                                 }
                                 if (discardHeader)
                                 {
-                                    System.Buffer.BlockCopy(bufInput, headerSize, srcBuffer, (int)fileOffsetToWriteTo, (int)payloadSize);
+                                    System.Buffer.BlockCopy(bufInput, headerSize, srcBuffer, (int)fileOffsetToWriteTo, payloadSize);
                                     dataSizeTable[frameCounter - 1] = (ushort)(payloadSize);
                                     if ((debugVerbosity & (uint)DebugVerbositySettings.DebugVerbose) != 0) Logger.AddLog("consecutive: frame=" + frameCounter.ToString() + ", no header, data size = " + dataSizeTable[frameCounter - 1].ToString(), true);
                                 }
                                 else
                                 {
-                                    System.Buffer.BlockCopy(bufInput, 0, srcBuffer, (int)fileOffsetToWriteTo, (int)(headerSize + payloadSize));
+                                    System.Buffer.BlockCopy(bufInput, 0, srcBuffer, (int)fileOffsetToWriteTo, headerSize + payloadSize);
                                     dataSizeTable[frameCounter - 1] = (ushort)(headerSize + payloadSize);
                                     if ((debugVerbosity & (uint)DebugVerbositySettings.DebugVerbose) != 0) Logger.AddLog("consecutive: frame=" + frameCounter.ToString() + ",with header, data size = " + dataSizeTable[frameCounter - 1].ToString(), true);
                                 }
-                                bufInputLength = bufInputLength - ((int)payloadSize + headerSize);
-                                System.Buffer.BlockCopy(bufInput, (int)(payloadSize + headerSize), bufInput, 0, bufInputLength); // close the gaps in the buffer in one pass
+                                bufInputLength = bufInputLength - (payloadSize + headerSize);
+                                System.Buffer.BlockCopy(bufInput, payloadSize + headerSize, bufInput, 0, bufInputLength); // close the gaps in the buffer in one pass
                                 if ((debugVerbosity & (uint)DebugVerbositySettings.DebugVerbose) != 0) Logger.AddLog("consecutive: removed copied data size = " + dataSizeTable[frameCounter - 1].ToString(), true);
                                 // Decide whether we can use this packet
                                 if (frameCounter == (prevConsecutiveFrameNumber + 1) && consecutiveFramesTable[frameCounter - 1] == 0)
@@ -372,7 +372,7 @@ namespace RaltaVik.HandHeld
                                         if (framesTable[i] == FrameNotMissing)
                                         {
                                             ++prevConsecutiveFrameNumber;
-                                            lenNewConsecutive = lenNewConsecutive + (int)dataSizeTable[i];
+                                            lenNewConsecutive = lenNewConsecutive + dataSizeTable[i];
                                             consecutiveFramesTable[i] = 1;
                                         }
                                         else
