@@ -261,7 +261,7 @@ namespace RaltaVik.HandHeld
                     if (payloadSize < 0 || payloadSize >= MAX_MTU_SIZE || (long)fileOffsetToWriteTo + headerSize + payloadSize > srcBuffer.Length)
                     {
                         if ((debugVerbosity & (uint)DebugVerbositySettings.DebugCritical) != 0) Logger.AddLog("consecutive: payload size or offset is invalid: " + payloadSize.ToString() + ", offset " + fileOffsetToWriteTo.ToString(), true);
-                        bufInput[0] = Frames.FrameMissing;
+                        bufInput[0] = 0;
                         alreadyDone = true;
                     }
                     else
@@ -303,7 +303,7 @@ namespace RaltaVik.HandHeld
                                 }
                                 Logger.AddLog("invalid CRC dump:" + debugAsHex.ToString(), true);
                             }
-                            bufInput[0] = Frames.FrameMissing;    // Data is suspect; spoil the signature so the frame is skipped
+                            bufInput[0] = 0;    // Data is suspect; spoil the signature so the frame is skipped
                             alreadyDone = true;            // Don't log the spoiled signature on the following iteration 
                         }
                         else
