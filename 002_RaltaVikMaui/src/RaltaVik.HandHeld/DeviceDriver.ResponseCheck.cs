@@ -516,8 +516,8 @@ namespace RaltaVik.HandHeld
                             }
 
                             // get raw filename facts
-                            int israRawFilenameMsg = GetRawFileMsgBytes(srcBuff, (lastStateByteIndex + frameHeaderSize), israPayloadSize);
-                            if (israRawFilenameMsg == 0)
+                            int israRawFileSize = GetRawFileMsgBytes(srcBuff, (lastStateByteIndex + frameHeaderSize), israPayloadSize);
+                            if (israRawFileSize == 0)
                             {
                                 if ((debugVerbosity & 0x1) != 0)
                                 {
@@ -526,15 +526,15 @@ namespace RaltaVik.HandHeld
                                 statusInfo.Set(StatusInfo.CmdStatus.Failed, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.DataError, StatusInfo.ConnectionStatus.Previous);
                                 break;
                             }
-                            if (israRawFilenameMsg > 0)
+                            if (israRawFileSize > 0)
                             {
-                                if (((txCmdCode == ExtendedCommandCode.StartScan) && ((israRawFilenameMsg < 300000))) ||
-                                        (((txCmdCode == ExtendedCommandCode.StartScanNoAnalysis) || (txCmdCode == ExtendedCommandCode.StartScanNoAnalysisWithSpeedInfo)) && (israRawFilenameMsg < 12)))
+                                if (((txCmdCode == ExtendedCommandCode.StartScan) && ((israRawFileSize < 300000))) ||
+                                        (((txCmdCode == ExtendedCommandCode.StartScanNoAnalysis) || (txCmdCode == ExtendedCommandCode.StartScanNoAnalysisWithSpeedInfo)) && (israRawFileSize < 12)))
                                 {
                                     if ((debugVerbosity & 0x1) != 0)
                                     {
                                         // bytes to process: → 'GetInvalidRawHeader Error: unexpected raw file size (8580)'
-                                        Logger.AddLog("GetInvalidRawHeader Error: unexpected raw file size (" + israRawFilenameMsg.ToString() + ")");
+                                        Logger.AddLog("GetInvalidRawHeader Error: unexpected raw file size (" + israRawFileSize.ToString() + ")");
                                     }
                                     statusInfo.Set(StatusInfo.CmdStatus.Failed, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.DataError, StatusInfo.ConnectionStatus.Previous);
                                     break;
@@ -729,8 +729,8 @@ namespace RaltaVik.HandHeld
                             }
 
                             // get raw filename facts
-                            int rfhRawFilenameMsg = GetRawFileMsgBytes(srcBuff, (lastStateByteIndex + frameHeaderSize), rfhPayloadSize);
-                            if (rfhRawFilenameMsg == 0)
+                            int rfhRawFileSize = GetRawFileMsgBytes(srcBuff, (lastStateByteIndex + frameHeaderSize), rfhPayloadSize);
+                            if (rfhRawFileSize == 0)
                             {
                                 if ((debugVerbosity & 0x1) != 0)
                                 {
