@@ -591,8 +591,8 @@ namespace RaltaVik.HandHeld
                                     break;
                                 }
 
-                                isrNRows = (int)BitConverter.ToInt32(srcBuff, lastStateByteIndex + 4 + (3 * sizeof(Double)) + ReceiveAllDepthsSize);
-                                isrNCols = (int)BitConverter.ToInt32(srcBuff, lastStateByteIndex + 4 + (3 * sizeof(Double)) + ReceiveAllDepthsSize + sizeof(Int32));
+                                isrNRows = BitConverter.ToInt32(srcBuff, lastStateByteIndex + 4 + (3 * sizeof(Double)) + ReceiveAllDepthsSize);
+                                isrNCols = BitConverter.ToInt32(srcBuff, lastStateByteIndex + 4 + (3 * sizeof(Double)) + ReceiveAllDepthsSize + sizeof(Int32));
                             }
                             if (isrRawDataId == RawDataIdInvalidNonProcessed)
                             {
@@ -606,8 +606,8 @@ namespace RaltaVik.HandHeld
                                     break;
                                 }
 
-                                isrNRows = (int)BitConverter.ToInt32(srcBuff, lastStateByteIndex + 4);
-                                isrNCols = (int)BitConverter.ToInt32(srcBuff, lastStateByteIndex + 4 + sizeof(Int32));
+                                isrNRows = BitConverter.ToInt32(srcBuff, lastStateByteIndex + 4);
+                                isrNCols = BitConverter.ToInt32(srcBuff, lastStateByteIndex + 4 + sizeof(Int32));
                             }
 
                             if ((isrNRows != 0) || (isrNCols != 0))
@@ -807,15 +807,15 @@ namespace RaltaVik.HandHeld
                                     break;
                                 }
 
-                                UInt32 rfrDataCompLength = (UInt32)BitConverter.ToUInt32(srcBuff, lastStateByteIndex + sizeof(UInt32));
+                                UInt32 rfrDataCompLength = BitConverter.ToUInt32(srcBuff, lastStateByteIndex + sizeof(UInt32));
 
                                 // byte[] 05 00 00 01 14 00 00 01 18 00 00 00 5C F8 00 00 
 
                                 // get speed info
                                 if (rfrRawDataId == RawDataIdValidCompressedWithSpeed)
                                 {
-                                    UInt32 rfrSpeedValue = (UInt32)BitConverter.ToUInt32(srcBuff, lastStateByteIndex + (2 * sizeof(UInt32)));
-                                    UInt32 rfrSpeedX100 = (UInt32)BitConverter.ToUInt32(srcBuff, lastStateByteIndex + (3 * sizeof(UInt32)));
+                                    UInt32 rfrSpeedValue = BitConverter.ToUInt32(srcBuff, lastStateByteIndex + (2 * sizeof(UInt32)));
+                                    UInt32 rfrSpeedX100 = BitConverter.ToUInt32(srcBuff, lastStateByteIndex + (3 * sizeof(UInt32)));
                                     Logger.AddLog("ReceivedRawFilename: speed = " + (((float)rfrSpeedValue * 100) / rfrSpeedX100).ToString("0.0") + "mm/s");
                                 }
 
