@@ -917,7 +917,7 @@ namespace RaltaVik.HandHeld
 
                 if (length < HeaderSize)
                 {
-                    if ((debugVerbosity & 1) != 0)
+                    if ((debugVerbosity & DebugVerbosityErrors) != 0)
                         Logger.AddLog("Set CRC: Insufficient header bytes", true);
                     return;
                 }
@@ -925,7 +925,7 @@ namespace RaltaVik.HandHeld
                 payloadSize = BitConverter.ToInt32(data, 4);
                 if (length < (HeaderSize + payloadSize))
                 {
-                    if ((debugVerbosity & 1) != 0)
+                    if ((debugVerbosity & DebugVerbosityErrors) != 0)
                         Logger.AddLog("Set CRC: Insufficient header + payload bytes", true);
                     return;
                 }
@@ -941,7 +941,7 @@ namespace RaltaVik.HandHeld
 
                 if (length < HeaderSize)
                 {
-                    if ((debugVerbosity & 1) != 0)
+                    if ((debugVerbosity & DebugVerbosityErrors) != 0)
                         Logger.AddLog("Set CRC: Insufficient header bytes", true);
                     return;
                 }
@@ -949,7 +949,7 @@ namespace RaltaVik.HandHeld
                 payloadSize = BitConverter.ToInt32(data, offset + 4);
                 if (length < (HeaderSize + payloadSize))
                 {
-                    if ((debugVerbosity & 1) != 0)
+                    if ((debugVerbosity & DebugVerbosityErrors) != 0)
                         Logger.AddLog("Set CRC: Insufficient header + payload bytes", true);
                     return;
                 }
@@ -967,7 +967,7 @@ namespace RaltaVik.HandHeld
 
                 if (length < HeaderSize)
                 {
-                    if ((debugVerbosity & 1) != 0)
+                    if ((debugVerbosity & DebugVerbosityErrors) != 0)
                         Logger.AddLog("Set CRC: Insufficient header bytes", true);
                     return false;
                 }
@@ -975,7 +975,7 @@ namespace RaltaVik.HandHeld
                 payloadSize = BitConverter.ToInt32(data, 4);
                 if (length < (HeaderSize + payloadSize))
                 {
-                    if ((debugVerbosity & 1) != 0)
+                    if ((debugVerbosity & DebugVerbosityErrors) != 0)
                         Logger.AddLog("Set CRC: Insufficient header + payload bytes", true);
                     return false;
                 }
@@ -990,7 +990,7 @@ namespace RaltaVik.HandHeld
             {
                 if (length < HeaderSize)
                 {
-                    if ((debugVerbosity & 1) != 0)
+                    if ((debugVerbosity & DebugVerbosityErrors) != 0)
                         Logger.AddLog("Get CRC: insufficient header bytes", true);
                     return 0;
                 }

@@ -28,7 +28,7 @@ namespace RaltaVik.HandHeld
 
                 if (bWaitingForCmdResponse)
 				{
-					if ((debugVerbosity & 4u) != 0)
+					if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 						Logger.AddLog("Waiting for response from previous command = " + prevCmd + ", new cmd=" + cmd, flush: true);
 					return false;
 				}
@@ -87,7 +87,7 @@ namespace RaltaVik.HandHeld
 					txCmdCode = ExtendedCommandCode.GetBatteryStatus;
 					if (batteryStatus != -1)
 					{
-						if ((debugVerbosity & 4u) != 0)
+						if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 							Logger.AddLog("Using cached battery status: " + batteryStatus.ToString(), flush: true);
 						outData = BitConverter.GetBytes(batteryStatus);
 						batteryStatus = -1;
@@ -178,7 +178,7 @@ namespace RaltaVik.HandHeld
 					fwUpdPercent = 0.0;
 					if (!SetupFirmwareUpdateData(inData, ref bytesWritten))
 					{
-						if ((debugVerbosity & 4u) != 0)
+						if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 							Logger.AddLog("Unable to setup firmware update data", flush: true);
 						bWaitingForCmdResponse = false;
 						return false;
@@ -256,7 +256,7 @@ namespace RaltaVik.HandHeld
 				if (!SendToHandheld(CmdArray))
 				{
 					statusInfo.Set(StatusInfo.CmdStatus.Failed, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.CommsError, StatusInfo.ConnectionStatus.UnknownProblemTx);
-					if ((debugVerbosity & 1u) != 0)
+					if ((debugVerbosity & DebugVerbosityErrors) != 0)
 						Logger.AddLog("Failed to tx command to handheld", flush: true);
 					bWaitingForCmdResponse = false;
 					handshakeStatus.Reset();
@@ -265,7 +265,7 @@ namespace RaltaVik.HandHeld
 				}
 				else
 				{
-					if ((debugVerbosity & 4u) != 0)
+					if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 						Logger.AddLog("Tx'd command to handheld", flush: true);
 				}
 				if (cmd == "Reboot" || cmd == "Shutdown")
@@ -280,7 +280,7 @@ namespace RaltaVik.HandHeld
 				}
 				// Look for a handshake response
 
-				if ((debugVerbosity & 8u) != 0)
+				if ((debugVerbosity & DebugVerbosityDebug) != 0)
 					Logger.AddLog("Awaiting handshake", flush: true);
 				if (!WaitForHandshake())
 				{
@@ -289,13 +289,13 @@ namespace RaltaVik.HandHeld
 					return false;
 				}
 
-				if ((debugVerbosity & 4u) != 0)
+				if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 					Logger.AddLog("Handshake success: msg len = " + handshakeStatus.handshakeMsg.Length, flush: true);
 				if (IsCmdScan(cmd))
 				{
 					if (BitConverter.ToUInt32(handshakeStatus.handshakeMsg, 0) == BitConverter.ToUInt32(RESPCMD_YES, 0))
 					{
-						if ((debugVerbosity & 4u) != 0)
+						if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 							Logger.AddLog("Received ACK, waiting for scan data", flush: true);
 					}
 				}
@@ -318,7 +318,7 @@ namespace RaltaVik.HandHeld
 								frames.bUsingCRC = false;
                         }
                     }
-					if ((debugVerbosity & 4u) != 0)
+					if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 					{
 						if (frames.bUsingFrameNumbers)
 							Logger.AddLog("Enable enhanced features success", flush: true);
@@ -336,19 +336,19 @@ namespace RaltaVik.HandHeld
 
 						if (replyStatus == BitConverter.ToUInt32(RESPCMD_OK, 0))
 						{
-							if ((debugVerbosity & 4u) != 0)
+							if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 								Logger.AddLog("Battery valid status = " + replyStatus.ToString("X4"), flush: true);
 							int batteryStatus = (int)GetUintValueFromArray(handshakeStatus.handshakeMsg, 0);
 							// Sanity check
 							if (batteryStatus < 0 || batteryStatus > 100)
 							{
-								if ((debugVerbosity & 1u) != 0)
+								if ((debugVerbosity & DebugVerbosityErrors) != 0)
 									Logger.AddLog("Invalid battery percentage (" + batteryStatus + "), setting to 0", flush: true);
 								batteryStatus = 0;
 							}
 							else
 							{
-								if ((debugVerbosity & 4u) != 0)
+								if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 									Logger.AddLog("Battery percentage = " + batteryStatus, flush: true);
 							}
 							outData = BitConverter.GetBytes(batteryStatus);
@@ -356,13 +356,13 @@ namespace RaltaVik.HandHeld
 						}
 						else
 						{
-							if ((debugVerbosity & 1u) != 0)
+							if ((debugVerbosity & DebugVerbosityErrors) != 0)
 								Logger.AddLog("Invalid battery status, status=" + replyStatus.ToString("X4") + ", expected=" + BitConverter.ToUInt32(RESPCMD_OK, 0).ToString("X4"), flush: true);
 						}
 					}
 					else
 					{
-						if ((debugVerbosity & 1u) != 0)
+						if ((debugVerbosity & DebugVerbosityErrors) != 0)
 							Logger.AddLog("Invalid battery status length, length=" + handshakeStatus.handshakeMsg.Length, flush: true);
 					}
 					if (!bReplyValid)
@@ -385,13 +385,13 @@ namespace RaltaVik.HandHeld
                     }
 					if (bValid)
 					{
-						if ((debugVerbosity & 4u) != 0)
+						if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 							Logger.AddLog("FW_Version: 1100050." + handheldMinorVersion, flush: true);
 					}
 					else
 					{
 						bSuccess = false;
-						if ((debugVerbosity & 1u) != 0)
+						if ((debugVerbosity & DebugVerbosityErrors) != 0)
 						{
                             byte[] subArray = handshakeStatus.handshakeMsg.Skip(0).Take(16).ToArray();
                             String Rxd = Encoding.ASCII.GetString(subArray);
@@ -405,13 +405,13 @@ namespace RaltaVik.HandHeld
 					if (handshakeStatus.handshakeMsg.Length == expectedLength)
 					{
 						outData = handshakeStatus.handshakeMsg;
-						if ((debugVerbosity & 4u) != 0)
+						if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 							Logger.AddLog("Got BB versions", flush: true);
 					}
 					else
 					{
 						bSuccess = false;
-						if ((debugVerbosity & 1u) != 0)
+						if ((debugVerbosity & DebugVerbosityErrors) != 0)
 							Logger.AddLog("Failed to get BB versions", flush: true);
 					}
 				}
@@ -422,19 +422,19 @@ namespace RaltaVik.HandHeld
 					{
 						if (wifiSettings.version == 3 || wifiSettings.version == 4)
 						{
-							if ((debugVerbosity & 4u) != 0)
+							if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 								Logger.AddLog("WifiSettings: verifying version = " + wifiSettings.version, flush: true);
 							byte[] AArray = (byte[])wifiSettings;
 							byte[] BArray = handshakeStatus.handshakeMsg;
 
                             if (ByteArraysAreEqual(AArray, BArray))
 							{
-								if ((debugVerbosity & 4u) != 0)
+								if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 									Logger.AddLog("WifiSettings: verify successful", flush: true);
 							}
 							else
 							{
-								if ((debugVerbosity & 4u) != 0)
+								if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 									Logger.AddLog("WifiSettings: failed verify", flush: true);
 							}
 						}
@@ -471,7 +471,7 @@ namespace RaltaVik.HandHeld
                         byte[] subArray2 = msg.Skip("1100050.2.".Length).Take(4).ToArray();
                         string tmpMinorVersion = Encoding.ASCII.GetString(subArray2);
                         int.TryParse(tmpMinorVersion, out handheldMinorVersion);
-						if ((debugVerbosity & 4u) != 0)
+						if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 						{
 							Logger.AddLog("FW_Version unparsed minor version: " + tmpMinorVersion, flush: true);
 							Logger.AddLog("FW_Version parsed: 1100050.2." + handheldMinorVersion, flush: true);
@@ -479,28 +479,28 @@ namespace RaltaVik.HandHeld
 					}
 					else
 					{
-						if ((debugVerbosity & 1u) != 0)
+						if ((debugVerbosity & DebugVerbosityErrors) != 0)
 							Logger.AddLog("Ext Cmd unrecognised FW_Version: " + Rxd, flush: true);
 					}
 
 					if (GetUintValueFromArray(msg, 48) != BitConverter.ToUInt32(RESPCMD_OK, 0))
 					{
-						if ((debugVerbosity & 1u) != 0)
+						if ((debugVerbosity & DebugVerbosityErrors) != 0)
 							Logger.AddLog("Ext Cmd: status failed", flush: true);
 					}
 					else
 					{
-						if ((debugVerbosity & 4u) != 0)
+						if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 							Logger.AddLog("Ext Cmd: status OK", flush: true);
 					}
 					batteryStatus = (int)GetUintValueFromArray(msg, 52);
 					if (batteryStatus < 0 || batteryStatus > 100)
 					{
-						if ((debugVerbosity & 1u) != 0)
+						if ((debugVerbosity & DebugVerbosityErrors) != 0)
 							Logger.AddLog("Ext Cmd Invalid battery percentage (" + batteryStatus + "), setting to 0", flush: true);
 						batteryStatus = 0;
 					}
-					if ((debugVerbosity & 1u) != 0)
+					if ((debugVerbosity & DebugVerbosityErrors) != 0)
 						Logger.AddLog("Ext Cmd battery: " + batteryStatus, flush: true);
 
 					uint featsVersion = GetUintValueFromArray(msg, 56);
@@ -515,7 +515,7 @@ namespace RaltaVik.HandHeld
 					frames.bUsingCRC = false;
 					if (featsStatus != BitConverter.ToUInt32(RESPCMD_OK, 0))
 					{
-						if ((debugVerbosity & 1u) != 0)
+						if ((debugVerbosity & DebugVerbosityErrors) != 0)
 							Logger.AddLog("Ext Cmd: Features response is invalid: " + featsStatus.ToString("X4"), flush: true);
 					}
 					else
@@ -535,12 +535,12 @@ namespace RaltaVik.HandHeld
 							if ((features & BitUseCRC) != 0)
 								frames.bUsingCRC = true;
 						}
-						if ((debugVerbosity & 4u) != 0)
+						if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 							Logger.AddLog("Ext Cmd: Features version=" + featsVersion + ", compression=" + bUsingCompression + ",frameNumbers=" + frames.bUsingFrameNumbers + ",crc=" + frames.bUsingCRC, flush: true);
 					}
 					return true;
 				}
-				if ((debugVerbosity & 1u) != 0)
+				if ((debugVerbosity & DebugVerbosityErrors) != 0)
 					Logger.AddLog("Ext Cmd: Unexpected response from handheld", flush: true);
 				return false;
 			}
@@ -579,13 +579,13 @@ namespace RaltaVik.HandHeld
 					Thread.Sleep(waitTime);
 					if (IsGeneralTimeout())
 					{
-						if ((debugVerbosity & 1u) != 0)
+						if ((debugVerbosity & DebugVerbosityErrors) != 0)
 							Logger.AddLog("WaitForHandshake: failed, general timeout", flush: true);
 						return false;
 					}
 					if (statusInfo.CommandErrorStatus != StatusInfo.CmdErrorStatus.None)
 					{
-						if ((debugVerbosity & 1u) != 0)
+						if ((debugVerbosity & DebugVerbosityErrors) != 0)
 							Logger.AddLog("WaitForHandshake: failed, cmd error status", flush: true);
 						return false;
 					}
@@ -617,13 +617,13 @@ namespace RaltaVik.HandHeld
 				}
 				catch (IOException ex)
 				{
-					if ((debugVerbosity & 8u) != 0)
+					if ((debugVerbosity & DebugVerbosityDebug) != 0)
 						Logger.AddLog("SendToHandheld failed: " + ex.Message, flush: true);
 					bSuccess = false;
 				}
 				catch (Exception ex)
 				{
-					if ((debugVerbosity & 1u) != 0)
+					if ((debugVerbosity & DebugVerbosityErrors) != 0)
 						Logger.AddLog("SendToHandheld failed : " + ex.ToString(), flush: true);
 					bSuccess = false;
 				}
@@ -638,12 +638,12 @@ namespace RaltaVik.HandHeld
 				{
 					DeviceCommunication.Write(data, 0, data.Length);
 					
-					if ((debugVerbosity & 8u) != 0)
+					if ((debugVerbosity & DebugVerbosityDebug) != 0)
 						Logger.AddLog("SendToHandheld Connected: " + ((TcpDeviceCommunication)DeviceCommunication).tcp.Connected, flush: true);
 				}
 				catch (IOException ex)
 				{
-					if ((debugVerbosity & 8u) != 0)
+					if ((debugVerbosity & DebugVerbosityDebug) != 0)
 						Logger.AddLog("SendToHandheld failed attempting reconnection: " + ex.Message, flush: true);
 					if (txCmdCode == ExtendedCommandCode.WifiReset)
 					{
@@ -653,7 +653,7 @@ namespace RaltaVik.HandHeld
 				}
 				catch (Exception ex)
 				{
-					if ((debugVerbosity & 1u) != 0)
+					if ((debugVerbosity & DebugVerbosityErrors) != 0)
 						Logger.AddLog("SendToHandheld failed : " + ex.ToString(), flush: true);
 					bSuccess = false;
 				}
@@ -681,7 +681,7 @@ namespace RaltaVik.HandHeld
 							}
 							catch (Exception ex)
 							{
-								if ((debugVerbosity & 1u) != 0)
+								if ((debugVerbosity & DebugVerbosityErrors) != 0)
 									Logger.AddLog("SendToHandheld after reconnection failed : " + ex.ToString(), flush: true);
 								bSuccess = false;
 							}
@@ -701,7 +701,7 @@ namespace RaltaVik.HandHeld
 				}
 				try
 				{
-					if ((debugVerbosity & 4u) != 0)
+					if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 						Logger.AddLog("Attempting reconnection", flush: true);
 					((TcpDeviceCommunication)DeviceCommunication).stream?.Close();
 					((TcpDeviceCommunication)DeviceCommunication).tcp?.Close();
@@ -731,14 +731,14 @@ namespace RaltaVik.HandHeld
 						if (secondsElapsed > longestSuccessfulReconnect[1])
 							longestSuccessfulReconnect[1] = secondsElapsed;
 					}
-					if ((debugVerbosity & 4u) != 0)
+					if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 						Logger.AddLog("Reconnection attempt successful", flush: true);
 					statusInfo.Set(StatusInfo.CmdStatus.Previous, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Reconnected, true);
 				}
 				catch (Exception ex)
 				{
 					statusInfo.Set(StatusInfo.CmdStatus.Previous, StatusInfo.CmdProcessingStatus.Previous, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Disconnected, true);
-					if ((debugVerbosity & 1u) != 0)
+					if ((debugVerbosity & DebugVerbosityErrors) != 0)
 						Logger.AddLog("Reconnection attempt failed : " + ex.ToString(), flush: true);
 				}
 				return bSuccess;

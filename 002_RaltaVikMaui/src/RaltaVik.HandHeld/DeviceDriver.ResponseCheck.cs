@@ -52,7 +52,7 @@ namespace RaltaVik.HandHeld
                             {
                                 // bytes to process: →'Insufficient bytes for wifi header: 11
 
-                                if (((debugVerbosity & 0x04) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
+                                if (((debugVerbosity & DebugVerbosityDetailed) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
                                 {
                                     Logger.AddLog("Begin: Insufficient bytes for wifi header: " + (srcBuffBytes - lastStateByteIndex).ToString());
                                 }
@@ -64,7 +64,7 @@ namespace RaltaVik.HandHeld
                             // check header signature
                             if (BitConverter.ToUInt32(srcBuff, lastStateByteIndex) != HeaderSignature)
                             {
-                                if ((debugVerbosity & 0x0001) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("Begin: Error invalid header signature: " + BitConverter.ToUInt32(srcBuff, lastStateByteIndex).ToString("X4"));
                                 }
@@ -76,7 +76,7 @@ namespace RaltaVik.HandHeld
                             int begPayloadSize = (int)BitConverter.ToUInt32(srcBuff, lastStateByteIndex + 4);
                             if (!FrameFits(srcBuffBytes - lastStateByteIndex, begPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     // bytes to process: → 'Insufficient bytes (65) for expected payload size: 17'
 
@@ -91,7 +91,7 @@ namespace RaltaVik.HandHeld
                             hhResponseStartIndex = lastStateByteIndex + frameHeaderSize;
                             hhResponseSize = begPayloadSize;
 
-                            if ((debugVerbosity & 0x08) != 0)
+                            if ((debugVerbosity & DebugVerbosityDebug) != 0)
                             {
                                 // bytes to process: 'Begin: response index = 16, size=41'
                                 Logger.AddLog("Begin: response index = " + hhResponseStartIndex.ToString() + ", size=" + hhResponseSize.ToString());
@@ -105,14 +105,14 @@ namespace RaltaVik.HandHeld
 
                             if (bUseEnhancedMode && bEnhancedModeSupported)
                             {
-                                if ((debugVerbosity & 0x008) != 0)
+                                if ((debugVerbosity & DebugVerbosityDebug) != 0)
                                 {
                                     Logger.AddLog("Use enhanced mode = " + bUseEnhancedMode.ToString() + ", enhanced mode supported = " + bEnhancedModeSupported.ToString());
                                 }
                             }
                             else
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("Use enhanced mode = " + bUseEnhancedMode.ToString() + ", enhanced mode supported = " + bEnhancedModeSupported.ToString());
                                 }
@@ -136,7 +136,7 @@ namespace RaltaVik.HandHeld
                             {
                                 lastState = LastCompletedState.ReceiveComplete;
 
-                                if ((debugVerbosity & 0x008) != 0)
+                                if ((debugVerbosity & DebugVerbosityDebug) != 0)
                                 {
                                     Logger.AddLog("Begin: last state set to complete");
                                 }
@@ -154,7 +154,7 @@ namespace RaltaVik.HandHeld
                             {
                                 // bytes to process: → 'CmdAck: Insufficient bytes for wifi header: 0'
 
-                                if (((debugVerbosity & 0x04) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
+                                if (((debugVerbosity & DebugVerbosityDetailed) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
                                 {
                                     Logger.AddLog("CmdAck: Insufficient bytes for wifi header: " + (srcBuffBytes - lastStateByteIndex).ToString());
                                 }
@@ -166,7 +166,7 @@ namespace RaltaVik.HandHeld
                             // check header signature
                             if (BitConverter.ToUInt32(srcBuff, lastStateByteIndex) != HeaderSignature)
                             {
-                                if ((debugVerbosity & 0x0001) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("CmdAck: Error invalid header signature: " + BitConverter.ToUInt32(srcBuff, lastStateByteIndex).ToString("X4"));
                                 }
@@ -179,7 +179,7 @@ namespace RaltaVik.HandHeld
 
                             if (!FrameFits(srcBuffBytes - lastStateByteIndex, cmdAckPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("CmdAck: Insufficient bytes (" + (srcBuffBytes - lastStateByteIndex - frameHeaderSize).ToString() + ") for expected payload size: " + cmdAckPayloadSize.ToString());
                                 }
@@ -193,7 +193,7 @@ namespace RaltaVik.HandHeld
                             {
                                 // bytes to process: → 'Received Processing message'
 
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("CmdAck: Received Processing message");
                                 }
@@ -203,7 +203,7 @@ namespace RaltaVik.HandHeld
                             // valid scan message?
                             else if (ReceivedValidScanMsg(srcBuff, (lastStateByteIndex + frameHeaderSize), cmdAckPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("CmdAck: Received Valid Scan message");
                                 }
@@ -223,7 +223,7 @@ namespace RaltaVik.HandHeld
                             // valid scan: too quickmessage?
                             else if (ReceivedInvalidScanTooQuickMsg(srcBuff, (lastStateByteIndex + frameHeaderSize), cmdAckPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("CmdAck: Received Invalid Scan Too Quick message");
                                 }
@@ -243,7 +243,7 @@ namespace RaltaVik.HandHeld
                             // valid scan: too shortmessage?
                             else if (ReceivedInvalidScanTooShortMsg(srcBuff, (lastStateByteIndex + frameHeaderSize), cmdAckPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("CmdAck: Received Invalid Scan Too short message");
                                 }
@@ -263,7 +263,7 @@ namespace RaltaVik.HandHeld
                             // valid scan: error undetermined message?
                             else if (ReceivedInvalidScanErrorUndeterminedMsg(srcBuff, (lastStateByteIndex + frameHeaderSize), cmdAckPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("CmdAck: Received Invalid Scan Error Undetermined message");
                                 }
@@ -283,7 +283,7 @@ namespace RaltaVik.HandHeld
                             // unexpected response
                             else
                             {
-                                if ((debugVerbosity & 0x1) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     if (txCmdCode == ExtendedCommandCode.StartScan)
                                     {
@@ -321,7 +321,7 @@ namespace RaltaVik.HandHeld
                             {
                                 // bytes to process: → 'Received Processing response, Insufficient bytes for wifi header: 0'
 
-                                if (((debugVerbosity & 0x04) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
+                                if (((debugVerbosity & DebugVerbosityDetailed) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
                                 {
                                     Logger.AddLog("Processing: Insufficient bytes for wifi header: " + (srcBuffBytes - lastStateByteIndex).ToString());
                                 }
@@ -333,7 +333,7 @@ namespace RaltaVik.HandHeld
                             // check header signature
                             if (BitConverter.ToUInt32(srcBuff, lastStateByteIndex) != HeaderSignature)
                             {
-                                if ((debugVerbosity & 0x0001) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("Processing: Error invalid header signature: " + BitConverter.ToUInt32(srcBuff, lastStateByteIndex).ToString("X4"));
                                 }
@@ -346,7 +346,7 @@ namespace RaltaVik.HandHeld
 
                             if (!FrameFits(srcBuffBytes - lastStateByteIndex, scaPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("Processing: Insufficient bytes (" + (srcBuffBytes - lastStateByteIndex - frameHeaderSize).ToString() + ") for expected payload size: " + scaPayloadSize.ToString());
                                 }
@@ -356,7 +356,7 @@ namespace RaltaVik.HandHeld
                             // check status message received
                             if (ReceivedValidScanMsg(srcBuff, (lastStateByteIndex + frameHeaderSize), scaPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("Processing: Received Valid Scan message");
                                 }
@@ -368,7 +368,7 @@ namespace RaltaVik.HandHeld
                             // valid scan: too quickmessage?
                             else if (ReceivedInvalidScanTooQuickMsg(srcBuff, (lastStateByteIndex + frameHeaderSize), scaPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("Processing: Received Invalid Scan Too Quick message");
                                 }
@@ -379,7 +379,7 @@ namespace RaltaVik.HandHeld
                             // valid scan: too shortmessage?
                             else if (ReceivedInvalidScanTooShortMsg(srcBuff, (lastStateByteIndex + frameHeaderSize), scaPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("CmdAck: Received Invalid Scan Too short message");
                                 }
@@ -390,7 +390,7 @@ namespace RaltaVik.HandHeld
                             // valid scan: error undetermined message?
                             else if (ReceivedInvalidScanErrorUndeterminedMsg(srcBuff, (lastStateByteIndex + frameHeaderSize), scaPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("Processing: Received Invalid Scan Error Undetermined message");
                                 }
@@ -401,7 +401,7 @@ namespace RaltaVik.HandHeld
                             // unexpected response
                             else
                             {
-                                if ((debugVerbosity & 0x1) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("Processing Error: expected Valid Scan, or Invalid Scan message");
                                 }
@@ -426,7 +426,7 @@ namespace RaltaVik.HandHeld
                             // check we have the wifi frame header
                             if ((srcBuffBytes - lastStateByteIndex) < frameHeaderSize)
                             {
-                                if (((debugVerbosity & 0x04) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
+                                if (((debugVerbosity & DebugVerbosityDetailed) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
                                 {
                                     // bytes to process: → 'Received invalid scan response, Insufficient bytes for wifi header: 7'
                                     Logger.AddLog("InvalidScan: Insufficient bytes for wifi header: " + (srcBuffBytes - lastStateByteIndex).ToString());
@@ -439,7 +439,7 @@ namespace RaltaVik.HandHeld
                             // check header signature
                             if (BitConverter.ToUInt32(srcBuff, lastStateByteIndex) != HeaderSignature)
                             {
-                                if ((debugVerbosity & 0x0001) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("InvalidScan Error: invalid header signature: " + BitConverter.ToUInt32(srcBuff, lastStateByteIndex).ToString("X4"));
                                 }
@@ -451,7 +451,7 @@ namespace RaltaVik.HandHeld
                             int isaPayloadSize = (int)BitConverter.ToUInt32(srcBuff, lastStateByteIndex + 4);
                             if (!FrameFits(srcBuffBytes - lastStateByteIndex, isaPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("InvalidScan: Insufficient bytes (" + (srcBuffBytes - lastStateByteIndex - frameHeaderSize).ToString() + ") for expected payload size: " + isaPayloadSize.ToString());
                                 }
@@ -461,7 +461,7 @@ namespace RaltaVik.HandHeld
                             // check results message received?
                             if ((txCmdCode == ExtendedCommandCode.StartScan) && !ReceivedResultsMsg(srcBuff, (lastStateByteIndex + frameHeaderSize), isaPayloadSize))
                             {
-                                if ((debugVerbosity & 0x1) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("InvalidScan Error: Expected Results message");
                                 }
@@ -483,7 +483,7 @@ namespace RaltaVik.HandHeld
                             // check we have the wifi frame header
                             if ((srcBuffBytes - lastStateByteIndex) < frameHeaderSize)
                             {
-                                if (((debugVerbosity & 0x04) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
+                                if (((debugVerbosity & DebugVerbosityDetailed) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
                                 {
                                     // bytes to process: → 'Invalid Scan. Insufficient bytes for wifi header: 0'
                                     Logger.AddLog("GetInvalidRawHeader: Insufficient bytes for wifi header: " + (srcBuffBytes - lastStateByteIndex).ToString());
@@ -496,7 +496,7 @@ namespace RaltaVik.HandHeld
                             // check header signature
                             if (BitConverter.ToUInt32(srcBuff, lastStateByteIndex) != HeaderSignature)
                             {
-                                if ((debugVerbosity & 0x0001) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("GetInvalidRawHeader Error: invalid header signature: " + BitConverter.ToUInt32(srcBuff, lastStateByteIndex).ToString("X4"));
                                 }
@@ -508,7 +508,7 @@ namespace RaltaVik.HandHeld
                             int israPayloadSize = (int)BitConverter.ToUInt32(srcBuff, lastStateByteIndex + 4);
                             if (!FrameFits(srcBuffBytes - lastStateByteIndex, israPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("GetInvalidRawHeader: Insufficient bytes (" + (srcBuffBytes - lastStateByteIndex - frameHeaderSize).ToString() + ") for expected payload size: " + israPayloadSize.ToString());
                                 }
@@ -519,7 +519,7 @@ namespace RaltaVik.HandHeld
                             int israRawFileSize = GetRawFileMsgBytes(srcBuff, (lastStateByteIndex + frameHeaderSize), israPayloadSize);
                             if (israRawFileSize == 0)
                             {
-                                if ((debugVerbosity & 0x1) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("GetInvalidRawHeader Error: invalid raw file heder message");
                                 }
@@ -531,7 +531,7 @@ namespace RaltaVik.HandHeld
                                 if (((txCmdCode == ExtendedCommandCode.StartScan) && ((israRawFileSize < 300000))) ||
                                         (((txCmdCode == ExtendedCommandCode.StartScanNoAnalysis) || (txCmdCode == ExtendedCommandCode.StartScanNoAnalysisWithSpeedInfo)) && (israRawFileSize < 12)))
                                 {
-                                    if ((debugVerbosity & 0x1) != 0)
+                                    if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                     {
                                         // bytes to process: → 'GetInvalidRawHeader Error: unexpected raw file size (8580)'
                                         Logger.AddLog("GetInvalidRawHeader Error: unexpected raw file size (" + israRawFileSize.ToString() + ")");
@@ -556,7 +556,7 @@ namespace RaltaVik.HandHeld
                             // check we have the raw data ID
                             if ((srcBuffBytes - lastStateByteIndex) < sizeof(UInt32))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("InvalidScanRawFilename: Insufficient bytes for raw data ID: " + (srcBuffBytes - lastStateByteIndex).ToString());
                                 }
@@ -567,7 +567,7 @@ namespace RaltaVik.HandHeld
                             UInt32 isrRawDataId = BitConverter.ToUInt32(srcBuff, lastStateByteIndex);
                             if (isrRawDataId != RawDataIdInvalid && isrRawDataId != RawDataIdInvalidNonProcessed)
                             {
-                                if ((debugVerbosity & 0x1) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("InvalidScanRawFilename Error: invalid raw data ID: " + isrRawDataId.ToString("X4"));
                                 }
@@ -584,7 +584,7 @@ namespace RaltaVik.HandHeld
                                 // invalid raw data
                                 if ((srcBuffBytes - lastStateByteIndex) < 14436)
                                 {
-                                    if ((debugVerbosity & 0x04) != 0)
+                                    if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                     {
                                         Logger.AddLog("InvalidScanRawFilename: Insufficient bytes for raw data payload: " + (srcBuffBytes - lastStateByteIndex).ToString());
                                     }
@@ -599,7 +599,7 @@ namespace RaltaVik.HandHeld
                                 // invalid raw data
                                 if ((srcBuffBytes - lastStateByteIndex) < (sizeof(UInt32) + sizeof(Int32) + sizeof(Int32)))
                                 {
-                                    if ((debugVerbosity & 0x04) != 0)
+                                    if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                     {
                                         Logger.AddLog("InvalidScanRawFilename: Insufficient bytes for raw data payload: " + (srcBuffBytes - lastStateByteIndex).ToString());
                                     }
@@ -612,7 +612,7 @@ namespace RaltaVik.HandHeld
 
                             if ((isrNRows != 0) || (isrNCols != 0))
                             {
-                                if ((debugVerbosity & 0x1) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("InvalidScanRawFilename Error: Unexpected values for invalid scan raw data, nRows = " + isrNRows.ToString() + ", nCols = " + isrNCols.ToString());
                                 }
@@ -624,7 +624,7 @@ namespace RaltaVik.HandHeld
 
                             statusInfo.Set(StatusInfo.CmdStatus.Failed, StatusInfo.CmdProcessingStatus.AllDataReceived, StatusInfo.CmdErrorStatus.Previous, StatusInfo.ConnectionStatus.Previous);
 
-                            if ((debugVerbosity & 0x04) != 0)
+                            if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                             {
                                 Logger.AddLog("InvalidScanRawFilename: All invalid scan data received");
                             }
@@ -638,7 +638,7 @@ namespace RaltaVik.HandHeld
                             // check we have the wifi frame header
                             if ((srcBuffBytes - lastStateByteIndex) < frameHeaderSize)
                             {
-                                if (((debugVerbosity & 0x04) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
+                                if (((debugVerbosity & DebugVerbosityDetailed) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
                                 {
                                     // bytes to process: → 'Received valid scan response, Insufficient bytes for wifi header: 3'
                                     Logger.AddLog("ValidScan: Insufficient bytes for wifi header: " + (srcBuffBytes - lastStateByteIndex).ToString());
@@ -651,7 +651,7 @@ namespace RaltaVik.HandHeld
                             // check header signature
                             if (BitConverter.ToUInt32(srcBuff, lastStateByteIndex) != HeaderSignature)
                             {
-                                if ((debugVerbosity & 0x0001) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("ValidScan: Error invalid header signature: " + BitConverter.ToUInt32(srcBuff, lastStateByteIndex).ToString("X4"));
                                 }
@@ -664,7 +664,7 @@ namespace RaltaVik.HandHeld
 
                             if (!FrameFits(srcBuffBytes - lastStateByteIndex, vsaPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("ValidScan: Insufficient bytes (" + (srcBuffBytes - lastStateByteIndex - frameHeaderSize).ToString() + ") for expected payload size: " + vsaPayloadSize.ToString());
                                 }
@@ -674,7 +674,7 @@ namespace RaltaVik.HandHeld
                             // check results message received?
                             if ((txCmdCode == ExtendedCommandCode.StartScan) && !ReceivedResultsMsg(srcBuff, (lastStateByteIndex + frameHeaderSize), vsaPayloadSize))
                             {
-                                if ((debugVerbosity & 0x1) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("ValidScan Error: Expected Results message");
                                 }
@@ -696,7 +696,7 @@ namespace RaltaVik.HandHeld
                             // check we have the wifi frame header
                             if ((srcBuffBytes - lastStateByteIndex) < frameHeaderSize)
                             {
-                                if (((debugVerbosity & 0x04) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
+                                if (((debugVerbosity & DebugVerbosityDetailed) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
                                 {
                                     // bytes to process: → 'Received valid scan response, Insufficient bytes for wifi header: 0'
                                     Logger.AddLog("ReceiveRawFileHeader: Insufficient bytes for wifi header: " + (srcBuffBytes - lastStateByteIndex).ToString());
@@ -709,7 +709,7 @@ namespace RaltaVik.HandHeld
                             // check header signature
                             if (BitConverter.ToUInt32(srcBuff, lastStateByteIndex) != HeaderSignature)
                             {
-                                if ((debugVerbosity & 0x0001) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("ReceiveRawFileHeader Error: invalid header signature: " + BitConverter.ToUInt32(srcBuff, lastStateByteIndex).ToString("X4"));
                                 }
@@ -721,7 +721,7 @@ namespace RaltaVik.HandHeld
                             int rfhPayloadSize = (int)BitConverter.ToUInt32(srcBuff, lastStateByteIndex + 4);
                             if (!FrameFits(srcBuffBytes - lastStateByteIndex, rfhPayloadSize))
                             {
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("ReceiveRawFileHeader: Insufficient bytes (" + (srcBuffBytes - lastStateByteIndex - frameHeaderSize).ToString() + ") for expected payload size: " + rfhPayloadSize.ToString());
                                 }
@@ -732,7 +732,7 @@ namespace RaltaVik.HandHeld
                             int rfhRawFileSize = GetRawFileMsgBytes(srcBuff, (lastStateByteIndex + frameHeaderSize), rfhPayloadSize);
                             if (rfhRawFileSize == 0)
                             {
-                                if ((debugVerbosity & 0x1) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("ReceiveRawFileHeader Error: invalid raw file heder message");
                                 }
@@ -755,7 +755,7 @@ namespace RaltaVik.HandHeld
                             // check we have the raw data ID
                             if ((srcBuffBytes - lastStateByteIndex) < sizeof(UInt32))
                             {
-                                if (((debugVerbosity & 0x04) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
+                                if (((debugVerbosity & DebugVerbosityDetailed) != 0) && ((srcBuffBytes - lastStateByteIndex) != 0))
                                 {
                                     Logger.AddLog("ReceivedRawFilename: Insufficient bytes for raw data ID: " + (srcBuffBytes - lastStateByteIndex).ToString());
                                 }
@@ -766,7 +766,7 @@ namespace RaltaVik.HandHeld
                             UInt32 rfrRawDataId = BitConverter.ToUInt32(srcBuff, lastStateByteIndex);
                             if (rfrRawDataId == RawDataIdInvalid || rfrRawDataId == RawDataIdInvalidNonProcessed)
                             {
-                                if ((debugVerbosity & 0x1) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("ReceivedRawFilename: Error unexpected raw data ID: " + rfrRawDataId.ToString("X4"));
                                 }
@@ -780,7 +780,7 @@ namespace RaltaVik.HandHeld
                                 (rfrRawDataId != RawDataIdValidCompressed) &&
                                 (rfrRawDataId != RawDataIdValidUncompressed))
                             {
-                                if ((debugVerbosity & 0x1) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("ReceivedRawFilename: Error invalid raw data ID: " + rfrRawDataId.ToString("X4"));
                                 }
@@ -800,7 +800,7 @@ namespace RaltaVik.HandHeld
 
                                 if ((srcBuffBytes - lastStateByteIndex) < cdHeaderSize)
                                 {
-                                    if ((debugVerbosity & 0x04) != 0)
+                                    if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                     {
                                         Logger.AddLog("ReceivedRawFilename: Insufficient bytes for compressed raw data header: " + (srcBuffBytes - lastStateByteIndex).ToString());
                                     }
@@ -821,7 +821,7 @@ namespace RaltaVik.HandHeld
 
                                 if ((srcBuffBytes - lastStateByteIndex) < (cdHeaderSize + rfrDataCompLength))
                                 {
-                                    if ((debugVerbosity & 0x04) != 0)
+                                    if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                     {
                                         Logger.AddLog("ReceivedRawFilename: Insufficient bytes for compressed data: " + (srcBuffBytes - lastStateByteIndex - (2 * sizeof(UInt32))).ToString());
                                     }
@@ -833,7 +833,7 @@ namespace RaltaVik.HandHeld
                                 scanRawData = new byte[rfThisMsgSize];
                                 Buffer.BlockCopy(srcBuff, lastStateByteIndex, scanRawData, 0, rfThisMsgSize);
 
-                                if ((debugVerbosity & 0x01) != 0)
+                                if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                 {
                                     Logger.AddLog("Alldatareceived: scanRawData len = " + scanRawData.Length);
                                 }
@@ -846,7 +846,7 @@ namespace RaltaVik.HandHeld
 
                                 if ((srcBuffBytes - lastStateByteIndex) < udHeaderSize)
                                 {
-                                    if ((debugVerbosity & 0x04) != 0)
+                                    if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                     {
                                         Logger.AddLog("ReceivedRawFilename: Insufficient bytes for row col values: " + (srcBuffBytes - lastStateByteIndex).ToString());
                                     }
@@ -858,7 +858,7 @@ namespace RaltaVik.HandHeld
 
                                 if ((udNRows < 0) || (udNCols < 0))
                                 {
-                                    if ((debugVerbosity & 0x1) != 0)
+                                    if ((debugVerbosity & DebugVerbosityErrors) != 0)
                                     {
                                         Logger.AddLog("ReceivedRawFilename: Error invalid row col values, nRows=" + udNRows.ToString() + ", nCols=" + udNCols.ToString());
                                     }
@@ -868,7 +868,7 @@ namespace RaltaVik.HandHeld
 
                                 if (((long)udNRows * udNCols) > ((srcBuffBytes - lastStateByteIndex - udHeaderSize) / sizeof(float)))
                                 {
-                                    if ((debugVerbosity & 0x04) != 0)
+                                    if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                     {
                                         Logger.AddLog("ReceivedRawFilename: Insufficient bytes for mm + bin data: " + (srcBuffBytes - lastStateByteIndex).ToString());
                                     }
@@ -881,7 +881,7 @@ namespace RaltaVik.HandHeld
                                 scanRawData = new byte[udMeasureSize];
                                 Buffer.BlockCopy(srcBuff, lastStateByteIndex, scanRawData, 0, udMeasureSize);
 
-                                if ((debugVerbosity & 0x04) != 0)
+                                if ((debugVerbosity & DebugVerbosityDetailed) != 0)
                                 {
                                     Logger.AddLog("ReceivedRawFilename: All data received, nRows=" + udNRows.ToString() + ", nCols=" + udNCols.ToString());
                                 }

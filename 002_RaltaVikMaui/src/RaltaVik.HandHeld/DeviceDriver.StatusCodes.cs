@@ -103,7 +103,7 @@ namespace RaltaVik.HandHeld
                         }
                     }
 
-                    if (((uint)DeviceDriver.debugVerbosity & 4u) != 0) {
+                    if ((DeviceDriver.debugVerbosity & DebugVerbosityDetailed) != 0) {
                         StringBuilder sb = new StringBuilder("Status: ");
                         if (cmdStatus != _cmdStatus)
                         {
