@@ -710,7 +710,7 @@ namespace RaltaVik.HandHeld
 					((TcpDeviceCommunication)DeviceCommunication).tcp = null;
 
 					((TcpDeviceCommunication)DeviceCommunication).tcp =
-						new TcpClient(((TcpDeviceCommunication)DeviceCommunication).ipAddress, 5000);
+						new TcpClient(((TcpDeviceCommunication)DeviceCommunication).ipAddress, TcpDeviceCommunication.DefaultTCPPort);
 					TcpDeviceCommunication.SetTcpConnectionOptions(((TcpDeviceCommunication)DeviceCommunication).tcp);
 					
 					((TcpDeviceCommunication)DeviceCommunication).stream = ((TcpDeviceCommunication)DeviceCommunication).tcp.GetStream();
