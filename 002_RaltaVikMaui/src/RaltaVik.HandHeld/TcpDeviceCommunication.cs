@@ -25,7 +25,7 @@ namespace RaltaVik.HandHeld
         internal static int LingerTime = 0;
         internal static int SendTimeout = 0;
 
-        private static IPEndPoint ReceiveEP = new(IPAddress.Any, 5000);
+        private static IPEndPoint ReceiveEP = new(IPAddress.Any, DefaultTCPPort);
         internal static UdpClient? udp;
         internal TcpClient? tcp;
         internal NetworkStream? stream;
@@ -54,9 +54,7 @@ namespace RaltaVik.HandHeld
         }
         public int Read(byte[] buffer, int offset, int size)
         {
-            var retVal = stream!.Read(buffer, offset, size);
-
-            return retVal;
+            return stream!.Read(buffer, offset, size);
         }
         public int ReadCurrent(byte[] buffer, int offset, int size)
         {
@@ -99,8 +97,8 @@ namespace RaltaVik.HandHeld
                 enhancedModeComms.SetBadNetwork(true);
             }
             enhancedModeComms.SwitchToTcpMode(this);
-            int rt = 0;
-            while (rt < retry)
+            int attempt = 0;
+            while (attempt < retry)
             {
                 this.connection = false;
                 if(cancellationToken != null)
@@ -134,7 +132,7 @@ namespace RaltaVik.HandHeld
                     Disconnect();
                     await Task.Delay(5000);
                 }
-                rt++;
+                attempt++;
             }
             throw new TimeoutException("Could not connect in given time");
         }
