@@ -420,11 +420,11 @@ namespace RaltaVik.HandHeld
             if (IsCompressedFwUpgradeSupported())
             {
                 var outStream = new MemoryStream();
-                ZOutputStream inStream = new ZOutputStream(outStream, -1);
+                ZOutputStream zlibStream = new ZOutputStream(outStream, -1);
                 try
                 {
-                    inStream.Write(firmware, 0, firmware.Length);
-                    inStream.Close();
+                    zlibStream.Write(firmware, 0, firmware.Length);
+                    zlibStream.Close();
                     firmware = outStream.ToArray();
                 }
                 catch { }
@@ -691,10 +691,10 @@ namespace RaltaVik.HandHeld
 
         private bool SendStartScanAndWaitForRawData(string command, ref byte[] response)
         {
-            byte[] temp = new byte[] { };
+            byte[] arg = new byte[] { };
             byte[] tempResponse = new byte[] { };
 
-            bool bSuccess = enhancedModeComms.SendCommandHandshake(command, temp, ref tempResponse);
+            bool bSuccess = enhancedModeComms.SendCommandHandshake(command, arg, ref tempResponse);
 
             enhancedModeComms.UpdateTcpIfReconnected();
 
