@@ -370,8 +370,8 @@ namespace RaltaVik.HandHeld
                 CancelOtherWaits();
 
                 int max_sec_key_length = MAX_SECURITY_KEY_LENGTH_LEGACY;
-                if (CurrentFirmwareInfo.MajorVersion >= 3 ||
-                    (CurrentFirmwareInfo.MajorVersion == 2 &&
+                if (CurrentFirmwareInfo.MajorVersion >= FIRMWARE_MAJOR_VERSION_RS9116 ||
+                    (CurrentFirmwareInfo.MajorVersion == FIRMWARE_MAJOR_VERSION_WIZFI &&
                      CurrentFirmwareInfo.MinorVersion >= WIFI_SETTINGS_V2_FW_VER_MINOR))
                 {
                     max_sec_key_length = MAX_SECURITY_KEY_LENGTH_ENHANCED;

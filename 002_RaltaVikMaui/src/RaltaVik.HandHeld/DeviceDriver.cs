@@ -574,7 +574,7 @@ namespace RaltaVik.HandHeld
         private bool IsAppAnalysisSupported()
         {
             FirmwareInfo myFirmwareInfo = this.CurrentFirmwareInfo;
-            if ((myFirmwareInfo.MajorVersion == 2 && myFirmwareInfo.MinorVersion >= FIRMWARE_MINOR_VERSION_APP_ANALYSIS) || myFirmwareInfo.MajorVersion >= 3) return true;
+            if ((myFirmwareInfo.MajorVersion == FIRMWARE_MAJOR_VERSION_WIZFI && myFirmwareInfo.MinorVersion >= FIRMWARE_MINOR_VERSION_APP_ANALYSIS) || myFirmwareInfo.MajorVersion >= FIRMWARE_MAJOR_VERSION_RS9116) return true;
             return false;
         }
         private bool IsScanSpeedInfoSupported()
@@ -595,14 +595,14 @@ namespace RaltaVik.HandHeld
         private bool IsCompressedFwUpgradeSupported()
         {
             FirmwareInfo myFirmwareInfo = this.CurrentFirmwareInfo;
-            if ((myFirmwareInfo.MajorVersion == 2 && myFirmwareInfo.MinorVersion >= FIRMWARE_MINOR_VERSION_COMPRESSED_FW) || myFirmwareInfo.MajorVersion >= 3) return true;
+            if ((myFirmwareInfo.MajorVersion == FIRMWARE_MAJOR_VERSION_WIZFI && myFirmwareInfo.MinorVersion >= FIRMWARE_MINOR_VERSION_COMPRESSED_FW) || myFirmwareInfo.MajorVersion >= FIRMWARE_MAJOR_VERSION_RS9116) return true;
             return false;
         }
 
         public bool IsEnhancedCompressedFwUpgradeSupported()
         {
             FirmwareInfo myFirmwareInfo = this.CurrentFirmwareInfo;
-            if (myFirmwareInfo.MinorVersion >= FIRMWARE_MINOR_VERSION_ENHANCED_COMPRESSED_FW || myFirmwareInfo.MajorVersion >= 3) return true;
+            if (myFirmwareInfo.MinorVersion >= FIRMWARE_MINOR_VERSION_ENHANCED_COMPRESSED_FW || myFirmwareInfo.MajorVersion >= FIRMWARE_MAJOR_VERSION_RS9116) return true;
             return false;
         }
         public bool IsBluetooth()
