@@ -305,7 +305,7 @@ namespace RaltaVik.HandHeld
             Logger.AddLog(this, "GetLutz", true);
             this.SendBytes(CMD_SEND_LUTZ);
 
-            LastLutz = (Lutz)this.ReadBytes(15444, 10000, false, true, false, 50);
+            LastLutz = (Lutz)this.ReadBytes(Lutz.Size, 10000, false, true, false, 50);
 
             return LastLutz;
         }
@@ -747,14 +747,14 @@ namespace RaltaVik.HandHeld
 
                         var bytes = this.ReadBytes(bytesAvailable, 10000, false, true, false, 50);
 
-                        var s0 = Encoding.UTF8.GetString(bytes).Trim(RaltaVikHelpers.NullChar);
+                        var message = Encoding.UTF8.GetString(bytes).Trim(RaltaVikHelpers.NullChar);
 
-                        if (s0.Equals("PowerButtonPress"))
+                        if (message.Equals("PowerButtonPress"))
                         {
                             Logger.AddLog(this, "Power button pressed", true);
                             return ButtonPress.Power;
                         }
-                        else if (s0.Equals("BatteryButtonPress"))
+                        else if (message.Equals("BatteryButtonPress"))
                         {
                             Logger.AddLog(this, "Battery button pressed", true);
                             return ButtonPress.Battery;
@@ -773,10 +773,10 @@ namespace RaltaVik.HandHeld
             waitTrueButtonPress = true;
             while (waitTrueButtonPress)
             {
-                var s0 = WaitButtonPress(5000);
-                if(s0 != ButtonPress.None)
+                var buttonPress = WaitButtonPress(5000);
+                if(buttonPress != ButtonPress.None)
                 {
-                    return s0;
+                    return buttonPress;
                 }
                 Thread.Sleep(1);
             }
