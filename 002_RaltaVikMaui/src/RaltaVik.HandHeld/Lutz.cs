@@ -5,14 +5,14 @@ namespace RaltaVik.HandHeld
 {
     public class Lutz
     {
-        public const int Size = 1280 * 4 * 3 + SV_LUT_HDR_TS_LEN + 4 + 5 * 4 + SV_LUT_HDR_VER_LEN + 4;
+        public const int Size = Frame.IMG_WIDTH * 4 * 3 + SV_LUT_HDR_TS_LEN + 4 + 5 * 4 + SV_LUT_HDR_VER_LEN + 4;
 
         public const int SV_LUT_HDR_TS_LEN           = 40; /*!< length of timestamp field within header */
         public const int SV_LUT_HDR_VER_LEN          = 16; /*!< length of version string within header */
 
         public string time_stamp;
         public int time_stamp_sz;
-        public float[][] LookupTables = new float[1280][];
+        public float[][] LookupTables = new float[Frame.IMG_WIDTH][];
         public int roi_x;
         public int roi_y;
         public int roi_w;
