@@ -46,18 +46,18 @@ namespace RaltaVik.HandHeld.Calibration {
         public static Pattern CreatePattern(CalibrationBar calib_bar, float res_x) { 
             Pattern aPattern = new Pattern(); 
             aPattern.resX = res_x;
-            var plne = calib_bar.planes.First();
-            var pt_cnt = plne.pts.Count;
-            var pat_length = (int)Math.Ceiling(plne.pts.Last().x / res_x);
+            var plane = calib_bar.planes.First();
+            var pt_cnt = plane.pts.Count;
+            var pat_length = (int)Math.Ceiling(plane.pts.Last().x / res_x);
             aPattern.pat = new float[pat_length];
    
             for (int i=0;i< pt_cnt-1;i++)
             {
-                int pt_x0 = (int)(plne.pts[i].x / res_x);
-                int dx = (int)(plne.pts[i+1].x / res_x) - pt_x0;
+                int pt_x0 = (int)(plane.pts[i].x / res_x);
+                int dx = (int)(plane.pts[i+1].x / res_x) - pt_x0;
 
-                float pt_y0 = plne.pts[i].y[1];
-                float dy = (plne.pts[i + 1].y[0]- pt_y0) / dx;
+                float pt_y0 = plane.pts[i].y[1];
+                float dy = (plane.pts[i + 1].y[0]- pt_y0) / dx;
                 for (int j=0;j<dx;j++)
                 {
                     aPattern.pat[j + pt_x0] = pt_y0 + j * dy;
