@@ -27,7 +27,7 @@ namespace RaltaVik.HandHeld
 
         public void CalculateMmData(Lutz lutz)
         {
-            MatrixHelpers.Clear(cgMat!, IMG_HEIGHT);
+            MatrixHelpers.Clear(cgMat!, 150);
          
             CalculatedLutz = lutz;
 
