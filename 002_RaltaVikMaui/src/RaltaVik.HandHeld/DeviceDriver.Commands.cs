@@ -242,7 +242,7 @@ namespace RaltaVik.HandHeld
                                         // check for extra data at start of message
                                         if (!BaseFile.IsValidRawId(rawbytes, 0))
                                         {
-                                            for (int i = 1; i < IMG_HEIGHT && i < bytesreceived - 4; i++)
+                                            for (int i = 1; i < 150 && i < bytesreceived - 4; i++)
                                             {
                                                 if (BaseFile.IsValidRawId(rawbytes, i)) // yep, drop the bytes
                                                 {
