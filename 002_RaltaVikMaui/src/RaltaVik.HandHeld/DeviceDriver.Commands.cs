@@ -502,7 +502,7 @@ namespace RaltaVik.HandHeld
 
             int firmwareSize = firmware.Length;
             int firmwareOffset = 0;
-            double localPercent = (double)100 / firmwareSize;
+            double percentPerByte = (double)100 / firmwareSize;
             double percentNotifyTheshold = -1.0;
 
             CancelOtherWaits();
@@ -540,7 +540,7 @@ namespace RaltaVik.HandHeld
 
                         Logger.AddLog(this, "UpdateFirmware: " + firmwareOffset + " / " + firmwareSize + " (" + firmwarePacketSize + ")");
 
-                        double progress = firmwareOffset * localPercent;
+                        double progress = firmwareOffset * percentPerByte;
                         if (progress > percentNotifyTheshold)
                         {
                             percentNotifyTheshold = progress + 0.05;
