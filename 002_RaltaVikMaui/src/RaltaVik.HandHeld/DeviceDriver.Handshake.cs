@@ -424,10 +424,10 @@ namespace RaltaVik.HandHeld
 						{
 							if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 								Logger.AddLog("WifiSettings: verifying version = " + wifiSettings.version, flush: true);
-							byte[] AArray = (byte[])wifiSettings;
-							byte[] BArray = handshakeStatus.handshakeMsg;
+							byte[] expectedSettings = (byte[])wifiSettings;
+							byte[] receivedSettings = handshakeStatus.handshakeMsg;
 
-                            if (ByteArraysAreEqual(AArray, BArray))
+                            if (ByteArraysAreEqual(expectedSettings, receivedSettings))
 							{
 								if ((debugVerbosity & DebugVerbosityDetailed) != 0)
 									Logger.AddLog("WifiSettings: verify successful", flush: true);
