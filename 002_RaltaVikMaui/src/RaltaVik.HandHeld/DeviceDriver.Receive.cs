@@ -96,7 +96,7 @@ namespace RaltaVik.HandHeld
 
             bool ReceivedProcessingMsg(byte[] data, int payloadOffset, int payloadSize)
             {
-                string match = "Processing\n";
+                string match = ScanStatusMessage.Processing;
                 if (payloadSize < match.Length)
                 {
                     return false;
