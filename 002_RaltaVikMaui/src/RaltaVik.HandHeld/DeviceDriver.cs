@@ -45,7 +45,7 @@ namespace RaltaVik.HandHeld
         public const int FIRMWARE_MINOR_VERSION_ENHANCED_COMPRESSED_FW = 91;
         public const int FIRMWARE_MINOR_VERSION_BT_SCAN_SPEED_INFO = 7;
         public const int FIRMWARE_MINOR_VERSION_BT_DUMMY_SCAN = 7;
-        public const int FIRMWARE_MINOR_VERSION_WIZFI_SCAN_SPEED_INFO = FIRMWARE_MINOR_VERSION_BT_SCAN_SPEED_INFO + 86;
+        public const int FIRMWARE_MINOR_VERSION_WIZFI_SCAN_SPEED_INFO = 93;
 
         private bool bUseEnhancedMode = false;
 
