@@ -1045,7 +1045,7 @@ namespace RaltaVik.HandHeld
             int numPtsToCalcMean = (int)XScaleForHH(analysisSettings.miscCalcs.numPtsToCalcMean);
 
             int serialCountRegion = roiStart.Length;
-            List<List<PointAndDepth>> porintsAndDepths = new List<List<PointAndDepth>>();
+            List<List<PointAndDepth>> pointsAndDepths = new List<List<PointAndDepth>>();
 
             for (int i = 0; i < serialCountRegion; i++)
             {
@@ -1054,9 +1054,9 @@ namespace RaltaVik.HandHeld
                 int iCount = 0;
                 int tyreCount = 0;
 
-                lock (porintsAndDepths)
+                lock (pointsAndDepths)
                 {
-                    porintsAndDepths.Add(new List<PointAndDepth>());
+                    pointsAndDepths.Add(new List<PointAndDepth>());
                 }
                 for (int j = Roi.y; j < Roi.height + Roi.y; j++)
                 {
@@ -1234,13 +1234,13 @@ namespace RaltaVik.HandHeld
                             if (Math.Abs(TestLeftMean - TestOne) < 4.0 && Math.Abs(TestRightMean - TestTwo) < 4.0 && Math.Abs(TestLeftMean - TestRightMean) < 5.0
                                 && grooveCount >= grooveMinWidth && grooveCount < grooveMaxWidth && grooveCount > minValidWidthRatio * (grooveRightIdx - grooveLeftIdx) && TestMHValue - minElem < grooveMaxDepth && TestMHValue - minElem >= 0.0 && grooveRightIdx - grooveLeftIdx >= 0)
                             {
-                                porintsAndDepths[i].Add(new PointAndDepth(vecSecHandleIdx1[minElemIdx].x, j, (float)(grooveRightIdx - grooveLeftIdx), (float)(TestMHValue - minElem)));
+                                pointsAndDepths[i].Add(new PointAndDepth(vecSecHandleIdx1[minElemIdx].x, j, (float)(grooveRightIdx - grooveLeftIdx), (float)(TestMHValue - minElem)));
                             }
                         }
                     }
                 }
             }
-            return porintsAndDepths;
+            return pointsAndDepths;
         }
         private List<List<TreadDepth>> PostCalcTreadDepths(List<List<PointAndDepth>> pointsAndDepths)
         {
