@@ -1062,15 +1062,15 @@ namespace RaltaVik.HandHeld
                 {
                     for (int k = roiStart[i]; k < roiEnd[i]; k++)
                     {
-                        List<PointAndDepth> vecSecHandleIdx1 = new List<PointAndDepth>();
+                        List<PointAndDepth> groovePoints = new List<PointAndDepth>();
                         for (int p = 0; p < 200; p++)
                         {
-                            vecSecHandleIdx1.Add(new PointAndDepth());
+                            groovePoints.Add(new PointAndDepth());
                         }
-                        List<PointAndDepth> vecSecHandleIdx2 = new List<PointAndDepth>();
+                        List<PointAndDepth> surfacePoints = new List<PointAndDepth>();
                         for (int p = 0; p < 400; p++)
                         {
-                            vecSecHandleIdx2.Add(new PointAndDepth());
+                            surfacePoints.Add(new PointAndDepth());
                         }
                         if (skelMatrix.data[j][k] == SV_PROC_BIN_VAL)
                         {
@@ -1138,12 +1138,12 @@ namespace RaltaVik.HandHeld
                                 // tyre surface left of the groove
                                 for (int i1 = grooveLeftAwayIdx; i1 < grooveLeftIdx && kCount < 399; i1++)
                                 {
-                                    vecSecHandleIdx2[kCount].x = i1;
-                                    vecSecHandleIdx2[kCount].y = j;
+                                    surfacePoints[kCount].x = i1;
+                                    surfacePoints[kCount].y = j;
                                     midValue = mmMatrix.data[j][i1];
                                     if (midValue != 0.0)
                                     {
-                                        vecSecHandleIdx2[kCount].depth = (float)midValue;
+                                        surfacePoints[kCount].depth = (float)midValue;
                                         kCount++;
                                         kCount1++;
                                     }
@@ -1151,12 +1151,12 @@ namespace RaltaVik.HandHeld
                                 // tyre surface right of the groove
                                 for (int i1 = grooveRightIdx + 1; i1 <= grooveRightAwayIdx && kCount < 399; i1++)
                                 {
-                                    vecSecHandleIdx2[kCount].x = i1;
-                                    vecSecHandleIdx2[kCount].y = j;
+                                    surfacePoints[kCount].x = i1;
+                                    surfacePoints[kCount].y = j;
                                     midValue = mmMatrix.data[j][i1];
                                     if (midValue != 0.0)
                                     {
-                                        vecSecHandleIdx2[kCount].depth = (float)midValue;
+                                        surfacePoints[kCount].depth = (float)midValue;
                                         kCount++;
                                         kCount2++;
                                     }
@@ -1165,12 +1165,12 @@ namespace RaltaVik.HandHeld
                                 grooveCount = 0;
                                 for (int i1 = grooveLeftIdx; i1 <= grooveRightIdx && grooveCount < 199; i1++)
                                 {
-                                    vecSecHandleIdx1[grooveCount].x = i1;
-                                    vecSecHandleIdx1[grooveCount].y = j;
+                                    groovePoints[grooveCount].x = i1;
+                                    groovePoints[grooveCount].y = j;
                                     midValue = mmMatrix.data[j][i1];
                                     if (midValue != 0.0)
                                     {
-                                        vecSecHandleIdx1[grooveCount].depth = (float)midValue;
+                                        groovePoints[grooveCount].depth = (float)midValue;
                                         grooveCount++;
                                     }
                                 }
@@ -1182,13 +1182,13 @@ namespace RaltaVik.HandHeld
                             double[] TestRight = new double[90];
                             for (int i1 = 0; i1 < kCount1 - moveAwayDistance; i1++)
                             {
-                                TestLeft[i1] = vecSecHandleIdx2[kCount1 - 1 - moveAwayDistance - i1].depth;
-                                TestOne = TestOne + vecSecHandleIdx2[kCount1 - 1 - moveAwayDistance - i1].depth;
+                                TestLeft[i1] = surfacePoints[kCount1 - 1 - moveAwayDistance - i1].depth;
+                                TestOne = TestOne + surfacePoints[kCount1 - 1 - moveAwayDistance - i1].depth;
                             }
                             for (int i1 = 0; i1 < kCount2 - moveAwayDistance; i1++)
                             {
-                                TestRight[i1] = vecSecHandleIdx2[kCount1 + moveAwayDistance + i1].depth;
-                                TestTwo = TestTwo + vecSecHandleIdx2[kCount1 + moveAwayDistance + i1].depth;
+                                TestRight[i1] = surfacePoints[kCount1 + moveAwayDistance + i1].depth;
+                                TestTwo = TestTwo + surfacePoints[kCount1 + moveAwayDistance + i1].depth;
                             }
                             if (kCount1 - moveAwayDistance > 0) { TestOne = TestOne / (kCount1 - moveAwayDistance); }
                             if (kCount2 - moveAwayDistance > 0) { TestTwo = TestTwo / (kCount2 - moveAwayDistance); }
@@ -1205,17 +1205,17 @@ namespace RaltaVik.HandHeld
                                 {
                                     break;
                                 }
-                                if (i1 < kCount1 && TestLeft[0] == vecSecHandleIdx2[i1].depth)
+                                if (i1 < kCount1 && TestLeft[0] == surfacePoints[i1].depth)
                                 {
-                                    if (i1 > 0 && i1 < kCount1 - 1) { TestLeftSum = (vecSecHandleIdx2[i1 - 1].depth + vecSecHandleIdx2[i1].depth + vecSecHandleIdx2[i1 + 1].depth) / 3.0f; }
-                                    else if (i1 == 0) { TestLeftSum = (vecSecHandleIdx2[i1 + 0].depth + vecSecHandleIdx2[i1 + 1].depth + vecSecHandleIdx2[i1 + 2].depth) / 3.0f; }
-                                    else if (i1 == kCount1 - 1 && i1 >= 2) { TestLeftSum = (vecSecHandleIdx2[i1 + 0].depth + vecSecHandleIdx2[i1 - 1].depth + vecSecHandleIdx2[i1 - 2].depth) / 3.0f; }
+                                    if (i1 > 0 && i1 < kCount1 - 1) { TestLeftSum = (surfacePoints[i1 - 1].depth + surfacePoints[i1].depth + surfacePoints[i1 + 1].depth) / 3.0f; }
+                                    else if (i1 == 0) { TestLeftSum = (surfacePoints[i1 + 0].depth + surfacePoints[i1 + 1].depth + surfacePoints[i1 + 2].depth) / 3.0f; }
+                                    else if (i1 == kCount1 - 1 && i1 >= 2) { TestLeftSum = (surfacePoints[i1 + 0].depth + surfacePoints[i1 - 1].depth + surfacePoints[i1 - 2].depth) / 3.0f; }
                                 }
-                                else if (i1 >= kCount1 && TestRight[0] == vecSecHandleIdx2[i1].depth)
+                                else if (i1 >= kCount1 && TestRight[0] == surfacePoints[i1].depth)
                                 {
-                                    if (i1 > kCount1 && i1 < kCount - 1) { TestRightSum = (vecSecHandleIdx2[i1 - 1].depth + vecSecHandleIdx2[i1 + 0].depth + vecSecHandleIdx2[i1 + 1].depth) / 3.0f; }
-                                    else if (i1 == kCount1) { TestRightSum = (vecSecHandleIdx2[i1 + 0].depth + vecSecHandleIdx2[i1 + 1].depth + vecSecHandleIdx2[i1 + 2].depth) / 3.0f; }
-                                    else if (i1 == kCount - 1 && i1 >= 2) { TestRightSum = (vecSecHandleIdx2[i1 + 0].depth + vecSecHandleIdx2[i1 - 1].depth + vecSecHandleIdx2[i1 - 2].depth) / 3.0f; }
+                                    if (i1 > kCount1 && i1 < kCount - 1) { TestRightSum = (surfacePoints[i1 - 1].depth + surfacePoints[i1 + 0].depth + surfacePoints[i1 + 1].depth) / 3.0f; }
+                                    else if (i1 == kCount1) { TestRightSum = (surfacePoints[i1 + 0].depth + surfacePoints[i1 + 1].depth + surfacePoints[i1 + 2].depth) / 3.0f; }
+                                    else if (i1 == kCount - 1 && i1 >= 2) { TestRightSum = (surfacePoints[i1 + 0].depth + surfacePoints[i1 - 1].depth + surfacePoints[i1 - 2].depth) / 3.0f; }
                                 }
                             }
                             TestMHValue = (TestLeftSum + TestRightSum) / 2.0;
@@ -1227,14 +1227,14 @@ namespace RaltaVik.HandHeld
                             {
                                 for (int ax = 0; ax < grooveCount; ax++)
                                 {
-                                    if (vecSecHandleIdx1[ax].depth < minElem) { minElem = vecSecHandleIdx1[ax].depth; minElemIdx = ax; }
+                                    if (groovePoints[ax].depth < minElem) { minElem = groovePoints[ax].depth; minElemIdx = ax; }
                                 }
                                 if (minElemIdx < 0 || minElemIdx > grooveCount - 1) { minElem = 0.0; grooveCount = 0; continue; }
                             }
                             if (Math.Abs(TestLeftMean - TestOne) < 4.0 && Math.Abs(TestRightMean - TestTwo) < 4.0 && Math.Abs(TestLeftMean - TestRightMean) < 5.0
                                 && grooveCount >= grooveMinWidth && grooveCount < grooveMaxWidth && grooveCount > minValidWidthRatio * (grooveRightIdx - grooveLeftIdx) && TestMHValue - minElem < grooveMaxDepth && TestMHValue - minElem >= 0.0 && grooveRightIdx - grooveLeftIdx >= 0)
                             {
-                                pointsAndDepths[i].Add(new PointAndDepth(vecSecHandleIdx1[minElemIdx].x, j, (float)(grooveRightIdx - grooveLeftIdx), (float)(TestMHValue - minElem)));
+                                pointsAndDepths[i].Add(new PointAndDepth(groovePoints[minElemIdx].x, j, (float)(grooveRightIdx - grooveLeftIdx), (float)(TestMHValue - minElem)));
                             }
                         }
                     }
