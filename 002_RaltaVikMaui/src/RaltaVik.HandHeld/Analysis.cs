@@ -1049,7 +1049,7 @@ namespace RaltaVik.HandHeld
 
             for (int i = 0; i < serialCountRegion; i++)
             {
-                bool secFoundFlag = false;
+                bool edgeFound = false;
 
                 int iCount = 0;
                 int tyreCount = 0;
@@ -1083,19 +1083,19 @@ namespace RaltaVik.HandHeld
                             int grooveLeftAwayIdx = -1;
                             int grooveRightAwayIdx = -1;
                             //for group left or right serach
-                            for (int i_must_point = 1; i_must_point >= -1; i_must_point -= 2)
+                            for (int searchDir = 1; searchDir >= -1; searchDir -= 2)
                             {
-                                secFoundFlag = false;
+                                edgeFound = false;
                                 iCount = 0;
                                 kUsed = k;
-                                while (!secFoundFlag && iCount <= maxGrooveScan && kUsed > Roi.x + 1 && kUsed < Roi.width + Roi.x - 1)
+                                while (!edgeFound && iCount <= maxGrooveScan && kUsed > Roi.x + 1 && kUsed < Roi.width + Roi.x - 1)
                                 {
                                     iCount++;
-                                    kUsed -= i_must_point;
+                                    kUsed -= searchDir;
                                     if (binMatrix.data[j][kUsed] == 0)
                                     {
-                                        secFoundFlag = true;
-                                        if (i_must_point == 1)
+                                        edgeFound = true;
+                                        if (searchDir == 1)
                                         {
                                             grooveLeftIdx = kUsed + 1;
                                         }
@@ -1104,13 +1104,13 @@ namespace RaltaVik.HandHeld
                                             grooveRightIdx = kUsed - 1;
                                         }
                                         tyreCount = 0;
-                                        while (secFoundFlag && tyreCount <= maxTyreScan && kUsed > Roi.x + 1 && kUsed < Roi.x + Roi.width - 1)
+                                        while (edgeFound && tyreCount <= maxTyreScan && kUsed > Roi.x + 1 && kUsed < Roi.x + Roi.width - 1)
                                         {
                                             tyreCount++;
-                                            kUsed = kUsed - i_must_point;
+                                            kUsed = kUsed - searchDir;
                                             if (binMatrix.data[j][kUsed] == 1 || tyreCount == maxTyreScan || kUsed == Roi.x + 1 || kUsed == Roi.width + Roi.x - 1)
                                             {
-                                                if (i_must_point == 1)
+                                                if (searchDir == 1)
                                                 {
                                                     grooveLeftAwayIdx = kUsed + 1;
                                                     break;
