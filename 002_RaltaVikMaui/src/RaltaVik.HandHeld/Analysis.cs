@@ -81,8 +81,8 @@ namespace RaltaVik.HandHeld
                 }
 
                 int shoulderDiscard = (int)(binMatrix.cols * analysisSettings.roi.shoulderDiscard);
-                Rectangle<int> rghnRoi = new Rectangle<int>(shoulderDiscard, 0, binMatrix.cols - 2 * shoulderDiscard, binMatrix.rows);
-                VerifyAgainstRoi(allTreadDepths, regionDepths, rghnRoi);
+                Rectangle<int> treadRoi = new Rectangle<int>(shoulderDiscard, 0, binMatrix.cols - 2 * shoulderDiscard, binMatrix.rows);
+                VerifyAgainstRoi(allTreadDepths, regionDepths, treadRoi);
             }
             else
             {
