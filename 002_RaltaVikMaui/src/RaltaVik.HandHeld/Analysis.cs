@@ -368,7 +368,7 @@ namespace RaltaVik.HandHeld
         {
             int W = 3;
             int WINDOW_SIZE = (int)XScaleForHH(180);
-            double yshift = (double)analysisSettings.binImage.yShift;
+            double yshift = analysisSettings.binImage.yShift;
 
             ThresholdTR_Avg(binMatrix, mmMatrix, roiStartRow, roiEndRow, W, WINDOW_SIZE, yshift, analysisSettings);
         }
