@@ -1744,7 +1744,7 @@ namespace RaltaVik.HandHeld
         }
         private void CleanSkeletonImage(Matrix<byte>skelMatrix, AnalysisSettings.SkeletonProcessing skelImageSettings)
         {
-            int neighbourhoodX = (int)XScaleForHH( (int)(skelImageSettings.neighbourhoodXClean * 10));
+            int neighbourhoodX = (int)XScaleForHH( (int)(skelImageSettings.neighbourhoodXClean * xResInv));
             int neighbourhoodY = skelImageSettings.neighbourhoodYClean;
 
             for (int r = 0; r < skelMatrix.rows; r++)
