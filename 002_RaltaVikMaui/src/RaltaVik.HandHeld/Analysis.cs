@@ -1857,24 +1857,24 @@ namespace RaltaVik.HandHeld
                     roiStart.Add(roi.x + roiWidth * roiCount);
                     roiEnd.Add(roiStart[roiCount] + roiWidth);
                 }
-                List<List<int>> tC = new List<List<int>>();
-                for (int rI = 0; rI < 3; rI++)
+                List<List<int>> regionPointCounts = new List<List<int>>();
+                for (int regionIdx = 0; regionIdx < 3; regionIdx++)
                 {
-                    tC.Add( new List<int>());
-                    for (int cI = 0; cI < depthClustersIn.Count; cI++)
+                    regionPointCounts.Add( new List<int>());
+                    for (int clusterIdx = 0; clusterIdx < depthClustersIn.Count; clusterIdx++)
                     {
-                        tC[rI].Add( 0);
+                        regionPointCounts[regionIdx].Add( 0);
                     }
                 }
-                for (int tDI = 0; tDI < depthClustersIn.Count; tDI++)
+                for (int clusterIdx = 0; clusterIdx < depthClustersIn.Count; clusterIdx++)
                 {
-                    for (int rI = 0; rI < depthClustersIn[tDI].Count; rI++)
+                    for (int pointIdx = 0; pointIdx < depthClustersIn[clusterIdx].Count; pointIdx++)
                     {
-                        for (int tC_i = 0; tC_i < 3; tC_i++)
+                        for (int regionIdx = 0; regionIdx < 3; regionIdx++)
                         {
-                            if (depthClustersIn[tDI][rI].x >= roiStart[tC_i] && depthClustersIn[tDI][rI].x <= roiEnd[tC_i])
+                            if (depthClustersIn[clusterIdx][pointIdx].x >= roiStart[regionIdx] && depthClustersIn[clusterIdx][pointIdx].x <= roiEnd[regionIdx])
                             {
-                                tC[tC_i][tDI]++;
+                                regionPointCounts[regionIdx][clusterIdx]++;
                             }
                         }
                     }
@@ -1884,7 +1884,7 @@ namespace RaltaVik.HandHeld
                     int region = 0;
                     for (int i = 1; i < 3; ++i)
                     {
-                        if (tC[i][currClusterIdx] > tC[region][currClusterIdx])
+                        if (regionPointCounts[i][currClusterIdx] > regionPointCounts[region][currClusterIdx])
                         {
                             region = i;
                         }
