@@ -2098,12 +2098,12 @@ namespace RaltaVik.HandHeld
                 }
 
                 int cropLen = treadDepths.Count;
-                bool[] censored = new bool[cropLen];
+                bool[] keep = new bool[cropLen];
                 double[] minVal = new double[cropLen];
                 double[,] interpVal = new double[cropLen, cropLen];
                 for (int i = 0; i < cropLen; i++)
                 {
-                    censored[i] = true;
+                    keep[i] = true;
                 }
                 double challengeRatio = analysisSettings.filter.maxDegradationRatio;         // the maximum amount of degradation allowed per unit of distance between regions
                 for (int i = 0; i < cropLen; i++)
@@ -2128,14 +2128,14 @@ namespace RaltaVik.HandHeld
                 {
                     if (regionMedian[i] < minVal[i])
                     {
-                        censored[i] = false;
+                        keep[i] = false;
                     }
                 }
                 int IIII = 0;
                 int JJJJ = 0;
                 while (IIII < cropLen)
                 {
-                    if (!censored[IIII])
+                    if (!keep[IIII])
                     {
                         treadDepths[JJJJ].Clear();
                         treadDepths.RemoveAt(JJJJ);
