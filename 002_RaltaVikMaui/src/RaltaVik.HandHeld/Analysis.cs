@@ -2131,18 +2131,18 @@ namespace RaltaVik.HandHeld
                         keep[i] = false;
                     }
                 }
-                int IIII = 0;
-                int JJJJ = 0;
-                while (IIII < cropLen)
+                int regionIdx = 0;
+                int listIdx = 0;
+                while (regionIdx < cropLen)
                 {
-                    if (!keep[IIII])
+                    if (!keep[regionIdx])
                     {
-                        treadDepths[JJJJ].Clear();
-                        treadDepths.RemoveAt(JJJJ);
-                        JJJJ--;
+                        treadDepths[listIdx].Clear();
+                        treadDepths.RemoveAt(listIdx);
+                        listIdx--;
                     }
-                    IIII++;
-                    JJJJ++;
+                    regionIdx++;
+                    listIdx++;
                 }
             }
             return treadDepths;
