@@ -2105,13 +2105,13 @@ namespace RaltaVik.HandHeld
                 {
                     keep[i] = true;
                 }
-                double challengeRatio = analysisSettings.filter.maxDegradationRatio;         // the maximum amount of degradation allowed per unit of distance between regions
+                double degradationRatio = analysisSettings.filter.maxDegradationRatio;         // the maximum amount of degradation allowed per unit of distance between regions
                 for (int i = 0; i < cropLen; i++)
                 {
                     for (int j = 0; j < cropLen; j++)
                     {
                         double dx = Math.Abs(regionCenter[i] - regionCenter[j]);
-                        interpVal[i, j] = regionMedian[i] - (dx * challengeRatio);
+                        interpVal[i, j] = regionMedian[i] - (dx * degradationRatio);
                     }
                 }
                 for (int i = 0; i < cropLen; i++)
