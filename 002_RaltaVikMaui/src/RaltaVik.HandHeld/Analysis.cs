@@ -2202,14 +2202,14 @@ namespace RaltaVik.HandHeld
             if (vNumData < 3) { isWidthFilter = false; }
             bool[] filterBool = new bool[treadDepths.Count];
             List<List<double>> widths = new List<List<double>>();
-            List<List<bool>> boolBool = new List<List<bool>>();
+            List<List<bool>> widthInRange = new List<List<bool>>();
             if (isWidthFilter)
             {
                 double[] singleMedian = new double[treadDepths.Count];
                 for (int i = 0; i < treadDepths.Count; i++)
                 {
                     widths.Add(new List<double>());
-                    boolBool.Add( new List<bool>());
+                    widthInRange.Add( new List<bool>());
                     if (treadDepths[i].Count != 0)
                     {
                         for (int j = 0; j < treadDepths[i].Count; j++)
@@ -2229,10 +2229,10 @@ namespace RaltaVik.HandHeld
                         {
                             if (widths[i][j] <= maxWidth && widths[i][j] >= minWidth )
                             {
-                                boolBool[i].Add( true);
+                                widthInRange[i].Add( true);
                                 if (!filterBool[i]) { filterBool[i] = true; }
                             }
-                            else { boolBool[i].Add( false); }
+                            else { widthInRange[i].Add( false); }
                         }
                     }
 
@@ -2248,7 +2248,7 @@ namespace RaltaVik.HandHeld
             if (isWidthFilter)
             {
                 int maxSize = 0, minSize = 0;
-                int ivV = -1;
+                int filteredIdx = -1;
                 for (int i = 0; i < treadDepths.Count; i++)
                 {
                     bool isInitialized = false;
@@ -2269,17 +2269,17 @@ namespace RaltaVik.HandHeld
                         {
                             if (widths[i][j] < minSize || widths[i][j] > maxSize)
                             {
-                                boolBool[i][j] = false;
+                                widthInRange[i][j] = false;
                             }
-                            if (boolBool[i][j])
+                            if (widthInRange[i][j])
                             {
                                 if (!isInitialized)
                                 {
                                     vecVecFilteredDepths.Add( new List<TreadDepth>());
-                                    ++ivV;
+                                    ++filteredIdx;
                                     isInitialized = true;
                                 }
-                                vecVecFilteredDepths[ivV].Add( treadDepths[i][j]);
+                                vecVecFilteredDepths[filteredIdx].Add( treadDepths[i][j]);
                             }
                         }
                     }
