@@ -2529,14 +2529,14 @@ namespace RaltaVik.HandHeld
                 }
                 else if (allTreadDepths[i].Count > xResInv)
                 {
-                    int threeRow = allTreadDepths[i].Count / 3;
+                    int thirdOfPoints = allTreadDepths[i].Count / 3;
                     List<TreadDepth> vDepths = new List<TreadDepth>();
                     foreach (TreadDepth j in allTreadDepths[i])
                     {
                         vDepths.Add(j);
                     }
                     vDepths = vDepths.OrderBy(x => x.depth).ToList();
-                    while (vDepths.Count > threeRow && vDepths[vDepths.Count - 1].depth - vDepths[0].depth > 1.5)
+                    while (vDepths.Count > thirdOfPoints && vDepths[vDepths.Count - 1].depth - vDepths[0].depth > 1.5)
                     {
                         vDepths.RemoveAt(0);
                     }
