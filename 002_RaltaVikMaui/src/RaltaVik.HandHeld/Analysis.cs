@@ -2670,9 +2670,9 @@ namespace RaltaVik.HandHeld
         {
             // Get ROI from measured data
             Roi roi = GetDataBoundsROI(mmMatrix);
-            int mini = (int)(0.02 * (roi.Right - roi.Left));
-            roi.Left   = roi.Left  + mini;
-            roi.Right = roi.Right - mini;
+            int sideMargin = (int)(0.02 * (roi.Right - roi.Left));
+            roi.Left   = roi.Left  + sideMargin;
+            roi.Right = roi.Right - sideMargin;
 
 
             for (int rowInd = 0; rowInd < mmMatrix.rows; rowInd++)
