@@ -2839,22 +2839,22 @@ namespace RaltaVik.HandHeld
             if (actualint > 3)
             {
                 // 3-regions. _j = column
-                List<List<List<TreadDepth>>> vvvDepths = new List<List<List<TreadDepth>>>();
-                DivideClusters3Regions(treadDepths, roi, vvvDepths);
+                List<List<List<TreadDepth>>> regionClusters = new List<List<List<TreadDepth>>>();
+                DivideClusters3Regions(treadDepths, roi, regionClusters);
 
                 // Filter Cluster's size
-                List<List<List<TreadDepth>>> vvvvvvvvvvDepths = new List<List<List<TreadDepth>>>();
+                List<List<List<TreadDepth>>> filteredRegionClusters = new List<List<List<TreadDepth>>>();
                 List<int> nDepths = new List<int>();
                 treadDepths.Clear();
                 actualint = 0;
 
-                for (int k = 0; k < vvvDepths.Count; k++)     // for each region
+                for (int k = 0; k < regionClusters.Count; k++)     // for each region
                 {
-                    List<List<TreadDepth>> buffVVvD_ = new List<List<TreadDepth>>();
-                    int dNum = FilterDepthsClusterSize(vvvDepths[k], ref buffVVvD_, 3);
+                    List<List<TreadDepth>> filteredClusters = new List<List<TreadDepth>>();
+                    int dNum = FilterDepthsClusterSize(regionClusters[k], ref filteredClusters, 3);
                     nDepths.Add(dNum);
 
-                    vvvvvvvvvvDepths.Add(buffVVvD_);
+                    filteredRegionClusters.Add(filteredClusters);
                     actualint += nDepths[k];
                 }
 
@@ -2865,15 +2865,15 @@ namespace RaltaVik.HandHeld
 
 
                     List<int> tempRow1 = new List<int>(), tempCol1 = new List<int>();
-                    for (int i = 0; i < vvvvvvvvvvDepths.Count; i++)
+                    for (int i = 0; i < filteredRegionClusters.Count; i++)
                     {
-                        int tempRow1N = vvvvvvvvvvDepths[i].Count;//row size of a cluster of vvvvvvvvvDepths
+                        int tempRow1N = filteredRegionClusters[i].Count;//row size of a cluster of filteredRegionClusters
                         if (tempRow1N > 2)
                         {
                             int min = 0;
                             for (int j = 1; j < tempRow1N; j++)
                             {
-                                if (vvvvvvvvvvDepths[i][j].Count < vvvvvvvvvvDepths[i][min].Count) { min = j; }
+                                if (filteredRegionClusters[i][j].Count < filteredRegionClusters[i][min].Count) { min = j; }
                             }
                             tempRow1.Add(i);
                             tempCol1.Add(min);
@@ -2889,7 +2889,7 @@ namespace RaltaVik.HandHeld
                         {
                             tr0 = tempRow1[j];
                             tc0 = tempCol1[j];
-                            int tR = vvvvvvvvvvDepths[tr0][tc0].Count;    //rows of the element (tr0,tc0)
+                            int tR = filteredRegionClusters[tr0][tc0].Count;    //rows of the element (tr0,tc0)
                             if (tR < minValue)
                             {
                                 minIndex = j;
@@ -2900,14 +2900,14 @@ namespace RaltaVik.HandHeld
                         tc0 = tempCol1[minIndex];
                         tempRow1.RemoveAt(minIndex);
                         tempCol1.RemoveAt(minIndex);
-                        vvvvvvvvvvDepths[tr0].RemoveAt(tc0);
+                        filteredRegionClusters[tr0].RemoveAt(tc0);
                     }
                 }
-                for (int i = 0; i < vvvvvvvvvvDepths.Count; i++)
+                for (int i = 0; i < filteredRegionClusters.Count; i++)
                 {
-                    for (int j = 0; j < vvvvvvvvvvDepths[i].Count; j++)
+                    for (int j = 0; j < filteredRegionClusters[i].Count; j++)
                     {
-                        treadDepths.Add(vvvvvvvvvvDepths[i][j]);
+                        treadDepths.Add(filteredRegionClusters[i][j]);
                     }
                 }
 
