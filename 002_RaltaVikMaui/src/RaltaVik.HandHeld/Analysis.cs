@@ -2835,8 +2835,8 @@ namespace RaltaVik.HandHeld
             int neighbourhoodY = GetNeighbourHoodY(roi.height);
             double neighbourhoodDepth = 2.0;
 
-            int actualint = ClusterTreadDepths(allDepthsIn, neighbourhoodX, neighbourhoodY, neighbourhoodDepth, treadDepths);
-            if (actualint > 3)
+            int nGroups = ClusterTreadDepths(allDepthsIn, neighbourhoodX, neighbourhoodY, neighbourhoodDepth, treadDepths);
+            if (nGroups > 3)
             {
                 // 3-regions. _j = column
                 List<List<List<TreadDepth>>> regionClusters = new List<List<List<TreadDepth>>>();
@@ -2846,7 +2846,7 @@ namespace RaltaVik.HandHeld
                 List<List<List<TreadDepth>>> filteredRegionClusters = new List<List<List<TreadDepth>>>();
                 List<int> nDepths = new List<int>();
                 treadDepths.Clear();
-                actualint = 0;
+                nGroups = 0;
 
                 for (int k = 0; k < regionClusters.Count; k++)     // for each region
                 {
@@ -2855,13 +2855,13 @@ namespace RaltaVik.HandHeld
                     nDepths.Add(dNum);
 
                     filteredRegionClusters.Add(filteredClusters);
-                    actualint += nDepths[k];
+                    nGroups += nDepths[k];
                 }
 
-                if (actualint > 6)
+                if (nGroups > 6)
                 {
                     //sum of each amount of groups
-                    int diff = actualint - 6;
+                    int diff = nGroups - 6;
 
 
                     List<int> tempRow1 = new List<int>(), tempCol1 = new List<int>();
