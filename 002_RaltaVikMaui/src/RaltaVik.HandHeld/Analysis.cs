@@ -2851,8 +2851,7 @@ namespace RaltaVik.HandHeld
                 for (int k = 0; k < regionClusters.Count; k++)     // for each region
                 {
                     List<List<TreadDepth>> filteredClusters = new List<List<TreadDepth>>();
-                    int dNum = FilterDepthsClusterSize(regionClusters[k], ref filteredClusters, 3);
-                    nDepths.Add(dNum);
+                    nDepths.Add(FilterDepthsClusterSize(regionClusters[k], ref filteredClusters, 3));
 
                     filteredRegionClusters.Add(filteredClusters);
                     nGroups += nDepths[k];
