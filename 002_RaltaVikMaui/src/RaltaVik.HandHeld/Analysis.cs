@@ -3034,7 +3034,7 @@ namespace RaltaVik.HandHeld
             double dLowDev_C = 0.0;
             int nLow_C = 0;
             int iHigh = 0;
-            int IDXXX = 0;
+            int selectedIdx = 0;
             int nRegionVector = 0;
             float Ypower = 0.0f;
             float searchRange = 30.0f;
@@ -3190,11 +3190,11 @@ namespace RaltaVik.HandHeld
                 if (flag1 && (fTriplet >= 1.5 * Ypower))
                 {
                     searchRange = (float)Math.Abs(targetDepth - i_dep9b.depth);
-                    IDXXX = regionIdx;
+                    selectedIdx = regionIdx;
                 }
                 regionIdx++;
             }
-            return region[IDXXX];
+            return region[selectedIdx];
         }
         private int SkelHistROIs(List<int> roiStart, List<int>roiEnd, Matrix<byte> skelMatrix, AnalysisSettings analysisSettings)
         {
