@@ -3060,12 +3060,12 @@ namespace RaltaVik.HandHeld
                 }
             }
 
-            foreach(TreadDepth i_dep in region)
+            foreach(TreadDepth treadDepth in region)
             {
                 for (int j = 0; j < 599; j++)
                 {
                     //If tread depth is equal to binned number of tread depths
-                    if ((i_dep.depth < (histogram[j] + 0.025)) && (i_dep.depth > (histogram[j] - 0.025)))
+                    if ((treadDepth.depth < (histogram[j] + 0.025)) && (treadDepth.depth > (histogram[j] - 0.025)))
                     {
                         // records this tread depth in the histogram values as a single instance of a tread depth
                         histogramValues[j] = histogramValues[j] + 1.0;
@@ -3134,28 +3134,28 @@ namespace RaltaVik.HandHeld
             if (nRight == 599 || histogramValues[nRight] == 0) { while (histogramValues[nRight] == 0 && nRight > 0) { nRight--; } }
             width[0] = histogram[nLeft];
             width[1] = histogram[nRight];
-            foreach (TreadDepth i_dep_ in region)
+            foreach (TreadDepth treadDepth in region)
             {
-                dTheoDepthRM_f = dTheoDepthRM_f + i_dep_.depth;
-                if (i_dep_.depth >= width[0] && i_dep_.depth <= width[1])
+                dTheoDepthRM_f = dTheoDepthRM_f + treadDepth.depth;
+                if (treadDepth.depth >= width[0] && treadDepth.depth <= width[1])
                 {
-                    dMeanDepth_C = dMeanDepth_C + i_dep_.depth;
+                    dMeanDepth_C = dMeanDepth_C + treadDepth.depth;
                     iHigh = iHigh + 1;
                 }
             }
             dMeanDepth_C = dMeanDepth_C / iHigh;
             dTheoDepthRM_f = dTheoDepthRM_f / totalpoints;
-            foreach (TreadDepth i_dep_ in region)
+            foreach (TreadDepth treadDepth in region)
             {
-                if (i_dep_.depth >= width[0] && i_dep_.depth <= width[1] && i_dep_.depth < dMeanDepth_C)
+                if (treadDepth.depth >= width[0] && treadDepth.depth <= width[1] && treadDepth.depth < dMeanDepth_C)
                 {
                     nLow_C = nLow_C + 1;
-                    dLowDev_C = dLowDev_C + Math.Abs(dMeanDepth_C - i_dep_.depth);
+                    dLowDev_C = dLowDev_C + Math.Abs(dMeanDepth_C - treadDepth.depth);
                 }
-                if (i_dep_.depth < dTheoDepthRM_f)
+                if (treadDepth.depth < dTheoDepthRM_f)
                 {
                     nLowRM_f = nLowRM_f + 1;
-                    dLowDevRM_f = dLowDevRM_f + Math.Abs(dTheoDepthRM_f - i_dep_.depth);
+                    dLowDevRM_f = dLowDevRM_f + Math.Abs(dTheoDepthRM_f - treadDepth.depth);
                 }
             }
             dLowDevRM_f = dLowDevRM_f / nLowRM_f;
@@ -3175,10 +3175,10 @@ namespace RaltaVik.HandHeld
             // pick the point closest to the lower of the two estimates that lies in a well populated part of the histogram
             double targetDepth = (dMeanDepth_C - dLowDev_C < dTheoDepthRM_f - dLowDevRM_f) ? dMeanDepth_C - dLowDev_C : dTheoDepthRM_f - dLowDevRM_f;
             int regionIdx = 0;
-            foreach (TreadDepth i_dep9b in region)
+            foreach (TreadDepth treadDepth in region)
             {
-                int Op_Holder = Convert.ToInt32(i_dep9b.depth * 20.0);
-                bool flag1 = Math.Abs(targetDepth - i_dep9b.depth) < searchRange;
+                int Op_Holder = Convert.ToInt32(treadDepth.depth * 20.0);
+                bool flag1 = Math.Abs(targetDepth - treadDepth.depth) < searchRange;
                 double fTriplet = 0.0;
                 for (int i = -1; i < 2; i++)
                 {
@@ -3189,7 +3189,7 @@ namespace RaltaVik.HandHeld
                 }
                 if (flag1 && (fTriplet >= 1.5 * Ypower))
                 {
-                    searchRange = (float)Math.Abs(targetDepth - i_dep9b.depth);
+                    searchRange = (float)Math.Abs(targetDepth - treadDepth.depth);
                     selectedIdx = regionIdx;
                 }
                 regionIdx++;
