@@ -3177,17 +3177,17 @@ namespace RaltaVik.HandHeld
             int regionIdx = 0;
             foreach (TreadDepth treadDepth in region)
             {
-                int Op_Holder = Convert.ToInt32(treadDepth.depth * 20.0);
-                bool flag1 = Math.Abs(targetDepth - treadDepth.depth) < searchRange;
-                double fTriplet = 0.0;
+                int binIdx = Convert.ToInt32(treadDepth.depth * 20.0);
+                bool isWithinRange = Math.Abs(targetDepth - treadDepth.depth) < searchRange;
+                double binTripletCount = 0.0;
                 for (int i = -1; i < 2; i++)
                 {
-                    if (Op_Holder + i >= 0 && Op_Holder + i < histogramValues.Length)
+                    if (binIdx + i >= 0 && binIdx + i < histogramValues.Length)
                     {
-                        fTriplet = fTriplet + histogramValues[Op_Holder + i];
+                        binTripletCount = binTripletCount + histogramValues[binIdx + i];
                     }
                 }
-                if (flag1 && (fTriplet >= 1.5 * Ypower))
+                if (isWithinRange && (binTripletCount >= 1.5 * Ypower))
                 {
                     searchRange = (float)Math.Abs(targetDepth - treadDepth.depth);
                     selectedIdx = regionIdx;
