@@ -3035,8 +3035,8 @@ namespace RaltaVik.HandHeld
             int nLow_C = 0;
             int iHigh = 0;
             int selectedIdx = 0;
-            int nRegionVector = 0;
-            float Ypower = 0.0f;
+            int nNonEmptyBins = 0;
+            float meanBinCount = 0.0f;
             float searchRange = 30.0f;
 
             //total bins = 600, from 0-29.95mm with step of 0.05mm
@@ -3166,11 +3166,11 @@ namespace RaltaVik.HandHeld
             {
                 if (histogramValues[i] != 0)
                 {
-                    nRegionVector++;
-                    Ypower = Ypower + (float)histogramValues[i];
+                    nNonEmptyBins++;
+                    meanBinCount = meanBinCount + (float)histogramValues[i];
                 }
             }
-            Ypower = Ypower / nRegionVector;
+            meanBinCount = meanBinCount / nNonEmptyBins;
 
             // pick the point closest to the lower of the two estimates that lies in a well populated part of the histogram
             double targetDepth = (dMeanDepth_C - dLowDev_C < dTheoDepthRM_f - dLowDevRM_f) ? dMeanDepth_C - dLowDev_C : dTheoDepthRM_f - dLowDevRM_f;
@@ -3187,7 +3187,7 @@ namespace RaltaVik.HandHeld
                         binTripletCount = binTripletCount + histogramValues[binIdx + i];
                     }
                 }
-                if (isWithinRange && (binTripletCount >= 1.5 * Ypower))
+                if (isWithinRange && (binTripletCount >= 1.5 * meanBinCount))
                 {
                     searchRange = (float)Math.Abs(targetDepth - treadDepth.depth);
                     selectedIdx = regionIdx;
