@@ -3021,8 +3021,8 @@ namespace RaltaVik.HandHeld
         private TreadDepth RegionHistogram(List<TreadDepth> region, double percentageRequired)
         {
             double[] width = new double[2];
-            float nFilledBins = 0.0f;
-            float reqPower = 0.0f;
+            float nPointsInRange = 0.0f;
+            float requiredPoints = 0.0f;
             int nLeft = 0, nRight = 0, nMaxIdx = 0;
             double totalpoints = 0;
             int nMax = 0;
@@ -3085,26 +3085,26 @@ namespace RaltaVik.HandHeld
                 }
             }
 
-            nFilledBins = (float)histogramValues[nMaxIdx];
+            nPointsInRange = (float)histogramValues[nMaxIdx];
 
             // grow the range around the fullest bin until the required share of all points is covered
-            reqPower = (float)percentageRequired * (float)totalpoints;
+            requiredPoints = (float)percentageRequired * (float)totalpoints;
 
             if (nMaxIdx > 1 && nMaxIdx < 599)
             {
                 nLeft = nMaxIdx - 1;
                 nRight = nMaxIdx + 1;
             }
-            while (nFilledBins < reqPower)
+            while (nPointsInRange < requiredPoints)
             {
                 if (histogramValues[nLeft] > histogramValues[nRight] && histogramValues[nLeft] > 0 && nLeft != 0 && nRight != 599)
                 {
-                    nFilledBins = nFilledBins + (float)histogramValues[nLeft];
+                    nPointsInRange = nPointsInRange + (float)histogramValues[nLeft];
                     nLeft--;
                 }
                 else if (histogramValues[nLeft] <= histogramValues[nRight] && histogramValues[nRight] > 0 && nRight != 599 && nLeft != 0)
                 {
-                    nFilledBins = nFilledBins + (float)histogramValues[nRight];
+                    nPointsInRange = nPointsInRange + (float)histogramValues[nRight];
                     nRight++;
                 }
                 else if (histogramValues[nLeft] == 0 && histogramValues[nRight] == 0)
@@ -3115,12 +3115,12 @@ namespace RaltaVik.HandHeld
                 }
                 else if (nLeft == 0 && nRight < 599)
                 {
-                    nFilledBins = nFilledBins + (float)histogramValues[nRight];
+                    nPointsInRange = nPointsInRange + (float)histogramValues[nRight];
                     nRight++;
                 }
                 else if (nRight == 599 && nLeft > 0)
                 {
-                    nFilledBins = nFilledBins + (float)histogramValues[nLeft];
+                    nPointsInRange = nPointsInRange + (float)histogramValues[nLeft];
                     nLeft--;
                 }
                 else if (nRight == 599 && nLeft == 0)
