@@ -3020,7 +3020,7 @@ namespace RaltaVik.HandHeld
         }
         private TreadDepth RegionHistogram(List<TreadDepth> region, double percentageRequired)
         {
-            double[] width = new double[2];
+            double[] depthRange = new double[2];
             float nPointsInRange = 0.0f;
             float requiredPoints = 0.0f;
             int nLeft = 0, nRight = 0, nMaxIdx = 0;
@@ -3132,12 +3132,12 @@ namespace RaltaVik.HandHeld
             // move the range limits inwards onto filled bins
             if (nLeft == 0 || histogramValues[nLeft] == 0) { while (histogramValues[nLeft] == 0 && nLeft < histogramValues.Count() - 1) { nLeft++; } }
             if (nRight == 599 || histogramValues[nRight] == 0) { while (histogramValues[nRight] == 0 && nRight > 0) { nRight--; } }
-            width[0] = histogram[nLeft];
-            width[1] = histogram[nRight];
+            depthRange[0] = histogram[nLeft];
+            depthRange[1] = histogram[nRight];
             foreach (TreadDepth treadDepth in region)
             {
                 dTheoDepthRM_f = dTheoDepthRM_f + treadDepth.depth;
-                if (treadDepth.depth >= width[0] && treadDepth.depth <= width[1])
+                if (treadDepth.depth >= depthRange[0] && treadDepth.depth <= depthRange[1])
                 {
                     dMeanDepth_C = dMeanDepth_C + treadDepth.depth;
                     iHigh = iHigh + 1;
@@ -3147,7 +3147,7 @@ namespace RaltaVik.HandHeld
             dTheoDepthRM_f = dTheoDepthRM_f / totalpoints;
             foreach (TreadDepth treadDepth in region)
             {
-                if (treadDepth.depth >= width[0] && treadDepth.depth <= width[1] && treadDepth.depth < dMeanDepth_C)
+                if (treadDepth.depth >= depthRange[0] && treadDepth.depth <= depthRange[1] && treadDepth.depth < dMeanDepth_C)
                 {
                     nLow_C = nLow_C + 1;
                     dLowDev_C = dLowDev_C + Math.Abs(dMeanDepth_C - treadDepth.depth);
