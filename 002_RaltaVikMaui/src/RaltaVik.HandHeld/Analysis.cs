@@ -3374,7 +3374,7 @@ namespace RaltaVik.HandHeld
                 // Re-ordered. Start to find investigate
                 int neighbourX = GetNeighbourHoodX(roi.height) * 2;
                 int nY = GetNeighbourHoodY(roi.height);
-                int depDepth = 1;
+                int maxDepthDiff = 1;
 
                 // Containers (two) of row number to be filtered
                 List<int> containerLeftRow = new List<int>();
@@ -3385,7 +3385,7 @@ namespace RaltaVik.HandHeld
                     Point<int> pt1 = new Point<int>(regionDepths[i].x, regionDepths[i].y);
                     Point<int> pt2 = new Point<int>(regionDepths[i + 1].x, regionDepths[i + 1].y);
 
-                    if (Math.Abs(pt1.X - pt2.X) < neighbourX && Math.Abs(regionDepths[i].depth - regionDepths[i + 1].depth) < depDepth && CheckBinConnection(pt1, pt2, binMatrix))
+                    if (Math.Abs(pt1.X - pt2.X) < neighbourX && Math.Abs(regionDepths[i].depth - regionDepths[i + 1].depth) < maxDepthDiff && CheckBinConnection(pt1, pt2, binMatrix))
                     {
 
                         if (regionDepths[i].depth > regionDepths[i + 1].depth)
