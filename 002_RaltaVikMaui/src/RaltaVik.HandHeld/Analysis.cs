@@ -3358,17 +3358,17 @@ namespace RaltaVik.HandHeld
                 }
 
                 // Re-arranged regionDepths
-                List<List<TreadDepth>> tEach2DTreadDepths = new List<List<TreadDepth>>();
-                List<TreadDepth> tdTemp = new List<TreadDepth>();
+                List<List<TreadDepth>> sortedTreadDepths = new List<List<TreadDepth>>();
+                List<TreadDepth> sortedRegionDepths = new List<TreadDepth>();
 
                 for (int i = 0; i < nTRegDepths; i++)
                 {
-                    tEach2DTreadDepths.Add(allTreadDepths[rearrangedX[i]]);
-                    tdTemp.Add(regionDepths[rearrangedX[i]]);
+                    sortedTreadDepths.Add(allTreadDepths[rearrangedX[i]]);
+                    sortedRegionDepths.Add(regionDepths[rearrangedX[i]]);
                 }
 
-                allTreadDepths = tEach2DTreadDepths;
-                regionDepths = tdTemp;
+                allTreadDepths = sortedTreadDepths;
+                regionDepths = sortedRegionDepths;
 
 
                 // Re-ordered. Start to find investigate
