@@ -3377,8 +3377,8 @@ namespace RaltaVik.HandHeld
                 int maxDepthDiff = 1;
 
                 // Containers (two) of row number to be filtered
-                List<int> containerLeftRow = new List<int>();
-                List<int> containerRightRow = new List<int>();
+                List<int> removedRows = new List<int>();
+                List<int> keptRows = new List<int>();
 
                 for (int i = 0; i < regionDepths.Count - 1; i++)
                 {
@@ -3390,29 +3390,29 @@ namespace RaltaVik.HandHeld
 
                         if (regionDepths[i].depth > regionDepths[i + 1].depth)
                         {
-                            containerLeftRow.Add(i + 1);
-                            containerRightRow.Add(i);
+                            removedRows.Add(i + 1);
+                            keptRows.Add(i);
                         }
                         else
                         {
-                            containerLeftRow.Add(i);
-                            containerRightRow.Add(i + 1);
+                            removedRows.Add(i);
+                            keptRows.Add(i + 1);
                         }
                     }
                 }
 
                 // Remove the items
                 int offset = 0;
-                for (int iContainer = 0; iContainer < containerLeftRow.Count; iContainer++)
+                for (int iContainer = 0; iContainer < removedRows.Count; iContainer++)
                 {
-                    int iThis = containerLeftRow[iContainer] - offset;
-                    int iPrevious = containerRightRow[iContainer] - offset;
+                    int iRemoved = removedRows[iContainer] - offset;
+                    int iKept = keptRows[iContainer] - offset;
 
-                    if (iThis < regionDepths.Count && iPrevious < regionDepths.Count)
+                    if (iRemoved < regionDepths.Count && iKept < regionDepths.Count)
                     {
-                        regionDepths.RemoveAt(iThis);
-                        allTreadDepths[iPrevious].AddRange(allTreadDepths[iThis]);
-                        allTreadDepths.RemoveAt(iThis);
+                        regionDepths.RemoveAt(iRemoved);
+                        allTreadDepths[iKept].AddRange(allTreadDepths[iRemoved]);
+                        allTreadDepths.RemoveAt(iRemoved);
                         offset++;
                     }
                 }
