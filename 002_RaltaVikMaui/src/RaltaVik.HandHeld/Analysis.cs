@@ -780,7 +780,7 @@ namespace RaltaVik.HandHeld
         }
         private int CalcRoiCodebooks(List<CodeBookInt> codeBooks, int nzCountBefore, int nzCountAfter, List<int> roiStart, List<int> roiEnd, int[] skelHistogram, Matrix<byte>skelImage, int[] skelHistogramClone, AnalysisSettings analysisSettings)
         {
-            int nDetctedRegions = 0;
+            int nDetectedRegions = 0;
             int detectFlag = 0;
             int roiCount = 0;
 
@@ -813,7 +813,7 @@ namespace RaltaVik.HandHeld
                 int roiEnd_offset = 46;
                 roiStart_offset = (int)XScaleForHH(roiStart_offset);
                 roiEnd_offset = (int)XScaleForHH(roiEnd_offset);
-                nDetctedRegions = codeBooks.Count;
+                nDetectedRegions = codeBooks.Count;
 
                 foreach (CodeBookInt codeBook in codeBooks)
                 {
@@ -830,9 +830,9 @@ namespace RaltaVik.HandHeld
             }
             else if (detectFlag == 2) // forceCutsBool
             {
-                nDetctedRegions = 3;
+                nDetectedRegions = 3;
 
-                for (roiCount = 0; roiCount < nDetctedRegions; roiCount++)
+                for (roiCount = 0; roiCount < nDetectedRegions; roiCount++)
                 {
                     roiStart.Add(0);
                     roiEnd.Add(0);
