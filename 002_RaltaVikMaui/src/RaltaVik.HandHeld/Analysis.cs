@@ -1810,8 +1810,7 @@ namespace RaltaVik.HandHeld
                         int tempY = Math.Abs(testDepth.y - currDepth.y);
                         double tempDepth = Math.Abs(testDepth.depth - currDepth.depth);
                         //Depth differences within corner points and groove regions
-                        int xNeigh = neighX;
-                        if (tempX < xNeigh && tempY < neighY && tempDepth < offsetDepth)
+                        if (tempX < neighX && tempY < neighY && tempDepth < offsetDepth)
                         {
                             isCluster = true;
                             depthClusterId[tdIdx] = depthClusterId[cdIdx];
