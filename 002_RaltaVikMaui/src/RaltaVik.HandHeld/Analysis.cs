@@ -2150,8 +2150,7 @@ namespace RaltaVik.HandHeld
         {
             int arrayIndex = array.Length / 2;
             double[] newArr = Sort_double(array, true);
-            double res = newArr[arrayIndex];
-            return res;
+            return newArr[arrayIndex];
         }
         private double[] Sort_double(double[] inputArray, bool bSortOrderAscending)
         {
