@@ -91,8 +91,8 @@ namespace RaltaVik.HandHeld
             using (var bw = new BinaryWriter(File.Open(filename, FileMode.Create)))
             {
                 uint word;
-                int points0;
-                double points1;
+                int zeroInt;
+                double zeroDouble;
 
                 // Indicate correct file
                 word = 0xffaaffbb;
@@ -110,8 +110,8 @@ namespace RaltaVik.HandHeld
                 }
 
                 // Write all depths and widths
-                points0 = 0;
-                points1 = 0;
+                zeroInt = 0;
+                zeroDouble = 0;
                 for (int i = 0; i < 6; ++i)
                 {
                     for (int j = 0; j < 100; ++j)
@@ -125,10 +125,10 @@ namespace RaltaVik.HandHeld
                         }
                         else
                         {
-                            bw.Write(points0);
-                            bw.Write(points0);
-                            bw.Write(points1);
-                            bw.Write(points1);
+                            bw.Write(zeroInt);
+                            bw.Write(zeroInt);
+                            bw.Write(zeroDouble);
+                            bw.Write(zeroDouble);
                         }
                     }
                 }
