@@ -81,8 +81,8 @@ namespace RaltaVik.HandHeld
                 }
 
                 int shoulderDiscard = (int)(binMatrix.cols * analysisSettings.roi.shoulderDiscard);
-                Rectangle<int> rghnRoi = new Rectangle<int>(shoulderDiscard, 0, binMatrix.cols - 2 * shoulderDiscard, binMatrix.rows);
-                VerifyAgainstRoi(allTreadDepths, regionDepths, rghnRoi);
+                Rectangle<int> treadRoi = new Rectangle<int>(shoulderDiscard, 0, binMatrix.cols - 2 * shoulderDiscard, binMatrix.rows);
+                VerifyAgainstRoi(allTreadDepths, regionDepths, treadRoi);
             }
             else
             {
@@ -368,7 +368,7 @@ namespace RaltaVik.HandHeld
         {
             int W = 3;
             int WINDOW_SIZE = (int)XScaleForHH(180);
-            double yshift = (double)analysisSettings.binImage.yShift;
+            double yshift = analysisSettings.binImage.yShift;
 
             ThresholdTR_Avg(binMatrix, mmMatrix, roiStartRow, roiEndRow, W, WINDOW_SIZE, yshift, analysisSettings);
         }
@@ -780,7 +780,7 @@ namespace RaltaVik.HandHeld
         }
         private int CalcRoiCodebooks(List<CodeBookInt> codeBooks, int nzCountBefore, int nzCountAfter, List<int> roiStart, List<int> roiEnd, int[] skelHistogram, Matrix<byte>skelImage, int[] skelHistogramClone, AnalysisSettings analysisSettings)
         {
-            int nDetctedRegions = 0;
+            int nDetectedRegions = 0;
             int detectFlag = 0;
             int roiCount = 0;
 
@@ -813,7 +813,7 @@ namespace RaltaVik.HandHeld
                 int roiEnd_offset = 46;
                 roiStart_offset = (int)XScaleForHH(roiStart_offset);
                 roiEnd_offset = (int)XScaleForHH(roiEnd_offset);
-                nDetctedRegions = codeBooks.Count;
+                nDetectedRegions = codeBooks.Count;
 
                 foreach (CodeBookInt codeBook in codeBooks)
                 {
@@ -830,9 +830,9 @@ namespace RaltaVik.HandHeld
             }
             else if (detectFlag == 2) // forceCutsBool
             {
-                nDetctedRegions = 3;
+                nDetectedRegions = 3;
 
-                for (roiCount = 0; roiCount < nDetctedRegions; roiCount++)
+                for (roiCount = 0; roiCount < nDetectedRegions; roiCount++)
                 {
                     roiStart.Add(0);
                     roiEnd.Add(0);
@@ -1045,32 +1045,32 @@ namespace RaltaVik.HandHeld
             int numPtsToCalcMean = (int)XScaleForHH(analysisSettings.miscCalcs.numPtsToCalcMean);
 
             int serialCountRegion = roiStart.Length;
-            List<List<PointAndDepth>> porintsAndDepths = new List<List<PointAndDepth>>();
+            List<List<PointAndDepth>> pointsAndDepths = new List<List<PointAndDepth>>();
 
             for (int i = 0; i < serialCountRegion; i++)
             {
-                bool secFoundFlag = false;
+                bool edgeFound = false;
 
                 int iCount = 0;
                 int tyreCount = 0;
 
-                lock (porintsAndDepths)
+                lock (pointsAndDepths)
                 {
-                    porintsAndDepths.Add(new List<PointAndDepth>());
+                    pointsAndDepths.Add(new List<PointAndDepth>());
                 }
                 for (int j = Roi.y; j < Roi.height + Roi.y; j++)
                 {
                     for (int k = roiStart[i]; k < roiEnd[i]; k++)
                     {
-                        List<PointAndDepth> vecSecHandleIdx1 = new List<PointAndDepth>();
+                        List<PointAndDepth> groovePoints = new List<PointAndDepth>();
                         for (int p = 0; p < 200; p++)
                         {
-                            vecSecHandleIdx1.Add(new PointAndDepth());
+                            groovePoints.Add(new PointAndDepth());
                         }
-                        List<PointAndDepth> vecSecHandleIdx2 = new List<PointAndDepth>();
+                        List<PointAndDepth> surfacePoints = new List<PointAndDepth>();
                         for (int p = 0; p < 400; p++)
                         {
-                            vecSecHandleIdx2.Add(new PointAndDepth());
+                            surfacePoints.Add(new PointAndDepth());
                         }
                         if (skelMatrix.data[j][k] == SV_PROC_BIN_VAL)
                         {
@@ -1083,19 +1083,19 @@ namespace RaltaVik.HandHeld
                             int grooveLeftAwayIdx = -1;
                             int grooveRightAwayIdx = -1;
                             //for group left or right serach
-                            for (int i_must_point = 1; i_must_point >= -1; i_must_point -= 2)
+                            for (int searchDir = 1; searchDir >= -1; searchDir -= 2)
                             {
-                                secFoundFlag = false;
+                                edgeFound = false;
                                 iCount = 0;
                                 kUsed = k;
-                                while (!secFoundFlag && iCount <= maxGrooveScan && kUsed > Roi.x + 1 && kUsed < Roi.width + Roi.x - 1)
+                                while (!edgeFound && iCount <= maxGrooveScan && kUsed > Roi.x + 1 && kUsed < Roi.width + Roi.x - 1)
                                 {
                                     iCount++;
-                                    kUsed -= i_must_point;
+                                    kUsed -= searchDir;
                                     if (binMatrix.data[j][kUsed] == 0)
                                     {
-                                        secFoundFlag = true;
-                                        if (i_must_point == 1)
+                                        edgeFound = true;
+                                        if (searchDir == 1)
                                         {
                                             grooveLeftIdx = kUsed + 1;
                                         }
@@ -1104,13 +1104,13 @@ namespace RaltaVik.HandHeld
                                             grooveRightIdx = kUsed - 1;
                                         }
                                         tyreCount = 0;
-                                        while (secFoundFlag && tyreCount <= maxTyreScan && kUsed > Roi.x + 1 && kUsed < Roi.x + Roi.width - 1)
+                                        while (edgeFound && tyreCount <= maxTyreScan && kUsed > Roi.x + 1 && kUsed < Roi.x + Roi.width - 1)
                                         {
                                             tyreCount++;
-                                            kUsed = kUsed - i_must_point;
+                                            kUsed = kUsed - searchDir;
                                             if (binMatrix.data[j][kUsed] == 1 || tyreCount == maxTyreScan || kUsed == Roi.x + 1 || kUsed == Roi.width + Roi.x - 1)
                                             {
-                                                if (i_must_point == 1)
+                                                if (searchDir == 1)
                                                 {
                                                     grooveLeftAwayIdx = kUsed + 1;
                                                     break;
@@ -1138,12 +1138,12 @@ namespace RaltaVik.HandHeld
                                 // tyre surface left of the groove
                                 for (int i1 = grooveLeftAwayIdx; i1 < grooveLeftIdx && kCount < 399; i1++)
                                 {
-                                    vecSecHandleIdx2[kCount].x = i1;
-                                    vecSecHandleIdx2[kCount].y = j;
+                                    surfacePoints[kCount].x = i1;
+                                    surfacePoints[kCount].y = j;
                                     midValue = mmMatrix.data[j][i1];
                                     if (midValue != 0.0)
                                     {
-                                        vecSecHandleIdx2[kCount].depth = (float)midValue;
+                                        surfacePoints[kCount].depth = (float)midValue;
                                         kCount++;
                                         kCount1++;
                                     }
@@ -1151,12 +1151,12 @@ namespace RaltaVik.HandHeld
                                 // tyre surface right of the groove
                                 for (int i1 = grooveRightIdx + 1; i1 <= grooveRightAwayIdx && kCount < 399; i1++)
                                 {
-                                    vecSecHandleIdx2[kCount].x = i1;
-                                    vecSecHandleIdx2[kCount].y = j;
+                                    surfacePoints[kCount].x = i1;
+                                    surfacePoints[kCount].y = j;
                                     midValue = mmMatrix.data[j][i1];
                                     if (midValue != 0.0)
                                     {
-                                        vecSecHandleIdx2[kCount].depth = (float)midValue;
+                                        surfacePoints[kCount].depth = (float)midValue;
                                         kCount++;
                                         kCount2++;
                                     }
@@ -1165,12 +1165,12 @@ namespace RaltaVik.HandHeld
                                 grooveCount = 0;
                                 for (int i1 = grooveLeftIdx; i1 <= grooveRightIdx && grooveCount < 199; i1++)
                                 {
-                                    vecSecHandleIdx1[grooveCount].x = i1;
-                                    vecSecHandleIdx1[grooveCount].y = j;
+                                    groovePoints[grooveCount].x = i1;
+                                    groovePoints[grooveCount].y = j;
                                     midValue = mmMatrix.data[j][i1];
                                     if (midValue != 0.0)
                                     {
-                                        vecSecHandleIdx1[grooveCount].depth = (float)midValue;
+                                        groovePoints[grooveCount].depth = (float)midValue;
                                         grooveCount++;
                                     }
                                 }
@@ -1182,13 +1182,13 @@ namespace RaltaVik.HandHeld
                             double[] TestRight = new double[90];
                             for (int i1 = 0; i1 < kCount1 - moveAwayDistance; i1++)
                             {
-                                TestLeft[i1] = vecSecHandleIdx2[kCount1 - 1 - moveAwayDistance - i1].depth;
-                                TestOne = TestOne + vecSecHandleIdx2[kCount1 - 1 - moveAwayDistance - i1].depth;
+                                TestLeft[i1] = surfacePoints[kCount1 - 1 - moveAwayDistance - i1].depth;
+                                TestOne = TestOne + surfacePoints[kCount1 - 1 - moveAwayDistance - i1].depth;
                             }
                             for (int i1 = 0; i1 < kCount2 - moveAwayDistance; i1++)
                             {
-                                TestRight[i1] = vecSecHandleIdx2[kCount1 + moveAwayDistance + i1].depth;
-                                TestTwo = TestTwo + vecSecHandleIdx2[kCount1 + moveAwayDistance + i1].depth;
+                                TestRight[i1] = surfacePoints[kCount1 + moveAwayDistance + i1].depth;
+                                TestTwo = TestTwo + surfacePoints[kCount1 + moveAwayDistance + i1].depth;
                             }
                             if (kCount1 - moveAwayDistance > 0) { TestOne = TestOne / (kCount1 - moveAwayDistance); }
                             if (kCount2 - moveAwayDistance > 0) { TestTwo = TestTwo / (kCount2 - moveAwayDistance); }
@@ -1205,17 +1205,17 @@ namespace RaltaVik.HandHeld
                                 {
                                     break;
                                 }
-                                if (i1 < kCount1 && TestLeft[0] == vecSecHandleIdx2[i1].depth)
+                                if (i1 < kCount1 && TestLeft[0] == surfacePoints[i1].depth)
                                 {
-                                    if (i1 > 0 && i1 < kCount1 - 1) { TestLeftSum = (vecSecHandleIdx2[i1 - 1].depth + vecSecHandleIdx2[i1].depth + vecSecHandleIdx2[i1 + 1].depth) / 3.0f; }
-                                    else if (i1 == 0) { TestLeftSum = (vecSecHandleIdx2[i1 + 0].depth + vecSecHandleIdx2[i1 + 1].depth + vecSecHandleIdx2[i1 + 2].depth) / 3.0f; }
-                                    else if (i1 == kCount1 - 1 && i1 >= 2) { TestLeftSum = (vecSecHandleIdx2[i1 + 0].depth + vecSecHandleIdx2[i1 - 1].depth + vecSecHandleIdx2[i1 - 2].depth) / 3.0f; }
+                                    if (i1 > 0 && i1 < kCount1 - 1) { TestLeftSum = (surfacePoints[i1 - 1].depth + surfacePoints[i1].depth + surfacePoints[i1 + 1].depth) / 3.0f; }
+                                    else if (i1 == 0) { TestLeftSum = (surfacePoints[i1 + 0].depth + surfacePoints[i1 + 1].depth + surfacePoints[i1 + 2].depth) / 3.0f; }
+                                    else if (i1 == kCount1 - 1 && i1 >= 2) { TestLeftSum = (surfacePoints[i1 + 0].depth + surfacePoints[i1 - 1].depth + surfacePoints[i1 - 2].depth) / 3.0f; }
                                 }
-                                else if (i1 >= kCount1 && TestRight[0] == vecSecHandleIdx2[i1].depth)
+                                else if (i1 >= kCount1 && TestRight[0] == surfacePoints[i1].depth)
                                 {
-                                    if (i1 > kCount1 && i1 < kCount - 1) { TestRightSum = (vecSecHandleIdx2[i1 - 1].depth + vecSecHandleIdx2[i1 + 0].depth + vecSecHandleIdx2[i1 + 1].depth) / 3.0f; }
-                                    else if (i1 == kCount1) { TestRightSum = (vecSecHandleIdx2[i1 + 0].depth + vecSecHandleIdx2[i1 + 1].depth + vecSecHandleIdx2[i1 + 2].depth) / 3.0f; }
-                                    else if (i1 == kCount - 1 && i1 >= 2) { TestRightSum = (vecSecHandleIdx2[i1 + 0].depth + vecSecHandleIdx2[i1 - 1].depth + vecSecHandleIdx2[i1 - 2].depth) / 3.0f; }
+                                    if (i1 > kCount1 && i1 < kCount - 1) { TestRightSum = (surfacePoints[i1 - 1].depth + surfacePoints[i1 + 0].depth + surfacePoints[i1 + 1].depth) / 3.0f; }
+                                    else if (i1 == kCount1) { TestRightSum = (surfacePoints[i1 + 0].depth + surfacePoints[i1 + 1].depth + surfacePoints[i1 + 2].depth) / 3.0f; }
+                                    else if (i1 == kCount - 1 && i1 >= 2) { TestRightSum = (surfacePoints[i1 + 0].depth + surfacePoints[i1 - 1].depth + surfacePoints[i1 - 2].depth) / 3.0f; }
                                 }
                             }
                             TestMHValue = (TestLeftSum + TestRightSum) / 2.0;
@@ -1227,20 +1227,20 @@ namespace RaltaVik.HandHeld
                             {
                                 for (int ax = 0; ax < grooveCount; ax++)
                                 {
-                                    if (vecSecHandleIdx1[ax].depth < minElem) { minElem = vecSecHandleIdx1[ax].depth; minElemIdx = ax; }
+                                    if (groovePoints[ax].depth < minElem) { minElem = groovePoints[ax].depth; minElemIdx = ax; }
                                 }
                                 if (minElemIdx < 0 || minElemIdx > grooveCount - 1) { minElem = 0.0; grooveCount = 0; continue; }
                             }
                             if (Math.Abs(TestLeftMean - TestOne) < 4.0 && Math.Abs(TestRightMean - TestTwo) < 4.0 && Math.Abs(TestLeftMean - TestRightMean) < 5.0
                                 && grooveCount >= grooveMinWidth && grooveCount < grooveMaxWidth && grooveCount > minValidWidthRatio * (grooveRightIdx - grooveLeftIdx) && TestMHValue - minElem < grooveMaxDepth && TestMHValue - minElem >= 0.0 && grooveRightIdx - grooveLeftIdx >= 0)
                             {
-                                porintsAndDepths[i].Add(new PointAndDepth(vecSecHandleIdx1[minElemIdx].x, j, (float)(grooveRightIdx - grooveLeftIdx), (float)(TestMHValue - minElem)));
+                                pointsAndDepths[i].Add(new PointAndDepth(groovePoints[minElemIdx].x, j, (float)(grooveRightIdx - grooveLeftIdx), (float)(TestMHValue - minElem)));
                             }
                         }
                     }
                 }
             }
-            return porintsAndDepths;
+            return pointsAndDepths;
         }
         private List<List<TreadDepth>> PostCalcTreadDepths(List<List<PointAndDepth>> pointsAndDepths)
         {
@@ -1744,7 +1744,7 @@ namespace RaltaVik.HandHeld
         }
         private void CleanSkeletonImage(Matrix<byte>skelMatrix, AnalysisSettings.SkeletonProcessing skelImageSettings)
         {
-            int neighbourhoodX = (int)XScaleForHH( (int)(skelImageSettings.neighbourhoodXClean * 10));
+            int neighbourhoodX = (int)XScaleForHH( (int)(skelImageSettings.neighbourhoodXClean * xResInv));
             int neighbourhoodY = skelImageSettings.neighbourhoodYClean;
 
             for (int r = 0; r < skelMatrix.rows; r++)
@@ -1810,8 +1810,7 @@ namespace RaltaVik.HandHeld
                         int tempY = Math.Abs(testDepth.y - currDepth.y);
                         double tempDepth = Math.Abs(testDepth.depth - currDepth.depth);
                         //Depth differences within corner points and groove regions
-                        int xNeigh = neighX;
-                        if (tempX < xNeigh && tempY < neighY && tempDepth < offsetDepth)
+                        if (tempX < neighX && tempY < neighY && tempDepth < offsetDepth)
                         {
                             isCluster = true;
                             depthClusterId[tdIdx] = depthClusterId[cdIdx];
@@ -1857,24 +1856,24 @@ namespace RaltaVik.HandHeld
                     roiStart.Add(roi.x + roiWidth * roiCount);
                     roiEnd.Add(roiStart[roiCount] + roiWidth);
                 }
-                List<List<int>> tC = new List<List<int>>();
-                for (int rI = 0; rI < 3; rI++)
+                List<List<int>> regionPointCounts = new List<List<int>>();
+                for (int regionIdx = 0; regionIdx < 3; regionIdx++)
                 {
-                    tC.Add( new List<int>());
-                    for (int cI = 0; cI < depthClustersIn.Count; cI++)
+                    regionPointCounts.Add( new List<int>());
+                    for (int clusterIdx = 0; clusterIdx < depthClustersIn.Count; clusterIdx++)
                     {
-                        tC[rI].Add( 0);
+                        regionPointCounts[regionIdx].Add( 0);
                     }
                 }
-                for (int tDI = 0; tDI < depthClustersIn.Count; tDI++)
+                for (int clusterIdx = 0; clusterIdx < depthClustersIn.Count; clusterIdx++)
                 {
-                    for (int rI = 0; rI < depthClustersIn[tDI].Count; rI++)
+                    for (int pointIdx = 0; pointIdx < depthClustersIn[clusterIdx].Count; pointIdx++)
                     {
-                        for (int tC_i = 0; tC_i < 3; tC_i++)
+                        for (int regionIdx = 0; regionIdx < 3; regionIdx++)
                         {
-                            if (depthClustersIn[tDI][rI].x >= roiStart[tC_i] && depthClustersIn[tDI][rI].x <= roiEnd[tC_i])
+                            if (depthClustersIn[clusterIdx][pointIdx].x >= roiStart[regionIdx] && depthClustersIn[clusterIdx][pointIdx].x <= roiEnd[regionIdx])
                             {
-                                tC[tC_i][tDI]++;
+                                regionPointCounts[regionIdx][clusterIdx]++;
                             }
                         }
                     }
@@ -1884,7 +1883,7 @@ namespace RaltaVik.HandHeld
                     int region = 0;
                     for (int i = 1; i < 3; ++i)
                     {
-                        if (tC[i][currClusterIdx] > tC[region][currClusterIdx])
+                        if (regionPointCounts[i][currClusterIdx] > regionPointCounts[region][currClusterIdx])
                         {
                             region = i;
                         }
@@ -2098,20 +2097,20 @@ namespace RaltaVik.HandHeld
                 }
 
                 int cropLen = treadDepths.Count;
-                bool[] censored = new bool[cropLen];
+                bool[] keep = new bool[cropLen];
                 double[] minVal = new double[cropLen];
                 double[,] interpVal = new double[cropLen, cropLen];
                 for (int i = 0; i < cropLen; i++)
                 {
-                    censored[i] = true;
+                    keep[i] = true;
                 }
-                double challengeRatio = analysisSettings.filter.maxDegradationRatio;         // the maximum amount of degradation allowed per unit of distance between regions
+                double degradationRatio = analysisSettings.filter.maxDegradationRatio;         // the maximum amount of degradation allowed per unit of distance between regions
                 for (int i = 0; i < cropLen; i++)
                 {
                     for (int j = 0; j < cropLen; j++)
                     {
                         double dx = Math.Abs(regionCenter[i] - regionCenter[j]);
-                        interpVal[i, j] = regionMedian[i] - (dx * challengeRatio);
+                        interpVal[i, j] = regionMedian[i] - (dx * degradationRatio);
                     }
                 }
                 for (int i = 0; i < cropLen; i++)
@@ -2128,21 +2127,21 @@ namespace RaltaVik.HandHeld
                 {
                     if (regionMedian[i] < minVal[i])
                     {
-                        censored[i] = false;
+                        keep[i] = false;
                     }
                 }
-                int IIII = 0;
-                int JJJJ = 0;
-                while (IIII < cropLen)
+                int regionIdx = 0;
+                int listIdx = 0;
+                while (regionIdx < cropLen)
                 {
-                    if (!censored[IIII])
+                    if (!keep[regionIdx])
                     {
-                        treadDepths[JJJJ].Clear();
-                        treadDepths.RemoveAt(JJJJ);
-                        JJJJ--;
+                        treadDepths[listIdx].Clear();
+                        treadDepths.RemoveAt(listIdx);
+                        listIdx--;
                     }
-                    IIII++;
-                    JJJJ++;
+                    regionIdx++;
+                    listIdx++;
                 }
             }
             return treadDepths;
@@ -2151,8 +2150,7 @@ namespace RaltaVik.HandHeld
         {
             int arrayIndex = array.Length / 2;
             double[] newArr = Sort_double(array, true);
-            double res = newArr[arrayIndex];
-            return res;
+            return newArr[arrayIndex];
         }
         private double[] Sort_double(double[] inputArray, bool bSortOrderAscending)
         {
@@ -2202,14 +2200,14 @@ namespace RaltaVik.HandHeld
             if (vNumData < 3) { isWidthFilter = false; }
             bool[] filterBool = new bool[treadDepths.Count];
             List<List<double>> widths = new List<List<double>>();
-            List<List<bool>> boolBool = new List<List<bool>>();
+            List<List<bool>> widthInRange = new List<List<bool>>();
             if (isWidthFilter)
             {
                 double[] singleMedian = new double[treadDepths.Count];
                 for (int i = 0; i < treadDepths.Count; i++)
                 {
                     widths.Add(new List<double>());
-                    boolBool.Add( new List<bool>());
+                    widthInRange.Add( new List<bool>());
                     if (treadDepths[i].Count != 0)
                     {
                         for (int j = 0; j < treadDepths[i].Count; j++)
@@ -2229,10 +2227,10 @@ namespace RaltaVik.HandHeld
                         {
                             if (widths[i][j] <= maxWidth && widths[i][j] >= minWidth )
                             {
-                                boolBool[i].Add( true);
+                                widthInRange[i].Add( true);
                                 if (!filterBool[i]) { filterBool[i] = true; }
                             }
-                            else { boolBool[i].Add( false); }
+                            else { widthInRange[i].Add( false); }
                         }
                     }
 
@@ -2248,7 +2246,7 @@ namespace RaltaVik.HandHeld
             if (isWidthFilter)
             {
                 int maxSize = 0, minSize = 0;
-                int ivV = -1;
+                int filteredIdx = -1;
                 for (int i = 0; i < treadDepths.Count; i++)
                 {
                     bool isInitialized = false;
@@ -2269,17 +2267,17 @@ namespace RaltaVik.HandHeld
                         {
                             if (widths[i][j] < minSize || widths[i][j] > maxSize)
                             {
-                                boolBool[i][j] = false;
+                                widthInRange[i][j] = false;
                             }
-                            if (boolBool[i][j])
+                            if (widthInRange[i][j])
                             {
                                 if (!isInitialized)
                                 {
                                     vecVecFilteredDepths.Add( new List<TreadDepth>());
-                                    ++ivV;
+                                    ++filteredIdx;
                                     isInitialized = true;
                                 }
-                                vecVecFilteredDepths[ivV].Add( treadDepths[i][j]);
+                                vecVecFilteredDepths[filteredIdx].Add( treadDepths[i][j]);
                             }
                         }
                     }
@@ -2529,14 +2527,14 @@ namespace RaltaVik.HandHeld
                 }
                 else if (allTreadDepths[i].Count > xResInv)
                 {
-                    int threeRow = allTreadDepths[i].Count / 3;
+                    int thirdOfPoints = allTreadDepths[i].Count / 3;
                     List<TreadDepth> vDepths = new List<TreadDepth>();
                     foreach (TreadDepth j in allTreadDepths[i])
                     {
                         vDepths.Add(j);
                     }
                     vDepths = vDepths.OrderBy(x => x.depth).ToList();
-                    while (vDepths.Count > threeRow && vDepths[vDepths.Count - 1].depth - vDepths[0].depth > 1.5)
+                    while (vDepths.Count > thirdOfPoints && vDepths[vDepths.Count - 1].depth - vDepths[0].depth > 1.5)
                     {
                         vDepths.RemoveAt(0);
                     }
@@ -2670,9 +2668,9 @@ namespace RaltaVik.HandHeld
         {
             // Get ROI from measured data
             Roi roi = GetDataBoundsROI(mmMatrix);
-            int mini = (int)(0.02 * (roi.Right - roi.Left));
-            roi.Left   = roi.Left  + mini;
-            roi.Right = roi.Right - mini;
+            int sideMargin = (int)(0.02 * (roi.Right - roi.Left));
+            roi.Left   = roi.Left  + sideMargin;
+            roi.Right = roi.Right - sideMargin;
 
 
             for (int rowInd = 0; rowInd < mmMatrix.rows; rowInd++)
@@ -2835,45 +2833,44 @@ namespace RaltaVik.HandHeld
             int neighbourhoodY = GetNeighbourHoodY(roi.height);
             double neighbourhoodDepth = 2.0;
 
-            int actualint = ClusterTreadDepths(allDepthsIn, neighbourhoodX, neighbourhoodY, neighbourhoodDepth, treadDepths);
-            if (actualint > 3)
+            int nGroups = ClusterTreadDepths(allDepthsIn, neighbourhoodX, neighbourhoodY, neighbourhoodDepth, treadDepths);
+            if (nGroups > 3)
             {
                 // 3-regions. _j = column
-                List<List<List<TreadDepth>>> vvvDepths = new List<List<List<TreadDepth>>>();
-                DivideClusters3Regions(treadDepths, roi, vvvDepths);
+                List<List<List<TreadDepth>>> regionClusters = new List<List<List<TreadDepth>>>();
+                DivideClusters3Regions(treadDepths, roi, regionClusters);
 
                 // Filter Cluster's size
-                List<List<List<TreadDepth>>> vvvvvvvvvvDepths = new List<List<List<TreadDepth>>>();
+                List<List<List<TreadDepth>>> filteredRegionClusters = new List<List<List<TreadDepth>>>();
                 List<int> nDepths = new List<int>();
                 treadDepths.Clear();
-                actualint = 0;
+                nGroups = 0;
 
-                for (int k = 0; k < vvvDepths.Count; k++)     // for each region
+                for (int k = 0; k < regionClusters.Count; k++)     // for each region
                 {
-                    List<List<TreadDepth>> buffVVvD_ = new List<List<TreadDepth>>();
-                    int dNum = FilterDepthsClusterSize(vvvDepths[k], ref buffVVvD_, 3);
-                    nDepths.Add(dNum);
+                    List<List<TreadDepth>> filteredClusters = new List<List<TreadDepth>>();
+                    nDepths.Add(FilterDepthsClusterSize(regionClusters[k], ref filteredClusters, 3));
 
-                    vvvvvvvvvvDepths.Add(buffVVvD_);
-                    actualint += nDepths[k];
+                    filteredRegionClusters.Add(filteredClusters);
+                    nGroups += nDepths[k];
                 }
 
-                if (actualint > 6)
+                if (nGroups > 6)
                 {
                     //sum of each amount of groups
-                    int diff = actualint - 6;
+                    int diff = nGroups - 6;
 
 
                     List<int> tempRow1 = new List<int>(), tempCol1 = new List<int>();
-                    for (int i = 0; i < vvvvvvvvvvDepths.Count; i++)
+                    for (int i = 0; i < filteredRegionClusters.Count; i++)
                     {
-                        int tempRow1N = vvvvvvvvvvDepths[i].Count;//row size of a cluster of vvvvvvvvvDepths
+                        int tempRow1N = filteredRegionClusters[i].Count;//row size of a cluster of filteredRegionClusters
                         if (tempRow1N > 2)
                         {
                             int min = 0;
                             for (int j = 1; j < tempRow1N; j++)
                             {
-                                if (vvvvvvvvvvDepths[i][j].Count < vvvvvvvvvvDepths[i][min].Count) { min = j; }
+                                if (filteredRegionClusters[i][j].Count < filteredRegionClusters[i][min].Count) { min = j; }
                             }
                             tempRow1.Add(i);
                             tempCol1.Add(min);
@@ -2889,7 +2886,7 @@ namespace RaltaVik.HandHeld
                         {
                             tr0 = tempRow1[j];
                             tc0 = tempCol1[j];
-                            int tR = vvvvvvvvvvDepths[tr0][tc0].Count;    //rows of the element (tr0,tc0)
+                            int tR = filteredRegionClusters[tr0][tc0].Count;    //rows of the element (tr0,tc0)
                             if (tR < minValue)
                             {
                                 minIndex = j;
@@ -2900,14 +2897,14 @@ namespace RaltaVik.HandHeld
                         tc0 = tempCol1[minIndex];
                         tempRow1.RemoveAt(minIndex);
                         tempCol1.RemoveAt(minIndex);
-                        vvvvvvvvvvDepths[tr0].RemoveAt(tc0);
+                        filteredRegionClusters[tr0].RemoveAt(tc0);
                     }
                 }
-                for (int i = 0; i < vvvvvvvvvvDepths.Count; i++)
+                for (int i = 0; i < filteredRegionClusters.Count; i++)
                 {
-                    for (int j = 0; j < vvvvvvvvvvDepths[i].Count; j++)
+                    for (int j = 0; j < filteredRegionClusters[i].Count; j++)
                     {
-                        treadDepths.Add(vvvvvvvvvvDepths[i][j]);
+                        treadDepths.Add(filteredRegionClusters[i][j]);
                     }
                 }
 
@@ -3021,9 +3018,9 @@ namespace RaltaVik.HandHeld
         }
         private TreadDepth RegionHistogram(List<TreadDepth> region, double percentageRequired)
         {
-            double[] width = new double[2];
-            float nFilledBins = 0.0f;
-            float reqPower = 0.0f;
+            double[] depthRange = new double[2];
+            float nPointsInRange = 0.0f;
+            float requiredPoints = 0.0f;
             int nLeft = 0, nRight = 0, nMaxIdx = 0;
             double totalpoints = 0;
             int nMax = 0;
@@ -3035,9 +3032,9 @@ namespace RaltaVik.HandHeld
             double dLowDev_C = 0.0;
             int nLow_C = 0;
             int iHigh = 0;
-            int IDXXX = 0;
-            int nRegionVector = 0;
-            float Ypower = 0.0f;
+            int selectedIdx = 0;
+            int nNonEmptyBins = 0;
+            float meanBinCount = 0.0f;
             float searchRange = 30.0f;
 
             //total bins = 600, from 0-29.95mm with step of 0.05mm
@@ -3061,12 +3058,12 @@ namespace RaltaVik.HandHeld
                 }
             }
 
-            foreach(TreadDepth i_dep in region)
+            foreach(TreadDepth treadDepth in region)
             {
                 for (int j = 0; j < 599; j++)
                 {
                     //If tread depth is equal to binned number of tread depths
-                    if ((i_dep.depth < (histogram[j] + 0.025)) && (i_dep.depth > (histogram[j] - 0.025)))
+                    if ((treadDepth.depth < (histogram[j] + 0.025)) && (treadDepth.depth > (histogram[j] - 0.025)))
                     {
                         // records this tread depth in the histogram values as a single instance of a tread depth
                         histogramValues[j] = histogramValues[j] + 1.0;
@@ -3086,26 +3083,26 @@ namespace RaltaVik.HandHeld
                 }
             }
 
-            nFilledBins = (float)histogramValues[nMaxIdx];
+            nPointsInRange = (float)histogramValues[nMaxIdx];
 
             // grow the range around the fullest bin until the required share of all points is covered
-            reqPower = (float)percentageRequired * (float)totalpoints;
+            requiredPoints = (float)percentageRequired * (float)totalpoints;
 
             if (nMaxIdx > 1 && nMaxIdx < 599)
             {
                 nLeft = nMaxIdx - 1;
                 nRight = nMaxIdx + 1;
             }
-            while (nFilledBins < reqPower)
+            while (nPointsInRange < requiredPoints)
             {
                 if (histogramValues[nLeft] > histogramValues[nRight] && histogramValues[nLeft] > 0 && nLeft != 0 && nRight != 599)
                 {
-                    nFilledBins = nFilledBins + (float)histogramValues[nLeft];
+                    nPointsInRange = nPointsInRange + (float)histogramValues[nLeft];
                     nLeft--;
                 }
                 else if (histogramValues[nLeft] <= histogramValues[nRight] && histogramValues[nRight] > 0 && nRight != 599 && nLeft != 0)
                 {
-                    nFilledBins = nFilledBins + (float)histogramValues[nRight];
+                    nPointsInRange = nPointsInRange + (float)histogramValues[nRight];
                     nRight++;
                 }
                 else if (histogramValues[nLeft] == 0 && histogramValues[nRight] == 0)
@@ -3116,12 +3113,12 @@ namespace RaltaVik.HandHeld
                 }
                 else if (nLeft == 0 && nRight < 599)
                 {
-                    nFilledBins = nFilledBins + (float)histogramValues[nRight];
+                    nPointsInRange = nPointsInRange + (float)histogramValues[nRight];
                     nRight++;
                 }
                 else if (nRight == 599 && nLeft > 0)
                 {
-                    nFilledBins = nFilledBins + (float)histogramValues[nLeft];
+                    nPointsInRange = nPointsInRange + (float)histogramValues[nLeft];
                     nLeft--;
                 }
                 else if (nRight == 599 && nLeft == 0)
@@ -3133,30 +3130,30 @@ namespace RaltaVik.HandHeld
             // move the range limits inwards onto filled bins
             if (nLeft == 0 || histogramValues[nLeft] == 0) { while (histogramValues[nLeft] == 0 && nLeft < histogramValues.Count() - 1) { nLeft++; } }
             if (nRight == 599 || histogramValues[nRight] == 0) { while (histogramValues[nRight] == 0 && nRight > 0) { nRight--; } }
-            width[0] = histogram[nLeft];
-            width[1] = histogram[nRight];
-            foreach (TreadDepth i_dep_ in region)
+            depthRange[0] = histogram[nLeft];
+            depthRange[1] = histogram[nRight];
+            foreach (TreadDepth treadDepth in region)
             {
-                dTheoDepthRM_f = dTheoDepthRM_f + i_dep_.depth;
-                if (i_dep_.depth >= width[0] && i_dep_.depth <= width[1])
+                dTheoDepthRM_f = dTheoDepthRM_f + treadDepth.depth;
+                if (treadDepth.depth >= depthRange[0] && treadDepth.depth <= depthRange[1])
                 {
-                    dMeanDepth_C = dMeanDepth_C + i_dep_.depth;
+                    dMeanDepth_C = dMeanDepth_C + treadDepth.depth;
                     iHigh = iHigh + 1;
                 }
             }
             dMeanDepth_C = dMeanDepth_C / iHigh;
             dTheoDepthRM_f = dTheoDepthRM_f / totalpoints;
-            foreach (TreadDepth i_dep_ in region)
+            foreach (TreadDepth treadDepth in region)
             {
-                if (i_dep_.depth >= width[0] && i_dep_.depth <= width[1] && i_dep_.depth < dMeanDepth_C)
+                if (treadDepth.depth >= depthRange[0] && treadDepth.depth <= depthRange[1] && treadDepth.depth < dMeanDepth_C)
                 {
                     nLow_C = nLow_C + 1;
-                    dLowDev_C = dLowDev_C + Math.Abs(dMeanDepth_C - i_dep_.depth);
+                    dLowDev_C = dLowDev_C + Math.Abs(dMeanDepth_C - treadDepth.depth);
                 }
-                if (i_dep_.depth < dTheoDepthRM_f)
+                if (treadDepth.depth < dTheoDepthRM_f)
                 {
                     nLowRM_f = nLowRM_f + 1;
-                    dLowDevRM_f = dLowDevRM_f + Math.Abs(dTheoDepthRM_f - i_dep_.depth);
+                    dLowDevRM_f = dLowDevRM_f + Math.Abs(dTheoDepthRM_f - treadDepth.depth);
                 }
             }
             dLowDevRM_f = dLowDevRM_f / nLowRM_f;
@@ -3167,35 +3164,35 @@ namespace RaltaVik.HandHeld
             {
                 if (histogramValues[i] != 0)
                 {
-                    nRegionVector++;
-                    Ypower = Ypower + (float)histogramValues[i];
+                    nNonEmptyBins++;
+                    meanBinCount = meanBinCount + (float)histogramValues[i];
                 }
             }
-            Ypower = Ypower / nRegionVector;
+            meanBinCount = meanBinCount / nNonEmptyBins;
 
             // pick the point closest to the lower of the two estimates that lies in a well populated part of the histogram
             double targetDepth = (dMeanDepth_C - dLowDev_C < dTheoDepthRM_f - dLowDevRM_f) ? dMeanDepth_C - dLowDev_C : dTheoDepthRM_f - dLowDevRM_f;
             int regionIdx = 0;
-            foreach (TreadDepth i_dep9b in region)
+            foreach (TreadDepth treadDepth in region)
             {
-                int Op_Holder = Convert.ToInt32(i_dep9b.depth * 20.0);
-                bool flag1 = Math.Abs(targetDepth - i_dep9b.depth) < searchRange;
-                double fTriplet = 0.0;
+                int binIdx = Convert.ToInt32(treadDepth.depth * 20.0);
+                bool isWithinRange = Math.Abs(targetDepth - treadDepth.depth) < searchRange;
+                double binTripletCount = 0.0;
                 for (int i = -1; i < 2; i++)
                 {
-                    if (Op_Holder + i >= 0 && Op_Holder + i < histogramValues.Length)
+                    if (binIdx + i >= 0 && binIdx + i < histogramValues.Length)
                     {
-                        fTriplet = fTriplet + histogramValues[Op_Holder + i];
+                        binTripletCount = binTripletCount + histogramValues[binIdx + i];
                     }
                 }
-                if (flag1 && (fTriplet >= 1.5 * Ypower))
+                if (isWithinRange && (binTripletCount >= 1.5 * meanBinCount))
                 {
-                    searchRange = (float)Math.Abs(targetDepth - i_dep9b.depth);
-                    IDXXX = regionIdx;
+                    searchRange = (float)Math.Abs(targetDepth - treadDepth.depth);
+                    selectedIdx = regionIdx;
                 }
                 regionIdx++;
             }
-            return region[IDXXX];
+            return region[selectedIdx];
         }
         private int SkelHistROIs(List<int> roiStart, List<int>roiEnd, Matrix<byte> skelMatrix, AnalysisSettings analysisSettings)
         {
@@ -3359,61 +3356,61 @@ namespace RaltaVik.HandHeld
                 }
 
                 // Re-arranged regionDepths
-                List<List<TreadDepth>> tEach2DTreadDepths = new List<List<TreadDepth>>();
-                List<TreadDepth> tdTemp = new List<TreadDepth>();
+                List<List<TreadDepth>> sortedTreadDepths = new List<List<TreadDepth>>();
+                List<TreadDepth> sortedRegionDepths = new List<TreadDepth>();
 
                 for (int i = 0; i < nTRegDepths; i++)
                 {
-                    tEach2DTreadDepths.Add(allTreadDepths[rearrangedX[i]]);
-                    tdTemp.Add(regionDepths[rearrangedX[i]]);
+                    sortedTreadDepths.Add(allTreadDepths[rearrangedX[i]]);
+                    sortedRegionDepths.Add(regionDepths[rearrangedX[i]]);
                 }
 
-                allTreadDepths = tEach2DTreadDepths;
-                regionDepths = tdTemp;
+                allTreadDepths = sortedTreadDepths;
+                regionDepths = sortedRegionDepths;
 
 
                 // Re-ordered. Start to find investigate
                 int neighbourX = GetNeighbourHoodX(roi.height) * 2;
                 int nY = GetNeighbourHoodY(roi.height);
-                int depDepth = 1;
+                int maxDepthDiff = 1;
 
                 // Containers (two) of row number to be filtered
-                List<int> containerLeftRow = new List<int>();
-                List<int> containerRightRow = new List<int>();
+                List<int> removedRows = new List<int>();
+                List<int> keptRows = new List<int>();
 
                 for (int i = 0; i < regionDepths.Count - 1; i++)
                 {
                     Point<int> pt1 = new Point<int>(regionDepths[i].x, regionDepths[i].y);
                     Point<int> pt2 = new Point<int>(regionDepths[i + 1].x, regionDepths[i + 1].y);
 
-                    if (Math.Abs(pt1.X - pt2.X) < neighbourX && Math.Abs(regionDepths[i].depth - regionDepths[i + 1].depth) < depDepth && CheckBinConnection(pt1, pt2, binMatrix))
+                    if (Math.Abs(pt1.X - pt2.X) < neighbourX && Math.Abs(regionDepths[i].depth - regionDepths[i + 1].depth) < maxDepthDiff && CheckBinConnection(pt1, pt2, binMatrix))
                     {
 
                         if (regionDepths[i].depth > regionDepths[i + 1].depth)
                         {
-                            containerLeftRow.Add(i + 1);
-                            containerRightRow.Add(i);
+                            removedRows.Add(i + 1);
+                            keptRows.Add(i);
                         }
                         else
                         {
-                            containerLeftRow.Add(i);
-                            containerRightRow.Add(i + 1);
+                            removedRows.Add(i);
+                            keptRows.Add(i + 1);
                         }
                     }
                 }
 
                 // Remove the items
                 int offset = 0;
-                for (int iContainer = 0; iContainer < containerLeftRow.Count; iContainer++)
+                for (int iContainer = 0; iContainer < removedRows.Count; iContainer++)
                 {
-                    int iThis = containerLeftRow[iContainer] - offset;
-                    int iPrevious = containerRightRow[iContainer] - offset;
+                    int iRemoved = removedRows[iContainer] - offset;
+                    int iKept = keptRows[iContainer] - offset;
 
-                    if (iThis < regionDepths.Count && iPrevious < regionDepths.Count)
+                    if (iRemoved < regionDepths.Count && iKept < regionDepths.Count)
                     {
-                        regionDepths.RemoveAt(iThis);
-                        allTreadDepths[iPrevious].AddRange(allTreadDepths[iThis]);
-                        allTreadDepths.RemoveAt(iThis);
+                        regionDepths.RemoveAt(iRemoved);
+                        allTreadDepths[iKept].AddRange(allTreadDepths[iRemoved]);
+                        allTreadDepths.RemoveAt(iRemoved);
                         offset++;
                     }
                 }
