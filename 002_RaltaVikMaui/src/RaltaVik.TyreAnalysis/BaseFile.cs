@@ -112,7 +112,7 @@ public partial class BaseFile
         float xVal = 0.0f;
 
         // add the starting panel of vertexes
-        for (int row = 0; row < NCOLS; row++)
+        for (int col = 0; col < NCOLS; col++)
         {
             VertsArray[vertsArrayPos++] = new Vector3(xVal, yVal, 0.0f);
             yVal += colSpacing;
