@@ -325,16 +325,16 @@ public partial class BaseFile
                 if (roiStart[i] - roiEnd[view] < fillLength)
                 {
                     //need to do a lin fit
-                    float y1 = roiEnd[view] - 1, y2 = mmNewMatrix.data[row][roiEnd[view] - 1];
-                    float x1 = roiStart[i], x2 = mmNewMatrix.data[row][roiStart[i]];
+                    float leftCol = roiEnd[view] - 1, leftVal = mmNewMatrix.data[row][roiEnd[view] - 1];
+                    float rightCol = roiStart[i], rightVal = mmNewMatrix.data[row][roiStart[i]];
 
-                    if (y2 > 0.0 && x2 > 0.0 && y1 != x1)
+                    if (leftVal > 0.0 && rightVal > 0.0 && leftCol != rightCol)
                     {
                         //line fit: y=ax+b
-                        double a = (double)(x2 - y2) / (x1 - y1);
-                        double b = (double)(y2 * x1 - x2 * y1) / (x1 - y1);
+                        double a = (double)(rightVal - leftVal) / (rightCol - leftCol);
+                        double b = (double)(leftVal * rightCol - rightVal * leftCol) / (rightCol - leftCol);
 
-                        for (int j = (int)y1 + 1; j < (int)x1; j++)
+                        for (int j = (int)leftCol + 1; j < (int)rightCol; j++)
                         {
                             mmNewMatrix.data[row][j] = (float)(a * j + b);
                         }
