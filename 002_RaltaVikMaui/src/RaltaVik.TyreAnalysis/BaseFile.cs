@@ -886,7 +886,7 @@ public partial class BaseFile
                 int bufferSize = SIZEOF_TreadDepth + TOTAL_SIZE_TREADS + 128 * 1024; //make sure buffer is big enough
                 byte[] bufferOut = new byte[bufferSize];
                 int bytesDecoded = K4os.Compression.LZ4.LZ4Codec.Decode(compressedData, 0, lengthCompressedData, bufferOut, 0, bufferSize);
-                var bufferUncompressed = new MemoryStream(bufferOut, 0, (int)bytesDecoded);
+                var bufferUncompressed = new MemoryStream(bufferOut, 0, bytesDecoded);
                 using (StreamReader sr = new StreamReader(bufferUncompressed))
                 using (BinaryReader brUn = new BinaryReader(sr.BaseStream))
                 {
@@ -1051,7 +1051,7 @@ public partial class BaseFile
                 int bufferSize = SIZEOF_TreadDepth + TOTAL_SIZE_TREADS + 128 * 1024; //make sure buffer is big enough
                 byte[] bufferOut = new byte[bufferSize];
                 int bytesDecoded = K4os.Compression.LZ4.LZ4Codec.Decode(compressedData, 0, lengthCompressedData, bufferOut, 0, bufferSize);
-                var bufferUncompressed = new MemoryStream(bufferOut, 0, (int)bytesDecoded);
+                var bufferUncompressed = new MemoryStream(bufferOut, 0, bytesDecoded);
                 using (StreamReader sr = new StreamReader(bufferUncompressed))
                 using (BinaryReader brUn = new BinaryReader(sr.BaseStream))
                 {
@@ -1390,7 +1390,7 @@ public partial class BaseFile
                 int bufferSize = SIZEOF_TreadDepth + TOTAL_SIZE_TREADS + 128 * 1024; //make sure buffer is big enough
                 byte[] bufferOut = new byte[bufferSize];
                 int bytesDecoded = K4os.Compression.LZ4.LZ4Codec.Decode(compressedData, 0, lengthCompressedData, bufferOut, 0, bufferSize);
-                var bufferUncompressed = new MemoryStream(bufferOut, 0, (int)bytesDecoded);
+                var bufferUncompressed = new MemoryStream(bufferOut, 0, bytesDecoded);
                 using (StreamReader sr = new StreamReader(bufferUncompressed))
                 using (BinaryReader brUn = new BinaryReader(sr.BaseStream))
                 {
