@@ -757,9 +757,9 @@ public partial class BaseFile
             removeZeroes();
             RemoveWings();
             RemoveSpots();
-            taperEdge();
+            taperLeftEdge();
             MillimiterData.FlipHorizontal();
-            taperEdge();
+            taperLeftEdge();
             MillimiterData.FlipHorizontal();
         }
         catch (Exception ex)
@@ -768,7 +768,7 @@ public partial class BaseFile
         }
     }
 
-    private void taperEdge()
+    private void taperLeftEdge()
     {
         int taperWidth = 20;
         double minMedianHeight = 4.0;
