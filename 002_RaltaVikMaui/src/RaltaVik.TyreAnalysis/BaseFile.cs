@@ -1137,7 +1137,7 @@ public partial class BaseFile
 
         for (int j = 0; j < N_MAX_TREADS; j++)
         {
-            List<TreadDepth> current_thread = new List<TreadDepth>();
+            List<TreadDepth> current_tread = new List<TreadDepth>();
 
             for (int i = 0; i < MAX_DEPTHS_PER_TREAD; i++)
             {
@@ -1160,9 +1160,9 @@ public partial class BaseFile
                     break;
                 }
 
-                current_thread.Add(d);
+                current_tread.Add(d);
             }
-            all_depths.Add(current_thread);
+            all_depths.Add(current_tread);
         }
 
         //Set up the depth matrix
