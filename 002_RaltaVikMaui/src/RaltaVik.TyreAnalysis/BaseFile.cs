@@ -2106,11 +2106,11 @@ public partial class BaseFile
             }
         }
 
-        int max_groovewidth = 3; // no. of treads to look for
-        int n_cols_per_blk = (r - l_val) / max_groovewidth + 1;
-        float[] treadsDepthsMax = new float[max_groovewidth];
-        float[] treadsDepthsMean = new float[max_groovewidth];
-        int[] avgCount = new int[max_groovewidth];
+        int n_treads = 3; // no. of treads to look for
+        int n_cols_per_blk = (r - l_val) / n_treads + 1;
+        float[] treadsDepthsMax = new float[n_treads];
+        float[] treadsDepthsMean = new float[n_treads];
+        int[] avgCount = new int[n_treads];
 
         for (int j = l_val; j < r; j++)
         {
@@ -2134,7 +2134,7 @@ public partial class BaseFile
             }
         }
 
-        int thresholdGrooveId = max_groovewidth + 2;
+        int thresholdGrooveId = n_treads + 2;
 
         // remove any points which are abover the current tyre depth id
         for (int i = t; i <= b; i++)
@@ -2149,7 +2149,7 @@ public partial class BaseFile
             }
         }
 
-        for (int i = 0; i < max_groovewidth; i++)
+        for (int i = 0; i < n_treads; i++)
         {
             if (avgCount[i] > 0)
             {
@@ -2158,8 +2158,8 @@ public partial class BaseFile
         }
 
         // now find the average tyre depth for each
-        float[] averagTreadDepth = new float[max_groovewidth];
-        int[] averagCount = new int[max_groovewidth];
+        float[] averagTreadDepth = new float[n_treads];
+        int[] averagCount = new int[n_treads];
 
         for (int j = l_val; j <= r; j++)
         {
@@ -2179,7 +2179,7 @@ public partial class BaseFile
         DepthsList = new List<TreadDepth>();
 
         // add tread depths
-        for (int i = 0; i < max_groovewidth; i++)
+        for (int i = 0; i < n_treads; i++)
         {
             DepthsList.Add(new TreadDepth(averagCount[i] > 0 ? averagTreadDepth[i] / averagCount[i] : 0, n_cols_per_blk, 0, 0));
         }
