@@ -1724,8 +1724,8 @@ public partial class BaseFile
                     // search left
                     int maxBuff = MAX_DEPTHS_PER_TREAD;
                     int count = 0;
-                    int end_row = DepthsData.cols - col - 1;
-                    for (int i = col + 1; i < end_row && count < maxBuff; i++, count++)
+                    int end_col = DepthsData.cols - col - 1;
+                    for (int i = col + 1; i < end_col && count < maxBuff; i++, count++)
                     {
                         if (leftDepth - MillimiterData.data[row][i] <= halfThickness)
                         {
