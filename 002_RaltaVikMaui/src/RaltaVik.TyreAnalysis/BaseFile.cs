@@ -547,8 +547,8 @@ public partial class BaseFile
 
         double lineInPixel = 100.0 / width;
         var physicalSize = lineInPixel * (width - leftOffset - rightOffset);
-        var l = lineInPixel * leftOffset;
-        double h = physicalSize / MaskData.cols;
+        var leftMargin = lineInPixel * leftOffset;
+        double colWidth = physicalSize / MaskData.cols;
 
         for (int id = 2; id < treadcount + 2; id++)
         {
@@ -560,7 +560,7 @@ public partial class BaseFile
                 {
                     if (MaskData.data[j][k] == id)
                     {
-                        tyre.TopGroovePositions.Add((int)(h * k + l));
+                        tyre.TopGroovePositions.Add((int)(colWidth * k + leftMargin));
                         topPointFound = true;
                         break;
                     }
@@ -576,7 +576,7 @@ public partial class BaseFile
                 {
                     if (MaskData.data[j][k] == id)
                     {
-                        tyre.BottomGroovePositions.Add((int)(h * k + l));
+                        tyre.BottomGroovePositions.Add((int)(colWidth * k + leftMargin));
                         bottomPointFound = true;
                         break;
                     }
