@@ -122,8 +122,8 @@ public class HeightMap
                 int s1 = 0;
                 float endVal0 = 0;
                 float endVal1 = 0;
-                float val0;
-                float val1;
+                float step;
+                float fillVal;
                 int c = 0;
                 for (; c < srcCols; c++)
                     if (newLine[c] > minValue)
@@ -155,12 +155,12 @@ public class HeightMap
                         newLine[s1 + 1] = endVal0;
                     else if (endVal1 - endVal0 > 20)
                         newLine[s0 - 1] = endVal1;
-                    val0 = (endVal1 - endVal0) / lineSize;
-                    val1 = endVal0;
+                    step = (endVal1 - endVal0) / lineSize;
+                    fillVal = endVal0;
                     for (c = s0; c <= s1; c++)
                     {
-                        val1 += val0;
-                        newLine[c] = val1;
+                        fillVal += step;
+                        newLine[c] = fillVal;
                     }
                     c--;
                 }
