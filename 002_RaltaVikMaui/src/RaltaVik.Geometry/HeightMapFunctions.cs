@@ -41,7 +41,7 @@ public class HeightMap
         int newOffsetRow = 0;
         int newRows = 0;
         int newOffsetCol = srcCols - 1;
-        int newCols = 0;
+        int lastCol = 0;
 
         for (int row = 0; row < srcRows; row++)
         {
@@ -60,12 +60,12 @@ public class HeightMap
                 for (int col = 0; col < newOffsetCol; col++)
                     if (rowData[col] > minVal)
                         newOffsetCol = col;
-                for (int col = srcCols - 1; col > newCols; col--)
+                for (int col = srcCols - 1; col > lastCol; col--)
                     if (rowData[col] > 0)
-                        newCols = col;
+                        lastCol = col;
             }
         }
-        ResizeData(data, newRows, newCols - newOffsetCol + 1, newOffsetRow, newOffsetCol);
+        ResizeData(data, newRows, lastCol - newOffsetCol + 1, newOffsetRow, newOffsetCol);
     }
 
     public void RemovePeaks(float[][] data, int minCols = 10, float maxDiffFromAvg = 40)
