@@ -255,15 +255,15 @@ public class HeightMap
         HorizontalBridgesData = ARRAY.CreateBiDimencional<float>(srcRows, srcCols);
         for (int r = 0; r < srcRows; r++)
         {
-            int gapWidth = 0;
+            int filledWidth = 0;
             float[] line = data[r];
             float[] newLine = HorizontalBridgesData[r];
             int i = 0;
             for (; i < srcCols; i++)
             {
                 if (line[i] > 0)
-                    gapWidth++;
-                else if (gapWidth > 0)
+                    filledWidth++;
+                else if (filledWidth > 0)
                 {
                     int lastGapPos = i + 1;
                     for (; lastGapPos < srcCols; lastGapPos++)
@@ -320,7 +320,7 @@ public class HeightMap
                             i = lastGapPos;
                         }
                     }
-                    gapWidth = 0;
+                    filledWidth = 0;
                 }
             }
         }
