@@ -2348,24 +2348,24 @@ public partial class BaseFile
         }
 
         float avgVal = 0.0f;
-        int nZeroCounter = 0;
+        int nNonZeroCounter = 0;
         for (int i = 0; i < mmCols; i++)
         {
             if (colAvgArr[i] > 0)
             {
                 avgVal += colAvgArr[i];
-                nZeroCounter++;
+                nNonZeroCounter++;
             }
         }
 
-        if (nZeroCounter > 0)
+        if (nNonZeroCounter > 0)
         {
-            avgVal /= nZeroCounter;
+            avgVal /= nNonZeroCounter;
         }
 
         float[] rowAvgArr = new float[mmRows];
         float sumVal = 0.0f;
-        int nOverallZeroCounter = 0;
+        int nBelowAvgCounter = 0;
 
         for (int i = 0; i < mmRows; i++)
         {
@@ -2382,7 +2382,7 @@ public partial class BaseFile
 
                 if (val < avgVal)
                 {
-                    nOverallZeroCounter++;
+                    nBelowAvgCounter++;
                     sumVal += val;
                 }
             }
@@ -2390,9 +2390,9 @@ public partial class BaseFile
                 rowAvgArr[i] = accum / count;
         }
 
-        if (nOverallZeroCounter > 0)
+        if (nBelowAvgCounter > 0)
         {
-            sumVal /= nOverallZeroCounter;
+            sumVal /= nBelowAvgCounter;
         }
 
 
