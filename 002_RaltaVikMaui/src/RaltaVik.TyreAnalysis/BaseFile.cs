@@ -2516,12 +2516,12 @@ public partial class BaseFile
 
                             float bridge_slope = (right_end_val - left_end_val) / bridging_counter;
 
-                            float avg_val = left_end_val;
+                            float bridge_val = left_end_val;
 
                             for (int idx = left_end_pos; idx < right_end_pos; idx++)
                             {
-                                currRowDest[idx] = avg_val;
-                                avg_val += bridge_slope;
+                                currRowDest[idx] = bridge_val;
+                                bridge_val += bridge_slope;
                             }
 
                             col = bridge_idx;
@@ -2620,12 +2620,12 @@ public partial class BaseFile
 
                             float bridge_slope = (right_end_val - left_end_val) / bridging_counter;
 
-                            float avg_val = left_end_val;
+                            float bridge_val = left_end_val;
 
                             for (int i = left_end_pos; i < right_end_pos; i++)
                             {
-                                destMap.data[i][col] = avg_val;
-                                avg_val += bridge_slope;
+                                destMap.data[i][col] = bridge_val;
+                                bridge_val += bridge_slope;
                             }
 
                             row = bridge_idx;
