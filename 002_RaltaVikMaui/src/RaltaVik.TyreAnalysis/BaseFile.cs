@@ -2266,8 +2266,7 @@ public partial class BaseFile
             }
             if (vals.Count > 0)
             {
-                float avg = vals.Average();
-                avgColVals[i] = avg;
+                avgColVals[i] = vals.Average();
             }
         }
 
