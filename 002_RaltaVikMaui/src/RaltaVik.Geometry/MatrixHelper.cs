@@ -13,8 +13,7 @@ public static class MatrixExtension
             {
                 var val = mat.data[r][c];
                 val = (float)Math.Round(val, 3);
-                var sval = val.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture) + separator;
-                sw.Write(sval);
+                sw.Write(val.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture) + separator);
             }
 
             sw.Write(lineEnd);
