@@ -41,7 +41,7 @@ public class HeightMap
         int newOffsetRow = 0;
         int newRows = 0;
         int newOffsetCol = srcCols - 1;
-        int newCols = 0;
+        int lastCol = 0;
 
         for (int row = 0; row < srcRows; row++)
         {
@@ -60,12 +60,12 @@ public class HeightMap
                 for (int col = 0; col < newOffsetCol; col++)
                     if (rowData[col] > minVal)
                         newOffsetCol = col;
-                for (int col = srcCols - 1; col > newCols; col--)
+                for (int col = srcCols - 1; col > lastCol; col--)
                     if (rowData[col] > 0)
-                        newCols = col;
+                        lastCol = col;
             }
         }
-        ResizeData(data, newRows, newCols - newOffsetCol + 1, newOffsetRow, newOffsetCol);
+        ResizeData(data, newRows, lastCol - newOffsetCol + 1, newOffsetRow, newOffsetCol);
     }
 
     public void RemovePeaks(float[][] data, int minCols = 10, float maxDiffFromAvg = 40)
@@ -122,8 +122,8 @@ public class HeightMap
                 int s1 = 0;
                 float endVal0 = 0;
                 float endVal1 = 0;
-                float val0;
-                float val1;
+                float step;
+                float fillVal;
                 int c = 0;
                 for (; c < srcCols; c++)
                     if (newLine[c] > minValue)
@@ -155,12 +155,12 @@ public class HeightMap
                         newLine[s1 + 1] = endVal0;
                     else if (endVal1 - endVal0 > 20)
                         newLine[s0 - 1] = endVal1;
-                    val0 = (endVal1 - endVal0) / lineSize;
-                    val1 = endVal0;
+                    step = (endVal1 - endVal0) / lineSize;
+                    fillVal = endVal0;
                     for (c = s0; c <= s1; c++)
                     {
-                        val1 += val0;
-                        newLine[c] = val1;
+                        fillVal += step;
+                        newLine[c] = fillVal;
                     }
                     c--;
                 }
@@ -255,15 +255,15 @@ public class HeightMap
         HorizontalBridgesData = ARRAY.CreateBiDimencional<float>(srcRows, srcCols);
         for (int r = 0; r < srcRows; r++)
         {
-            int gapWidth = 0;
+            int filledWidth = 0;
             float[] line = data[r];
             float[] newLine = HorizontalBridgesData[r];
             int i = 0;
             for (; i < srcCols; i++)
             {
                 if (line[i] > 0)
-                    gapWidth++;
-                else if (gapWidth > 0)
+                    filledWidth++;
+                else if (filledWidth > 0)
                 {
                     int lastGapPos = i + 1;
                     for (; lastGapPos < srcCols; lastGapPos++)
@@ -320,7 +320,7 @@ public class HeightMap
                             i = lastGapPos;
                         }
                     }
-                    gapWidth = 0;
+                    filledWidth = 0;
                 }
             }
         }

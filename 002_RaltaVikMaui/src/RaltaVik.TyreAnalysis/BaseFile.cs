@@ -112,7 +112,7 @@ public partial class BaseFile
         float xVal = 0.0f;
 
         // add the starting panel of vertexes
-        for (int row = 0; row < NCOLS; row++)
+        for (int col = 0; col < NCOLS; col++)
         {
             VertsArray[vertsArrayPos++] = new Vector3(xVal, yVal, 0.0f);
             yVal += colSpacing;
@@ -325,16 +325,16 @@ public partial class BaseFile
                 if (roiStart[i] - roiEnd[view] < fillLength)
                 {
                     //need to do a lin fit
-                    float y1 = roiEnd[view] - 1, y2 = mmNewMatrix.data[row][roiEnd[view] - 1];
-                    float x1 = roiStart[i], x2 = mmNewMatrix.data[row][roiStart[i]];
+                    float leftCol = roiEnd[view] - 1, leftVal = mmNewMatrix.data[row][roiEnd[view] - 1];
+                    float rightCol = roiStart[i], rightVal = mmNewMatrix.data[row][roiStart[i]];
 
-                    if (y2 > 0.0 && x2 > 0.0 && y1 != x1)
+                    if (leftVal > 0.0 && rightVal > 0.0 && leftCol != rightCol)
                     {
                         //line fit: y=ax+b
-                        double a = (double)(x2 - y2) / (x1 - y1);
-                        double b = (double)(y2 * x1 - x2 * y1) / (x1 - y1);
+                        double a = (double)(rightVal - leftVal) / (rightCol - leftCol);
+                        double b = (double)(leftVal * rightCol - rightVal * leftCol) / (rightCol - leftCol);
 
-                        for (int j = (int)y1 + 1; j < (int)x1; j++)
+                        for (int j = (int)leftCol + 1; j < (int)rightCol; j++)
                         {
                             mmNewMatrix.data[row][j] = (float)(a * j + b);
                         }
@@ -547,8 +547,8 @@ public partial class BaseFile
 
         double lineInPixel = 100.0 / width;
         var physicalSize = lineInPixel * (width - leftOffset - rightOffset);
-        var l = lineInPixel * leftOffset;
-        double h = physicalSize / MaskData.cols;
+        var leftMargin = lineInPixel * leftOffset;
+        double colWidth = physicalSize / MaskData.cols;
 
         for (int id = 2; id < treadcount + 2; id++)
         {
@@ -560,7 +560,7 @@ public partial class BaseFile
                 {
                     if (MaskData.data[j][k] == id)
                     {
-                        tyre.TopGroovePositions.Add((int)(h * k + l));
+                        tyre.TopGroovePositions.Add((int)(colWidth * k + leftMargin));
                         topPointFound = true;
                         break;
                     }
@@ -576,7 +576,7 @@ public partial class BaseFile
                 {
                     if (MaskData.data[j][k] == id)
                     {
-                        tyre.BottomGroovePositions.Add((int)(h * k + l));
+                        tyre.BottomGroovePositions.Add((int)(colWidth * k + leftMargin));
                         bottomPointFound = true;
                         break;
                     }
@@ -757,9 +757,9 @@ public partial class BaseFile
             removeZeroes();
             RemoveWings();
             RemoveSpots();
-            taperEdge();
+            taperLeftEdge();
             MillimiterData.FlipHorizontal();
-            taperEdge();
+            taperLeftEdge();
             MillimiterData.FlipHorizontal();
         }
         catch (Exception ex)
@@ -768,7 +768,7 @@ public partial class BaseFile
         }
     }
 
-    private void taperEdge()
+    private void taperLeftEdge()
     {
         int taperWidth = 20;
         double minMedianHeight = 4.0;
@@ -886,7 +886,7 @@ public partial class BaseFile
                 int bufferSize = SIZEOF_TreadDepth + TOTAL_SIZE_TREADS + 128 * 1024; //make sure buffer is big enough
                 byte[] bufferOut = new byte[bufferSize];
                 int bytesDecoded = K4os.Compression.LZ4.LZ4Codec.Decode(compressedData, 0, lengthCompressedData, bufferOut, 0, bufferSize);
-                var bufferUncompressed = new MemoryStream(bufferOut, 0, (int)bytesDecoded);
+                var bufferUncompressed = new MemoryStream(bufferOut, 0, bytesDecoded);
                 using (StreamReader sr = new StreamReader(bufferUncompressed))
                 using (BinaryReader brUn = new BinaryReader(sr.BaseStream))
                 {
@@ -1051,7 +1051,7 @@ public partial class BaseFile
                 int bufferSize = SIZEOF_TreadDepth + TOTAL_SIZE_TREADS + 128 * 1024; //make sure buffer is big enough
                 byte[] bufferOut = new byte[bufferSize];
                 int bytesDecoded = K4os.Compression.LZ4.LZ4Codec.Decode(compressedData, 0, lengthCompressedData, bufferOut, 0, bufferSize);
-                var bufferUncompressed = new MemoryStream(bufferOut, 0, (int)bytesDecoded);
+                var bufferUncompressed = new MemoryStream(bufferOut, 0, bytesDecoded);
                 using (StreamReader sr = new StreamReader(bufferUncompressed))
                 using (BinaryReader brUn = new BinaryReader(sr.BaseStream))
                 {
@@ -1137,7 +1137,7 @@ public partial class BaseFile
 
         for (int j = 0; j < N_MAX_TREADS; j++)
         {
-            List<TreadDepth> current_thread = new List<TreadDepth>();
+            List<TreadDepth> current_tread = new List<TreadDepth>();
 
             for (int i = 0; i < MAX_DEPTHS_PER_TREAD; i++)
             {
@@ -1160,9 +1160,9 @@ public partial class BaseFile
                     break;
                 }
 
-                current_thread.Add(d);
+                current_tread.Add(d);
             }
-            all_depths.Add(current_thread);
+            all_depths.Add(current_tread);
         }
 
         //Set up the depth matrix
@@ -1390,7 +1390,7 @@ public partial class BaseFile
                 int bufferSize = SIZEOF_TreadDepth + TOTAL_SIZE_TREADS + 128 * 1024; //make sure buffer is big enough
                 byte[] bufferOut = new byte[bufferSize];
                 int bytesDecoded = K4os.Compression.LZ4.LZ4Codec.Decode(compressedData, 0, lengthCompressedData, bufferOut, 0, bufferSize);
-                var bufferUncompressed = new MemoryStream(bufferOut, 0, (int)bytesDecoded);
+                var bufferUncompressed = new MemoryStream(bufferOut, 0, bytesDecoded);
                 using (StreamReader sr = new StreamReader(bufferUncompressed))
                 using (BinaryReader brUn = new BinaryReader(sr.BaseStream))
                 {
@@ -1724,8 +1724,8 @@ public partial class BaseFile
                     // search left
                     int maxBuff = MAX_DEPTHS_PER_TREAD;
                     int count = 0;
-                    int end_row = DepthsData.cols - col - 1;
-                    for (int i = col + 1; i < end_row && count < maxBuff; i++, count++)
+                    int end_col = DepthsData.cols - col - 1;
+                    for (int i = col + 1; i < end_col && count < maxBuff; i++, count++)
                     {
                         if (leftDepth - MillimiterData.data[row][i] <= halfThickness)
                         {
@@ -2106,11 +2106,11 @@ public partial class BaseFile
             }
         }
 
-        int max_groovewidth = 3; // no. of treads to look for
-        int n_cols_per_blk = (r - l_val) / max_groovewidth + 1;
-        float[] treadsDepthsMax = new float[max_groovewidth];
-        float[] treadsDepthsMean = new float[max_groovewidth];
-        int[] avgCount = new int[max_groovewidth];
+        int n_treads = 3; // no. of treads to look for
+        int n_cols_per_blk = (r - l_val) / n_treads + 1;
+        float[] treadsDepthsMax = new float[n_treads];
+        float[] treadsDepthsMean = new float[n_treads];
+        int[] avgCount = new int[n_treads];
 
         for (int j = l_val; j < r; j++)
         {
@@ -2134,7 +2134,7 @@ public partial class BaseFile
             }
         }
 
-        int thresholdGrooveId = max_groovewidth + 2;
+        int thresholdGrooveId = n_treads + 2;
 
         // remove any points which are abover the current tyre depth id
         for (int i = t; i <= b; i++)
@@ -2149,7 +2149,7 @@ public partial class BaseFile
             }
         }
 
-        for (int i = 0; i < max_groovewidth; i++)
+        for (int i = 0; i < n_treads; i++)
         {
             if (avgCount[i] > 0)
             {
@@ -2158,8 +2158,8 @@ public partial class BaseFile
         }
 
         // now find the average tyre depth for each
-        float[] averagTreadDepth = new float[max_groovewidth];
-        int[] averagCount = new int[max_groovewidth];
+        float[] averagTreadDepth = new float[n_treads];
+        int[] averagCount = new int[n_treads];
 
         for (int j = l_val; j <= r; j++)
         {
@@ -2179,7 +2179,7 @@ public partial class BaseFile
         DepthsList = new List<TreadDepth>();
 
         // add tread depths
-        for (int i = 0; i < max_groovewidth; i++)
+        for (int i = 0; i < n_treads; i++)
         {
             DepthsList.Add(new TreadDepth(averagCount[i] > 0 ? averagTreadDepth[i] / averagCount[i] : 0, n_cols_per_blk, 0, 0));
         }
@@ -2266,8 +2266,7 @@ public partial class BaseFile
             }
             if (vals.Count > 0)
             {
-                float avg = vals.Average();
-                avgColVals[i] = avg;
+                avgColVals[i] = vals.Average();
             }
         }
 
@@ -2348,24 +2347,24 @@ public partial class BaseFile
         }
 
         float avgVal = 0.0f;
-        int nZeroCounter = 0;
+        int nNonZeroCounter = 0;
         for (int i = 0; i < mmCols; i++)
         {
             if (colAvgArr[i] > 0)
             {
                 avgVal += colAvgArr[i];
-                nZeroCounter++;
+                nNonZeroCounter++;
             }
         }
 
-        if (nZeroCounter > 0)
+        if (nNonZeroCounter > 0)
         {
-            avgVal /= nZeroCounter;
+            avgVal /= nNonZeroCounter;
         }
 
         float[] rowAvgArr = new float[mmRows];
         float sumVal = 0.0f;
-        int nOverallZeroCounter = 0;
+        int nBelowAvgCounter = 0;
 
         for (int i = 0; i < mmRows; i++)
         {
@@ -2382,7 +2381,7 @@ public partial class BaseFile
 
                 if (val < avgVal)
                 {
-                    nOverallZeroCounter++;
+                    nBelowAvgCounter++;
                     sumVal += val;
                 }
             }
@@ -2390,9 +2389,9 @@ public partial class BaseFile
                 rowAvgArr[i] = accum / count;
         }
 
-        if (nOverallZeroCounter > 0)
+        if (nBelowAvgCounter > 0)
         {
-            sumVal /= nOverallZeroCounter;
+            sumVal /= nBelowAvgCounter;
         }
 
 
@@ -2516,12 +2515,12 @@ public partial class BaseFile
 
                             float bridge_slope = (right_end_val - left_end_val) / bridging_counter;
 
-                            float avg_val = left_end_val;
+                            float bridge_val = left_end_val;
 
                             for (int idx = left_end_pos; idx < right_end_pos; idx++)
                             {
-                                currRowDest[idx] = avg_val;
-                                avg_val += bridge_slope;
+                                currRowDest[idx] = bridge_val;
+                                bridge_val += bridge_slope;
                             }
 
                             col = bridge_idx;
@@ -2620,12 +2619,12 @@ public partial class BaseFile
 
                             float bridge_slope = (right_end_val - left_end_val) / bridging_counter;
 
-                            float avg_val = left_end_val;
+                            float bridge_val = left_end_val;
 
                             for (int i = left_end_pos; i < right_end_pos; i++)
                             {
-                                destMap.data[i][col] = avg_val;
-                                avg_val += bridge_slope;
+                                destMap.data[i][col] = bridge_val;
+                                bridge_val += bridge_slope;
                             }
 
                             row = bridge_idx;
