@@ -189,7 +189,7 @@ namespace LanneVia
 			MultipartFormDataContent request;
 			HttpWebResponse response;
 			string responseAsString;
-			string ixvozaboundary = (Environment.TickCount).ToString("x");
+			string boundary = (Environment.TickCount).ToString("x");
 			System.Diagnostics.Stopwatch timer = new System.Diagnostics.Stopwatch();
 
 			timer.Start();
@@ -202,7 +202,7 @@ namespace LanneVia
 					if (string.IsNullOrEmpty(ApiSettings.Credentials.Cookie))
 						Login();
 
-					request = new MultipartFormDataContent(ixvozaboundary)
+					request = new MultipartFormDataContent(boundary)
 					{
 						{new StringContent(scan.Date.ToString("s")), "time"}
 					};
@@ -334,7 +334,7 @@ namespace LanneVia
 						timer.Restart();
 
 						//Send it
-						responseAsString = ApiSettings.Credentials.Upload(ixvozaboundary, contentArray);
+						responseAsString = ApiSettings.Credentials.Upload(boundary, contentArray);
 
 						timer.Stop();
 
