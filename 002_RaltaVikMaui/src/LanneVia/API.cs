@@ -212,8 +212,8 @@ namespace LanneVia
 					{
 						if (scan.PlateImage != null && scan.PlateImage.Length > 20000)
 						{
-							ProcessImage logoimage = new ProcessImage(scan.PlateImage, ProcessImageType.PNG);
-							request.Add(new ByteArrayContent((ImageProcessing.PngToJpeg(logoimage).Load))
+							ProcessImage plateImage = new ProcessImage(scan.PlateImage, ProcessImageType.PNG);
+							request.Add(new ByteArrayContent((ImageProcessing.PngToJpeg(plateImage).Load))
 							{
 								Headers = { { "Content-Type", new System.Net.Http.Headers.MediaTypeHeaderValue("image/jpeg").ToString() } }
 							}, "vehiclePic[]", "plate.jpg");
