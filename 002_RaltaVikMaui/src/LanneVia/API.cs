@@ -297,12 +297,12 @@ namespace LanneVia
 							{
 								if (tyre.Picture != null)
 								{
-									String photufile = tyre.GetName();
+									String pictureName = tyre.GetName();
 									request.Add(new ByteArrayContent((ImageProcessing.PngToJpeg(new ProcessImage(tyre.Picture, ProcessImageType.PNG)).Load))
 									{
 										Headers = { { "Content-Type", new System.Net.Http.Headers.MediaTypeHeaderValue("image/jpeg").ToString() } }
-									}, "tyrePic[]", photufile);
-									tyre.Pics.Add(photufile);
+									}, "tyrePic[]", pictureName);
+									tyre.Pics.Add(pictureName);
 								}
 							}
 							catch (Exception exception2)
