@@ -51,9 +51,9 @@ namespace LanneVia
 
 				return !string.IsNullOrEmpty(credential.Cookie);
 			}
-			catch (WebException exv)
+			catch (WebException webException)
 			{
-				HttpWebResponse err = (HttpWebResponse)exv.Response;
+				HttpWebResponse err = (HttpWebResponse)webException.Response;
 				if (err?.StatusCode == HttpStatusCode.Unauthorized)
 					return false;
 			}
@@ -343,16 +343,16 @@ namespace LanneVia
 						scan.UploadResult = responseAsString;
 						scan.ShouldUpload = false;
 					}
-					catch (WebException y)
+					catch (WebException webException)
 					{
-						Logger.AddLog("API.Send failed with result: " + y.Message, true);
-						if (y.Response == null)
+						Logger.AddLog("API.Send failed with result: " + webException.Message, true);
+						if (webException.Response == null)
 						{
-							scan.UploadResult = y.Message;
+							scan.UploadResult = webException.Message;
 						}
 						else
 						{
-							response = (HttpWebResponse)y.Response;
+							response = (HttpWebResponse)webException.Response;
 							if (((HttpWebResponse)response)?.StatusCode == HttpStatusCode.Unauthorized)
 							{
 								Logger.AddLog("API.Send unauthorized", true);
