@@ -353,7 +353,7 @@ namespace LanneVia
 						else
 						{
 							response = (HttpWebResponse)webException.Response;
-							if (((HttpWebResponse)response)?.StatusCode == HttpStatusCode.Unauthorized)
+							if (response?.StatusCode == HttpStatusCode.Unauthorized)
 							{
 								Logger.AddLog("API.Send unauthorized", true);
 								Logout();
