@@ -411,7 +411,7 @@ namespace LanneVia
 		public string Upload(string boundary, byte[] payload)
 		{
 			HttpWebResponse resp = null;
-			string Version = string.Empty;
+			string responseBody = string.Empty;
 
 			try
 			{
@@ -419,7 +419,7 @@ namespace LanneVia
 					"multipart/form-data; boundary=" + boundary, ApiSettings.Credentials.MakeHeader(),
 					null, payload);
 				Stream stream = resp.GetResponseStream();
-				Version = new StreamReader(stream).ReadToEnd();
+				responseBody = new StreamReader(stream).ReadToEnd();
 			}
 			catch (Exception ex)
 			{
@@ -432,7 +432,7 @@ namespace LanneVia
 				resp?.Dispose();
 			}
 
-			return Version;
+			return responseBody;
 		}
 
 		public void Clear()
