@@ -93,7 +93,7 @@ namespace LanneVia
 			{
 				Logger.AddLog("API.GetWorkshopScanListByConstruction", true);
 				GetWhoami();
-				var j = (JArray)JSON.ToJsonDynamic(GraphQL("query ($search: String, $group: ID, $presetQuery: ScanPresetQueriesMap, $order: Order!) { scans(search: $search, group: $group, presetQuery: $presetQuery, order: $order) { scans { id, vehicleMeta{ construction } } } }",
+				var rows = (JArray)JSON.ToJsonDynamic(GraphQL("query ($search: String, $group: ID, $presetQuery: ScanPresetQueriesMap, $order: Order!) { scans(search: $search, group: $group, presetQuery: $presetQuery, order: $order) { scans { id, vehicleMeta{ construction } } } }",
 					Workshop.VariableGetWorkshopScanListByConstruction(ApiSettings.Whoami.GroupId, 100)))["data"]["scans"]["scans"];
 
 
@@ -102,7 +102,7 @@ namespace LanneVia
 				int.TryParse(ApiSettings.Workshop.Id, out groupId);
 
 
-				foreach (JObject row in j)
+				foreach (JObject row in rows)
 					try
 					{
 						ScanFileMeta meta = ScanFileMeta.FromName(row["vehicleMeta"]["construction"].ToString());
