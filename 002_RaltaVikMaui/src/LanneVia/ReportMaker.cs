@@ -127,11 +127,11 @@ namespace LanneVia
 		private static string Location(Scan scan, Tyre tyre)
 		{
 			ReportTranslation t = TranslationTable;
-			if (scan.Tyres.Count != 4 || tyre.Index != 0 || tyre.Axle > 1 || tyre.Hub == 0)
+			if (scan.Tyres.Count != 4 || tyre.Index != (int)TyreIndex.Outter || tyre.Axle > (int)TyreAxle.Axle2 || tyre.Hub == (int)TyreHub.Center)
 				return tyre.Placement;
-			if (tyre.Axle == 0)
-				return tyre.Hub == 1 ? t.TyreLocationFrontLeft : t.TyreLocationFrontRight;
-			return tyre.Hub == 1 ? t.TyreLocationRearLeft : t.TyreLocationRearRight;
+			if (tyre.Axle == (int)TyreAxle.Axle1)
+				return tyre.Hub == (int)TyreHub.Left ? t.TyreLocationFrontLeft : t.TyreLocationFrontRight;
+			return tyre.Hub == (int)TyreHub.Left ? t.TyreLocationRearLeft : t.TyreLocationRearRight;
 		}
 
 		private static void Row(StringBuilder html, string name, string value)
