@@ -51,9 +51,9 @@ namespace LanneVia
 
 				return !string.IsNullOrEmpty(credential.Cookie);
 			}
-			catch (WebException exv)
+			catch (WebException webException)
 			{
-				HttpWebResponse err = (HttpWebResponse)exv.Response;
+				HttpWebResponse err = (HttpWebResponse)webException.Response;
 				if (err?.StatusCode == HttpStatusCode.Unauthorized)
 					return false;
 			}
@@ -93,7 +93,7 @@ namespace LanneVia
 			{
 				Logger.AddLog("API.GetWorkshopScanListByConstruction", true);
 				GetWhoami();
-				var j = (JArray)JSON.ToJsonDynamic(GraphQL("query ($search: String, $group: ID, $presetQuery: ScanPresetQueriesMap, $order: Order!) { scans(search: $search, group: $group, presetQuery: $presetQuery, order: $order) { scans { id, vehicleMeta{ construction } } } }",
+				var rows = (JArray)JSON.ToJsonDynamic(GraphQL("query ($search: String, $group: ID, $presetQuery: ScanPresetQueriesMap, $order: Order!) { scans(search: $search, group: $group, presetQuery: $presetQuery, order: $order) { scans { id, vehicleMeta{ construction } } } }",
 					Workshop.VariableGetWorkshopScanListByConstruction(ApiSettings.Whoami.GroupId, 100)))["data"]["scans"]["scans"];
 
 
@@ -102,7 +102,7 @@ namespace LanneVia
 				int.TryParse(ApiSettings.Workshop.Id, out groupId);
 
 
-				foreach (JObject row in j)
+				foreach (JObject row in rows)
 					try
 					{
 						ScanFileMeta meta = ScanFileMeta.FromName(row["vehicleMeta"]["construction"].ToString());
@@ -189,7 +189,7 @@ namespace LanneVia
 			MultipartFormDataContent request;
 			HttpWebResponse response;
 			string responseAsString;
-			string ixvozaboundary = (Environment.TickCount).ToString("x");
+			string boundary = (Environment.TickCount).ToString("x");
 			System.Diagnostics.Stopwatch timer = new System.Diagnostics.Stopwatch();
 
 			timer.Start();
@@ -202,7 +202,7 @@ namespace LanneVia
 					if (string.IsNullOrEmpty(ApiSettings.Credentials.Cookie))
 						Login();
 
-					request = new MultipartFormDataContent(ixvozaboundary)
+					request = new MultipartFormDataContent(boundary)
 					{
 						{new StringContent(scan.Date.ToString("s")), "time"}
 					};
@@ -212,8 +212,8 @@ namespace LanneVia
 					{
 						if (scan.PlateImage != null && scan.PlateImage.Length > 20000)
 						{
-							ProcessImage logoimage = new ProcessImage(scan.PlateImage, ProcessImageType.PNG);
-							request.Add(new ByteArrayContent((ImageProcessing.PngToJpeg(logoimage).Load))
+							ProcessImage plateImage = new ProcessImage(scan.PlateImage, ProcessImageType.PNG);
+							request.Add(new ByteArrayContent((ImageProcessing.PngToJpeg(plateImage).Load))
 							{
 								Headers = { { "Content-Type", new System.Net.Http.Headers.MediaTypeHeaderValue("image/jpeg").ToString() } }
 							}, "vehiclePic[]", "plate.jpg");
@@ -297,12 +297,12 @@ namespace LanneVia
 							{
 								if (tyre.Picture != null)
 								{
-									String photufile = tyre.GetName();
+									String pictureName = tyre.GetName();
 									request.Add(new ByteArrayContent((ImageProcessing.PngToJpeg(new ProcessImage(tyre.Picture, ProcessImageType.PNG)).Load))
 									{
 										Headers = { { "Content-Type", new System.Net.Http.Headers.MediaTypeHeaderValue("image/jpeg").ToString() } }
-									}, "tyrePic[]", photufile);
-									tyre.Pics.Add(photufile);
+									}, "tyrePic[]", pictureName);
+									tyre.Pics.Add(pictureName);
 								}
 							}
 							catch (Exception exception2)
@@ -334,7 +334,7 @@ namespace LanneVia
 						timer.Restart();
 
 						//Send it
-						responseAsString = ApiSettings.Credentials.Upload(ixvozaboundary, contentArray);
+						responseAsString = ApiSettings.Credentials.Upload(boundary, contentArray);
 
 						timer.Stop();
 
@@ -343,17 +343,17 @@ namespace LanneVia
 						scan.UploadResult = responseAsString;
 						scan.ShouldUpload = false;
 					}
-					catch (WebException y)
+					catch (WebException webException)
 					{
-						Logger.AddLog("API.Send failed with result: " + y.Message, true);
-						if (y.Response == null)
+						Logger.AddLog("API.Send failed with result: " + webException.Message, true);
+						if (webException.Response == null)
 						{
-							scan.UploadResult = y.Message;
+							scan.UploadResult = webException.Message;
 						}
 						else
 						{
-							response = (HttpWebResponse)y.Response;
-							if (((HttpWebResponse)response)?.StatusCode == HttpStatusCode.Unauthorized)
+							response = (HttpWebResponse)webException.Response;
+							if (response?.StatusCode == HttpStatusCode.Unauthorized)
 							{
 								Logger.AddLog("API.Send unauthorized", true);
 								Logout();
@@ -411,7 +411,7 @@ namespace LanneVia
 		public string Upload(string boundary, byte[] payload)
 		{
 			HttpWebResponse resp = null;
-			string Version = string.Empty;
+			string responseBody = string.Empty;
 
 			try
 			{
@@ -419,7 +419,7 @@ namespace LanneVia
 					"multipart/form-data; boundary=" + boundary, ApiSettings.Credentials.MakeHeader(),
 					null, payload);
 				Stream stream = resp.GetResponseStream();
-				Version = new StreamReader(stream).ReadToEnd();
+				responseBody = new StreamReader(stream).ReadToEnd();
 			}
 			catch (Exception ex)
 			{
@@ -432,7 +432,7 @@ namespace LanneVia
 				resp?.Dispose();
 			}
 
-			return Version;
+			return responseBody;
 		}
 
 		public void Clear()
