@@ -42,10 +42,10 @@ public partial class ThresholdPage : Template
             SummerButtonImage = SummerSelected;
             WinterButtonImage = WinterNotSelected;
             SeasonLabel.Text = App.Current.Translations.Threshold.Summer;
-            var pageChoice = FailPicker.Items.FirstOrDefault(x => x.StartsWith($"{ApiSettings.Workshop.TreadDepthFailThresholdSummer:0.0}".Replace(",", ".")));
-            FailPicker.SelectedItem = string.IsNullOrWhiteSpace(pageChoice) ? FailPicker.Items.First() : pageChoice;
-            var otherThreshold = AdvisoryPicker.Items.FirstOrDefault(x => x.StartsWith($"{ApiSettings.Workshop.TreadDepthWarningThresholdSummer:0.0}".Replace(",", ".")));
-            AdvisoryPicker.SelectedItem = string.IsNullOrWhiteSpace(otherThreshold) ? AdvisoryPicker.Items.First() : otherThreshold;
+            var failThreshold = FailPicker.Items.FirstOrDefault(x => x.StartsWith($"{ApiSettings.Workshop.TreadDepthFailThresholdSummer:0.0}".Replace(",", ".")));
+            FailPicker.SelectedItem = string.IsNullOrWhiteSpace(failThreshold) ? FailPicker.Items.First() : failThreshold;
+            var advisoryThreshold = AdvisoryPicker.Items.FirstOrDefault(x => x.StartsWith($"{ApiSettings.Workshop.TreadDepthWarningThresholdSummer:0.0}".Replace(",", ".")));
+            AdvisoryPicker.SelectedItem = string.IsNullOrWhiteSpace(advisoryThreshold) ? AdvisoryPicker.Items.First() : advisoryThreshold;
             SaveSettingsOnDisappearing = true;
         }
         catch (Exception ex)
@@ -61,10 +61,10 @@ public partial class ThresholdPage : Template
             SummerButtonImage = SummerNotSelected;
             WinterButtonImage = WinterSelected;
             SeasonLabel.Text = App.Current.Translations.Threshold.Winter;
-            var pageChoice = FailPicker.Items.FirstOrDefault(x => x.StartsWith($"{ApiSettings.Workshop.TreadDepthFailThresholdWinter:0.0}".Replace(",", ".")));
-            FailPicker.SelectedItem = string.IsNullOrWhiteSpace(pageChoice) ? FailPicker.Items.First() : pageChoice;
-            var otherThreshold = AdvisoryPicker.Items.FirstOrDefault(x => x.StartsWith($"{ApiSettings.Workshop.TreadDepthWarningThresholdWinter:0.0}".Replace(",", ".")));
-            AdvisoryPicker.SelectedItem = string.IsNullOrWhiteSpace(otherThreshold) ? AdvisoryPicker.Items.First() : otherThreshold;
+            var failThreshold = FailPicker.Items.FirstOrDefault(x => x.StartsWith($"{ApiSettings.Workshop.TreadDepthFailThresholdWinter:0.0}".Replace(",", ".")));
+            FailPicker.SelectedItem = string.IsNullOrWhiteSpace(failThreshold) ? FailPicker.Items.First() : failThreshold;
+            var advisoryThreshold = AdvisoryPicker.Items.FirstOrDefault(x => x.StartsWith($"{ApiSettings.Workshop.TreadDepthWarningThresholdWinter:0.0}".Replace(",", ".")));
+            AdvisoryPicker.SelectedItem = string.IsNullOrWhiteSpace(advisoryThreshold) ? AdvisoryPicker.Items.First() : advisoryThreshold;
             SaveSettingsOnDisappearing = true;
         }
         catch (Exception ex)
@@ -76,15 +76,15 @@ public partial class ThresholdPage : Template
     {
         try
         {
-            if (double.TryParse((FailPicker.SelectedItem as string).Substring(0, 3), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var i))
+            if (double.TryParse((FailPicker.SelectedItem as string).Substring(0, 3), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var threshold))
             {
                 if (AppSettings.Current.SelectedSeason == TyreSeason.Summer)
                 {
-                    ApiSettings.Workshop.TreadDepthFailThresholdSummer = i;
+                    ApiSettings.Workshop.TreadDepthFailThresholdSummer = threshold;
                 }
                 else
                 {
-                    ApiSettings.Workshop.TreadDepthFailThresholdWinter = i;
+                    ApiSettings.Workshop.TreadDepthFailThresholdWinter = threshold;
                 }
                 SaveSettingsOnDisappearing = true;
             }
@@ -98,15 +98,15 @@ public partial class ThresholdPage : Template
     {
         try
         {
-            if (double.TryParse((AdvisoryPicker.SelectedItem as string).Substring(0, 3), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var i))
+            if (double.TryParse((AdvisoryPicker.SelectedItem as string).Substring(0, 3), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var threshold))
             {
                 if (AppSettings.Current.SelectedSeason == TyreSeason.Summer)
                 {
-                    ApiSettings.Workshop.TreadDepthWarningThresholdSummer = i;
+                    ApiSettings.Workshop.TreadDepthWarningThresholdSummer = threshold;
                 }
                 else
                 {
-                    ApiSettings.Workshop.TreadDepthWarningThresholdWinter = i;
+                    ApiSettings.Workshop.TreadDepthWarningThresholdWinter = threshold;
                 }
                 SaveSettingsOnDisappearing = true;
             }
