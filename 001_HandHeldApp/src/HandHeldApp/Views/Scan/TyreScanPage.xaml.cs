@@ -535,33 +535,33 @@ public partial class TyreScanPage : Template
                 var hub = CurrentTyre.Hub;
                 var index = CurrentTyre.Index;
 
-                var empty = false;
+                var otherTyreHasDetails = false;
                 for (int tyreLoop = 0; tyreLoop < App.WorkingScan.Tyres.Count; tyreLoop++)
                 {
                     if (App.WorkingScan.Tyres[tyreLoop].Axle == axle)
                     {
                         if (App.WorkingScan.Tyres[tyreLoop].Hub != hub || App.WorkingScan.Tyres[tyreLoop].Index != index)
                         {
-                            if (!empty && !string.IsNullOrEmpty(CurrentTyre.Meta.Speed) && !string.IsNullOrEmpty(App.WorkingScan.Tyres[tyreLoop].Meta.Speed))
+                            if (!otherTyreHasDetails && !string.IsNullOrEmpty(CurrentTyre.Meta.Speed) && !string.IsNullOrEmpty(App.WorkingScan.Tyres[tyreLoop].Meta.Speed))
                             {
-                                empty = true;
+                                otherTyreHasDetails = true;
                             }
 
-                            if (!empty && CurrentTyre.Meta.Width != 0 && App.WorkingScan.Tyres[tyreLoop].Meta.Width != null && App.WorkingScan.Tyres[tyreLoop].Meta.Width != 0)
+                            if (!otherTyreHasDetails && CurrentTyre.Meta.Width != 0 && App.WorkingScan.Tyres[tyreLoop].Meta.Width != null && App.WorkingScan.Tyres[tyreLoop].Meta.Width != 0)
                             {
-                                empty = true;
+                                otherTyreHasDetails = true;
                             }
 
-                            if (!empty && !string.IsNullOrEmpty(CurrentTyre.Meta.Manufacturer) && !string.IsNullOrEmpty(App.WorkingScan.Tyres[tyreLoop].Meta.Manufacturer))
+                            if (!otherTyreHasDetails && !string.IsNullOrEmpty(CurrentTyre.Meta.Manufacturer) && !string.IsNullOrEmpty(App.WorkingScan.Tyres[tyreLoop].Meta.Manufacturer))
                             {
-                                empty = true;
+                                otherTyreHasDetails = true;
                             }
 
                         }
                     }
                 }
 
-                if (!empty)
+                if (!otherTyreHasDetails)
                 {
                     for (int tyreLoop = 0; tyreLoop < App.WorkingScan.Tyres.Count; tyreLoop++)
                     {
