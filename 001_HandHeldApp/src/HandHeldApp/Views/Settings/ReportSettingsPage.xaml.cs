@@ -11,7 +11,7 @@ public partial class ReportSettingsPage : Template
         // Logo Image
         try
         {
-            LogoImageBox.Value = (byte[])AppSettings.Current.LogoImage;
+            LogoImageBox.Value = AppSettings.Current.LogoImage;
             SaveSettingsOnDisappearing = true;
         } catch { }
         try
@@ -26,7 +26,7 @@ public partial class ReportSettingsPage : Template
         // Voucher Image
         try
         {
-            VoucherImageBox.Value = (byte[])AppSettings.Current.VoucherImage;
+            VoucherImageBox.Value = AppSettings.Current.VoucherImage;
             SaveSettingsOnDisappearing = true;
         } catch { }
         try
