@@ -9,9 +9,9 @@ public partial class VehicleDetailsPage : Template
         InitializeComponent();
 
         VehiclePicture.Value = App.WorkingScan.PlateImage;
-        VehiclePicture.ImageReturned = delegate(byte[] tmp)
+        VehiclePicture.ImageReturned = delegate(byte[] picture)
         {
-            App.WorkingScan.PlateImage = tmp;
+            App.WorkingScan.PlateImage = picture;
             App.WorkingScan.Touch();
         };
         TickButton.AddTappedEvent(async delegate

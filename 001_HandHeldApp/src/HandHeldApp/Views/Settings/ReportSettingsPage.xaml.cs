@@ -16,9 +16,9 @@ public partial class ReportSettingsPage : Template
         } catch { }
         try
         {
-            LogoImageBox.ImageReturned = (byte[] tmp) =>
+            LogoImageBox.ImageReturned = (byte[] image) =>
             {
-                AppSettings.Current.LogoImage = tmp;
+                AppSettings.Current.LogoImage = image;
                 SaveSettingsOnDisappearing = true;
             };
         } catch { }
@@ -31,9 +31,9 @@ public partial class ReportSettingsPage : Template
         } catch { }
         try
         {
-            VoucherImageBox.ImageReturned = (byte[] tmp) =>
+            VoucherImageBox.ImageReturned = (byte[] image) =>
             {
-                AppSettings.Current.VoucherImage = tmp;
+                AppSettings.Current.VoucherImage = image;
                 SaveSettingsOnDisappearing = true;
             };
         } catch { }
