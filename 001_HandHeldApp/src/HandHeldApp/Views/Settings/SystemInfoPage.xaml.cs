@@ -170,8 +170,7 @@ namespace HandHeldApp.Views
                 this.WifiFwVersionLabel.Text = bbInfo.WifiFirmwareVersion;
                 this.WifiHwVersionLabel.Text = bbInfo.WifiHardwareVersion;
 
-                string appVersion = typeof(RaltaVik.HandHeld.ButtonBoardInfo).Assembly.GetName().Version?.ToString();
-                this.ApiVersionLabel.Text = appVersion;
+                this.ApiVersionLabel.Text = typeof(RaltaVik.HandHeld.ButtonBoardInfo).Assembly.GetName().Version?.ToString();
             }
             catch (Exception ex)
             {
@@ -242,11 +241,10 @@ namespace HandHeldApp.Views
                     XamarinHelpers.Log("Enh fw upgrade: versions match");
 
                     // driver switches hh device from BG mode to BL mode here
-                    bool success = await Task.Run(() =>
+                    enhancedModeSwitchback = await Task.Run(() =>
                     {
                         return App.HandHeldDriver.SwitchToEnhancedModeForFWUpdate();
                     });
-                    enhancedModeSwitchback = success;
 
                     if (enhancedModeSwitchback == false)
                     {
