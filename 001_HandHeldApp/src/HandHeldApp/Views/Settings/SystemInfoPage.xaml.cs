@@ -257,20 +257,20 @@ namespace HandHeldApp.Views
                 await this.ShowPopup(App.Current.Translations.SystemInfo.UpdatingPopup);
 
                 byte[] buffer = await XamarinHelpers.GetByteArrayFromRawAsset("firmware/" + resource);
-                bool? fw = null;
+                bool? updateResult = null;
                 if (!failed)
                 {
-                    fw = await Task.Run(() =>
+                    updateResult = await Task.Run(() =>
                     {
                         return App.HandHeldDriver.UpdateFirmware(buffer);
                     });
                 }
 
-                if (fw == true)
+                if (updateResult == true)
                     await this.DisplayAlert(App.Current.Translations.SystemInfo.UpdateResultPopup, 
                         App.Current.Translations.SucessPopup,
                         App.Current.Translations.OkPopup);
-                else if (fw == false)
+                else if (updateResult == false)
                     await this.DisplayAlert(App.Current.Translations.SystemInfo.UpdateResultPopup,
                         App.Current.Translations.FailedPopup,
                         App.Current.Translations.OkPopup);
