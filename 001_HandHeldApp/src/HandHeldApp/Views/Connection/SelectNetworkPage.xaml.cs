@@ -36,9 +36,9 @@ public partial class SelectNetworkPage
 			await XamarinHelpers.WifiPermission();
 			if (App.HandHeldDriver.DeviceCommunication.Connected)
 			{
-				HashSet<string> taskResult = await Task.Run(() => App.HandHeldDriver.GetWifiNetworks());
+				HashSet<string> ssids = await Task.Run(() => App.HandHeldDriver.GetWifiNetworks());
 				wifiEntries.Clear();
-				foreach (string ssid in taskResult)
+				foreach (string ssid in ssids)
 					wifiEntries.Add(new() { Ssid = ssid });
 				DisplayList();
 			}
