@@ -36,12 +36,12 @@ public partial class SelectDevicePage : Template
     {
         try
         {
-            var action1 = await this.DisplayActionSheet(App.Current.Translations.SelectDevice.AddHandHeldPopup, App.Current.Translations.CancelPopup, null, App.Current.Translations.SelectDevice.QrCodePopup, App.Current.Translations.SelectDevice.SerialNumberPopup);
+            var choice = await this.DisplayActionSheet(App.Current.Translations.SelectDevice.AddHandHeldPopup, App.Current.Translations.CancelPopup, null, App.Current.Translations.SelectDevice.QrCodePopup, App.Current.Translations.SelectDevice.SerialNumberPopup);
 
             string serial = string.Empty;
 
-            if (action1 == null || action1.Equals(App.Current.Translations.CancelPopup)) return;
-            else if (action1.Equals(App.Current.Translations.SelectDevice.ManualModePopup))
+            if (choice == null || choice.Equals(App.Current.Translations.CancelPopup)) return;
+            else if (choice.Equals(App.Current.Translations.SelectDevice.ManualModePopup))
             {
                 string ip = await this.DisplayPromptAsync(App.Current.Translations.SelectDevice.AddHandHeldPopup, App.Current.Translations.SelectDevice.ManualIpPopup, App.Current.Translations.OkPopup, App.Current.Translations.CancelPopup, null, 8, Keyboard.Numeric, "192.168.12.105");
                 if (!System.Net.IPAddress.TryParse(ip, out var addr))
@@ -58,11 +58,11 @@ public partial class SelectDevicePage : Template
                     ClosePopup();
                 }
             }
-            else if (action1.Equals(App.Current.Translations.SelectDevice.QrCodePopup))
+            else if (choice.Equals(App.Current.Translations.SelectDevice.QrCodePopup))
             {
                 serial = await App.CameraScanCode(BarcodeScanning.BarcodeFormats.QRCode);
             }
-            else if (action1.Equals(App.Current.Translations.SelectDevice.NetworkModePopup))
+            else if (choice.Equals(App.Current.Translations.SelectDevice.NetworkModePopup))
             {
                 await PageExtensions.Push(new PreDiscoverPage());
                 return;
