@@ -34,7 +34,7 @@ namespace HandHeldApp.Views
 			try
 			{
 				if (e.SelectedItem == null) return;
-				if ((e.SelectedItem as ScanFileMeta) is not ScanFileMeta sfm) return;
+				if (e.SelectedItem is not ScanFileMeta sfm) return;
 
 				var result = await DisplayActionSheet(App.Current.Translations.SelectDevice.AddHandHeldPopup, App.Current.Translations.CancelPopup, null, "Open", "Delete");
 				if (result == "Open")
