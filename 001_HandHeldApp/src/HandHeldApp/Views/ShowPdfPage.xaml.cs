@@ -275,11 +275,11 @@ public partial class ShowPdfPage : Template
                 _WebViewerPage.Source = new HtmlWebViewSource { Html = source };
 
                 var fileName = $"{currentPageIndex}.pdf";
-                var htmlPdfConverter = await HtmlToPdf.Maui.ToPdfService.ToPdfAsync(_WebViewerPage, fileName, pageSize);
+                var pagePdfResult = await HtmlToPdf.Maui.ToPdfService.ToPdfAsync(_WebViewerPage, fileName, pageSize);
 
-                if (!htmlPdfConverter.IsError && File.Exists(htmlPdfConverter.Result))
+                if (!pagePdfResult.IsError && File.Exists(pagePdfResult.Result))
                 {
-                    pagePdfs.Add(htmlPdfConverter.Result);
+                    pagePdfs.Add(pagePdfResult.Result);
                 }
             }
 
