@@ -105,7 +105,7 @@ namespace HandHeldApp.Views
 
                 t.FooterLeftImage = b == Bottom.Left ? FooterLeftButtonSelected : FooterLeftButtonNotSelected;
                 t.FooterCenterImage = b == Bottom.Center ? FooterCenterButtonSelected : FooterCenterButtonNotSelected;
-                t.FooterRightImage = b == Bottom.Right ? FooterRightButtonSelectedSelected : FooterRightButtonSelectedNotSelected;
+                t.FooterRightImage = b == Bottom.Right ? FooterRightButtonSelected : FooterRightButtonNotSelected;
             }
             catch (Exception ex)
             {
@@ -214,7 +214,7 @@ namespace HandHeldApp.Views
             LastUploadCount = XamarinHelpers.ListScans(false).Count;
             Current.UpdateInfos();
         }
-        static string FooterLeftButtonSelected, FooterLeftButtonNotSelected, FooterCenterButtonSelected, FooterCenterButtonNotSelected, FooterRightButtonSelectedSelected, FooterRightButtonSelectedNotSelected;
+        static string FooterLeftButtonSelected, FooterLeftButtonNotSelected, FooterCenterButtonSelected, FooterCenterButtonNotSelected, FooterRightButtonSelected, FooterRightButtonNotSelected;
         public static void LoadSVGs()
         {
             try
@@ -225,8 +225,8 @@ namespace HandHeldApp.Views
                 FooterCenterButtonNotSelected = "navigation_history_not_selected.svg";
                 FooterCenterButtonSelected =    "navigation_history_selected.svg";
 
-                FooterRightButtonSelectedNotSelected = "navigation_settings_not_selected.svg";
-                FooterRightButtonSelectedSelected =    "navigation_settings_selected.svg";
+                FooterRightButtonNotSelected = "navigation_settings_not_selected.svg";
+                FooterRightButtonSelected =    "navigation_settings_selected.svg";
             }
             catch (Exception ex)
             {
