@@ -11,14 +11,14 @@ public partial class ReportSettingsPage : Template
         // Logo Image
         try
         {
-            LogoImageBox.Value = (byte[])AppSettings.Current.LogoImage;
+            LogoImageBox.Value = AppSettings.Current.LogoImage;
             SaveSettingsOnDisappearing = true;
         } catch { }
         try
         {
-            LogoImageBox.ImageReturned = (byte[] tmp) =>
+            LogoImageBox.ImageReturned = (byte[] image) =>
             {
-                AppSettings.Current.LogoImage = tmp;
+                AppSettings.Current.LogoImage = image;
                 SaveSettingsOnDisappearing = true;
             };
         } catch { }
@@ -26,14 +26,14 @@ public partial class ReportSettingsPage : Template
         // Voucher Image
         try
         {
-            VoucherImageBox.Value = (byte[])AppSettings.Current.VoucherImage;
+            VoucherImageBox.Value = AppSettings.Current.VoucherImage;
             SaveSettingsOnDisappearing = true;
         } catch { }
         try
         {
-            VoucherImageBox.ImageReturned = (byte[] tmp) =>
+            VoucherImageBox.ImageReturned = (byte[] image) =>
             {
-                AppSettings.Current.VoucherImage = tmp;
+                AppSettings.Current.VoucherImage = image;
                 SaveSettingsOnDisappearing = true;
             };
         } catch { }

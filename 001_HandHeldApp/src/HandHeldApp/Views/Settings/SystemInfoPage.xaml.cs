@@ -170,8 +170,7 @@ namespace HandHeldApp.Views
                 this.WifiFwVersionLabel.Text = bbInfo.WifiFirmwareVersion;
                 this.WifiHwVersionLabel.Text = bbInfo.WifiHardwareVersion;
 
-                string appVersion = typeof(RaltaVik.HandHeld.ButtonBoardInfo).Assembly.GetName().Version?.ToString();
-                this.ApiVersionLabel.Text = appVersion;
+                this.ApiVersionLabel.Text = typeof(RaltaVik.HandHeld.ButtonBoardInfo).Assembly.GetName().Version?.ToString();
             }
             catch (Exception ex)
             {
@@ -242,11 +241,10 @@ namespace HandHeldApp.Views
                     XamarinHelpers.Log("Enh fw upgrade: versions match");
 
                     // driver switches hh device from BG mode to BL mode here
-                    bool success = await Task.Run(() =>
+                    enhancedModeSwitchback = await Task.Run(() =>
                     {
                         return App.HandHeldDriver.SwitchToEnhancedModeForFWUpdate();
                     });
-                    enhancedModeSwitchback = success;
 
                     if (enhancedModeSwitchback == false)
                     {
@@ -259,20 +257,20 @@ namespace HandHeldApp.Views
                 await this.ShowPopup(App.Current.Translations.SystemInfo.UpdatingPopup);
 
                 byte[] buffer = await XamarinHelpers.GetByteArrayFromRawAsset("firmware/" + resource);
-                bool? fw = null;
+                bool? updateResult = null;
                 if (!failed)
                 {
-                    fw = await Task.Run(() =>
+                    updateResult = await Task.Run(() =>
                     {
                         return App.HandHeldDriver.UpdateFirmware(buffer);
                     });
                 }
 
-                if (fw == true)
+                if (updateResult == true)
                     await this.DisplayAlert(App.Current.Translations.SystemInfo.UpdateResultPopup, 
                         App.Current.Translations.SucessPopup,
                         App.Current.Translations.OkPopup);
-                else if (fw == false)
+                else if (updateResult == false)
                     await this.DisplayAlert(App.Current.Translations.SystemInfo.UpdateResultPopup,
                         App.Current.Translations.FailedPopup,
                         App.Current.Translations.OkPopup);
