@@ -297,7 +297,7 @@ namespace HandHeldApp {
             // Turn on background connections
             await Task.Run(() => {
                 try { 
-                    XamarinHelpers.PlatformHelper.Connect();
+                    XamarinHelpers.PlatformHelper.LeaveWifi();
                 } catch { }
             });
 

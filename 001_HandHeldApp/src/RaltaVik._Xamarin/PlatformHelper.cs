@@ -28,7 +28,7 @@ namespace RaltaVik._Xamarin
         /// <summary>Joins the Wi-Fi and sends the app's traffic through it; false if it is not joined within 30 s.</summary>
         public Task<bool> JoinWifi(string ssid, string password)
         {
-            Connect();
+            LeaveWifi();
             var joined = new TaskCompletionSource<bool>();
             var specifier = new WifiNetworkSpecifier.Builder().SetSsid(ssid).SetWpa2Passphrase(password).Build();
             var request = new NetworkRequest.Builder()
@@ -42,7 +42,7 @@ namespace RaltaVik._Xamarin
         }
 
         /// <summary>Leaves the Wi-Fi that JoinWifi joined, so that the app reaches the internet through the phone's own network.</summary>
-        public void Connect()
+        public void LeaveWifi()
         {
             ConnectivityService.BindProcessToNetwork(null);
             if (wifiCallback != null)
