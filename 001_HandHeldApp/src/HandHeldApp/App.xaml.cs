@@ -460,15 +460,15 @@ namespace HandHeldApp {
         }
 
         private static void ModularTyrePlacement(Tyre tyre, bool includeFirstIndex = false) {
-            var axle = new StringBuilder(string.Concat(Current.Translations.Axle," " , tyre.Axle+1), 32);
-            if (tyre.Hub == 0) axle.Append(" "+Current.Translations.Center);
-            else if (tyre.Hub == 1) axle.Append(" " + Current.Translations.Left);
-            else if (tyre.Hub == 2) axle.Append(" " + Current.Translations.Right);
+            var placement = new StringBuilder(string.Concat(Current.Translations.Axle," " , tyre.Axle+1), 32);
+            if (tyre.Hub == 0) placement.Append(" "+Current.Translations.Center);
+            else if (tyre.Hub == 1) placement.Append(" " + Current.Translations.Left);
+            else if (tyre.Hub == 2) placement.Append(" " + Current.Translations.Right);
             if (tyre.Axle != 0 | includeFirstIndex) {
-                if (tyre.Index == 0) axle.Append(" " + Current.Translations.Outer);
-                else if (tyre.Index == 1) axle.Append(" " + Current.Translations.Inner);
+                if (tyre.Index == 0) placement.Append(" " + Current.Translations.Outer);
+                else if (tyre.Index == 1) placement.Append(" " + Current.Translations.Inner);
             }
-            tyre.Placement = axle.ToString();
+            tyre.Placement = placement.ToString();
         }
         static IEnumerator<Tyre> scanEnumerator;
 
