@@ -86,7 +86,7 @@ namespace HandHeldApp.Controls
 			{
 				return new HandHeldDevice()
 				{
-					Name = "Raltavik_" + serial,
+					Name = App.PreSSIDRaltavik + serial,
 					Type = CommType.Direct
 				};
 			}
