@@ -21,8 +21,7 @@ namespace HandHeldApp.Helpers
 			MemoryStream ms = new();
 			
 			
-			Stream assetStream = XamarinHelpers.GetAssetStream(Source);
-			assetStream.CopyTo(ms);
+			XamarinHelpers.GetAssetStream(Source).CopyTo(ms);
 
 			return ImageSource.FromStream(() =>
 			{
