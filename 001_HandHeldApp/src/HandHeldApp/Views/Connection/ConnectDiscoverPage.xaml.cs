@@ -24,7 +24,7 @@ public partial class ConnectDiscoverPage : Template
         DeviceIP.Text = _deviceIP;
         DeviceName.Text = _deviceName;
 
-        _deviceName = "Raltavik_" + _deviceName;
+        _deviceName = App.PreSSIDRaltavik + _deviceName;
 
         _ = Task.Run(() => TcpDeviceCommunication.StopDiscover());
     }
