@@ -3,7 +3,7 @@ namespace RaltaVik.Geometry;
 public class HorizontalLine
 {
     public float Height;
-    public float Lenght;
+    public float Length;
     public float MaxDiff;
     public float MinDiff;
 
@@ -11,9 +11,9 @@ public class HorizontalLine
     {
     }
 
-    public HorizontalLine(float height, float lenght)
+    public HorizontalLine(float height, float length)
     {
         Height = height;
-        Lenght = lenght;
+        Length = length;
     }
 }

@@ -37,7 +37,7 @@ namespace RaltaVik.HandHeld.Calibration
             Logger.AddLog($"Calib Analysis: angular correction = ((mid-1){lines[mid - 1].Height} - (mid+1){lines[mid + 1].Height})/2 = {corr} (max: {MaxAngularDistance})", true);
             foreach (var line in lines)
             {
-                Logger.AddLog($"Calib avgs: h:{line.Height}, w:{line.Lenght}, maxdiff:{line.MaxDiff}, mindiff:{line.MinDiff}", true);
+                Logger.AddLog($"Calib avgs: h:{line.Height}, w:{line.Length}, maxdiff:{line.MaxDiff}, mindiff:{line.MinDiff}", true);
             }
 
             for (int i = 0; i < delta_cnt; i++)
