@@ -149,7 +149,8 @@ public class AnalysisTests
         DataSourceRaw.SaveRaw(regionDepths, allDepths, mm, bin, path);
 
         Matrix<float> loaded = null;
-        Assert.True(DataSourceRaw.LoadMmData(path, ref loaded));
+        using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read)) // held open by another reader
+            Assert.True(DataSourceRaw.LoadMmData(path, ref loaded));
         Assert.Equal(mm.data, loaded.data);
         AssertDepths(BaseFile.LoadRawFile(File.ReadAllBytes(path)).DepthsList.Select(d => d.depth), 8, 6, 4);
 
@@ -228,6 +229,12 @@ public class AnalysisTests
         baseFile.ToVBO();
 
         Assert.All(Enumerable.Range(0, baseFile.Vbo.Length / 8).Select(v => baseFile.Vbo[v * 8 + 6]), colour => Assert.True(colour <= 1));
+
+        // every vertex of a raised mesh has a normal, those of the end panel too
+        foreach (var row in baseFile.MillimiterData.data)
+            Array.Fill(row, 5f);
+        baseFile.ToVBO();
+        Assert.DoesNotContain(baseFile.Vbo, float.IsNaN);
     }
 
     [Fact]

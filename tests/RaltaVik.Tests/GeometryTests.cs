@@ -37,6 +37,14 @@ public class GeometryTests
     }
 
     [Fact]
+    public void LineFiltersTakeEverySample()
+    {
+        // the rolling median of five over six values has two windows: 0 and 10
+        Assert.Equal(5f, Measure._Average(new float[] { 0, 0, 0, 10, 10, 10 }));
+        Assert.Equal(new[] { 200f, 210f }, LineROI.RemoveZeros(new float[] { 0, 200, 210, 0 }).ToArray());
+    }
+
+    [Fact]
     public void HeightMapCleanUpCropsSmoothsAndMeasuresTheGrooves()
     {
         // three filled rows over an empty one: the crop keeps the three rows and every filled column
@@ -53,6 +61,10 @@ public class GeometryTests
         var groove = new float[] { 1, 1, 1, 1, 1, 2, 3, 4, 5, 6, 7, 8, 8, 8, 8, 7, 6, 5, 4, 3, 2, 1, 1, 1, 1, 1, 1, 1, 1, 1 };
         heightMap.BridgeDepthsLine(new[] { groove });
         Assert.Equal(groove.Select((v, c) => c >= 2 && c <= 20 ? v : 0), heightMap.SipesData[0]);
+        // and a second groove, 22 columns on, just the same
+        var grooves = groove[..27].Concat(groove[5..]).ToArray();
+        heightMap.BridgeDepthsLine(new[] { grooves });
+        Assert.Equal(grooves.Select((v, c) => c >= 2 && c <= 20 || c >= 24 && c <= 42 ? v : 0), heightMap.SipesData[0]);
 
         // two grooves, the second reaching the last column: each width sits at its deepest point
         heightMap.NormalizeBridges(new[] { new float[] { 0, 20, 22, 25, 22, 20, 0, 20, 23, 20 } });

@@ -36,7 +36,7 @@ namespace LanneVia
 
 			try
 			{
-				HttpWebResponse response = RaltaVik.Helpers.HTTP.Post(credential.LoginEndpoint,
+				using HttpWebResponse response = RaltaVik.Helpers.HTTP.Post(credential.LoginEndpoint,
 					"application/json", null, null, Me.LoginQuery(credential.LoginUser, credential.LoginPassword));
 
 				string body = GetBody(response);
@@ -133,7 +133,7 @@ namespace LanneVia
 		{
 			try
 			{
-				HttpWebResponse response = RaltaVik.Helpers.HTTP.Post(ApiSettings.Credentials.LoginEndpoint,
+				using HttpWebResponse response = RaltaVik.Helpers.HTTP.Post(ApiSettings.Credentials.LoginEndpoint,
 					"application/json",
 					new WebHeaderCollection {
 						{"Cookie", ApiSettings.Credentials.Cookie}
@@ -165,8 +165,9 @@ namespace LanneVia
 
 		private static string GetBody(HttpWebResponse response)
 		{
-			Stream stream = response.GetResponseStream();
-			return new StreamReader(stream).ReadToEnd();
+			using (Stream stream = response.GetResponseStream())
+			using (StreamReader reader = new StreamReader(stream))
+				return reader.ReadToEnd();
 		}
 
 		public static string SendOnce(this Scan scan)

@@ -428,6 +428,8 @@ public class HeightMap
                             for (; clusterStart < col; clusterStart++)
                                 newLine[clusterStart] = line[clusterStart];
                         }
+                        if (col < maxIdx)
+                            ShiftVals();
                         col++;
                     }
                 }

@@ -23,7 +23,7 @@ public class LineROI
         for (var i = 0; i < size2; i++)
             if (data_z[i] > 0)
             {
-                result.Start = i + 1;
+                result.Start = i;
                 break;
             }
 

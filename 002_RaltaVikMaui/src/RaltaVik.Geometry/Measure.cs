@@ -23,7 +23,7 @@ public class Measure
         var srcCount = src.Length;
         if (srcCount <= 5)
             return src.ToArray().Average();
-        var resultCount = srcCount - 5;
+        var resultCount = srcCount - 4;
         var result = new float[resultCount];
         for (var i = 0; i < result.Count(); i++)
         {

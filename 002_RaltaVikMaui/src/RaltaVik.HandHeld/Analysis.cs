@@ -2495,6 +2495,7 @@ namespace RaltaVik.HandHeld
                             {
                                 if ((allTreadDepths[i][j].depth - meanLocal < 0 ? meanLocal - allTreadDepths[i][j].depth : allTreadDepths[i][j].depth - meanLocal) < min)
                                 {
+                                    min = allTreadDepths[i][j].depth - meanLocal < 0 ? meanLocal - allTreadDepths[i][j].depth : allTreadDepths[i][j].depth - meanLocal;
                                     regionClusterDepths.x = allTreadDepths[i][j].x;
                                     regionClusterDepths.y = allTreadDepths[i][j].y;
                                 }
@@ -2917,7 +2918,7 @@ namespace RaltaVik.HandHeld
             float neighbourhoodSlopeX = (float)(this.neighbourhoodXMin - this.neighbourhoodXMax) / (float)(this.RoiHMax - this.RoiHMin);
             int neighbourhoodX = this.neighbourhoodXMax;
 
-            if (roiHeight < this.RoiHMin)
+            if (roiHeight > this.RoiHMin)
             {
                 if (roiHeight > this.RoiHMax)
                 {
@@ -2936,7 +2937,7 @@ namespace RaltaVik.HandHeld
             float neighbourhoodYSlope = (float)(this.neighbourhoodYMax - this.neighbourhoodYMin) / (float)(this.RoiHMax - this.RoiHMin);
             int neighbourhoodY = this.neighbourhoodYMin;
 
-            if (roiHeight < this.RoiHMin)
+            if (roiHeight > this.RoiHMin)
             {
                 if (roiHeight > this.RoiHMax)
                 {

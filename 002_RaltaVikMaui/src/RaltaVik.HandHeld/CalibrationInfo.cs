@@ -40,7 +40,7 @@ namespace RaltaVik.HandHeld
                 }
                 catch
                 {
-                    info.FactoryCalibrationDate = DateTime.Now;
+                    info.FactoryCalibrationDate = DateTime.MinValue;
                 }
 
                 try
@@ -49,7 +49,7 @@ namespace RaltaVik.HandHeld
                 }
                 catch
                 {
-                    info.LastFieldCalibrationDate = DateTime.Now;
+                    info.LastFieldCalibrationDate = DateTime.MinValue;
                 }
 
                 info.Result = BitConverter.ToBoolean(data, 16);
@@ -69,8 +69,8 @@ namespace RaltaVik.HandHeld
             
             BinaryWriter bw = new(output);
 
-			bw.Write(Encoding.UTF8.GetBytes(data.FactoryCalibrationDate.ToString(DateFormat)));
-			bw.Write(Encoding.UTF8.GetBytes(data.LastFieldCalibrationDate.ToString(DateFormat)));
+			bw.Write(Encoding.UTF8.GetBytes(data.FactoryCalibrationDate.ToString(DateFormat, CultureInfo.InvariantCulture)));
+			bw.Write(Encoding.UTF8.GetBytes(data.LastFieldCalibrationDate.ToString(DateFormat, CultureInfo.InvariantCulture)));
             bw.Write(data.Result);
 			bw.Write(false);
 			bw.Write(false);

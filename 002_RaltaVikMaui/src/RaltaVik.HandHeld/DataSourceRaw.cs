@@ -21,7 +21,7 @@ namespace RaltaVik.HandHeld
                 return false;
             }
 
-            using (BinaryReader br = new BinaryReader(File.Open(dataFile, FileMode.Open)))
+            using (BinaryReader br = new BinaryReader(File.Open(dataFile, FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
                 br.BaseStream.Seek(ROWS_OFFSET, SeekOrigin.Begin);
 

@@ -259,6 +259,7 @@ namespace RaltaVik.HandHeld
                                                             recovered = true;
                                                         }
                                                     }
+                                                    break;
                                                 }
                                             }
                                         }
@@ -427,7 +428,11 @@ namespace RaltaVik.HandHeld
                     zlibStream.Close();
                     firmware = outStream.ToArray();
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Logger.AddLog(this, ex);
+                    return false;
+                }
                 outStream.Close();
             }
 
@@ -698,7 +703,7 @@ namespace RaltaVik.HandHeld
 
             enhancedModeComms.UpdateTcpIfReconnected();
 
-            bSuccess = enhancedModeComms.CheckForScanFailureOrRawData(ref response);
+            bSuccess = bSuccess && enhancedModeComms.CheckForScanFailureOrRawData(ref response);
             Logger.AddLog("SendStartScanAndWaitForRawData: returned " + bSuccess);
 
             return bSuccess;
@@ -774,7 +779,7 @@ namespace RaltaVik.HandHeld
         private int ReadInt(int timeout = 10000, bool cancelOtherWaits = false)
         {
             byte[] buffer = new byte[4];
-            ReadWithCancel(buffer, timeout, cancelOtherWaits, returnOnFirstRead: true, readDelay: 0);
+            ReadWithCancel(buffer, timeout, cancelOtherWaits, readDelay: 0);
 
             return BinaryPrimitives.ReadInt32LittleEndian(buffer);
         }

@@ -327,8 +327,8 @@ namespace RaltaVik.HandHeld
                 }
                 catch (SocketException e)
                 {
-                    if (e.NativeErrorCode.Equals(110035))
-                        Logger.AddLog("No longer connected", true);
+                    if (e.SocketErrorCode == SocketError.WouldBlock)
+                        Logger.AddLog("Still connected, but the send would block", true);
                     else
                     {
                         Logger.AddLog("No longer connected, other:" + e.NativeErrorCode, true);

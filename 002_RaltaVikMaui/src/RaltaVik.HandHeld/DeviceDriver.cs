@@ -283,7 +283,7 @@ namespace RaltaVik.HandHeld
                             outputmm.Append(LastFrame.data_mm[i] + " ");
                         }
                         outputmm.AppendLine("]");
-                        Logger.AddLog(outputmm.AppendLine("]").ToString(), true);
+                        Logger.AddLog(outputmm.ToString(), true);
 
 
                     }catch { }

@@ -79,12 +79,12 @@ namespace RaltaVik.HandHeld
             connectionAttempts++;
             Logger.AddLog(null, $"Connection attempt {connectionAttempts} of {retry}", true);
 
-            if (Connected && ip == tcp!.Client.RemoteEndPoint!.ToString())
+            if (string.IsNullOrWhiteSpace(ip)) { ip = DefaultTCPIP; }
+            if (Connected && ip == ((IPEndPoint)tcp!.Client.RemoteEndPoint!).Address.MapToIPv4().ToString())
             {
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(ip)) { ip = DefaultTCPIP; }
             ServicePointManager.SetTcpKeepAlive(true, 1000, 1000);
             ServicePointManager.Expect100Continue = false;
             this.ipAddress = ip;
@@ -162,7 +162,7 @@ namespace RaltaVik.HandHeld
         public static PingReply Ping(string ip = null)
         {
             Logger.AddLog(null, "Ping", true);
-            var myPing = new System.Net.NetworkInformation.Ping();
+            using var myPing = new System.Net.NetworkInformation.Ping();
             String host = ip ?? DefaultTCPIP;
             byte[] buffer = System.Text.Encoding.ASCII.GetBytes("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa");
             int timeout = 1000;

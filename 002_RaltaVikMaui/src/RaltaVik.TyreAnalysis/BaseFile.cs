@@ -214,7 +214,7 @@ public partial class BaseFile
             row0Start++;
         }
 
-        int lastTriangleCountBody = TrianglesCount - NCOLS * 2;
+        int lastTriangleCountBody = TrianglesCount;
 
         // calculate the normals for the new surface
         for (int i = 0; i < lastTriangleCountBody; i++)
@@ -1611,7 +1611,7 @@ public partial class BaseFile
                             int look_width = right_col - left_col;
                             if (look_width < 0)
                                 look_width = 0;
-                            float minVal = 0f;
+                            float minVal = float.MaxValue;
                             int ref_col = -1;
                             float tempBound = leftVal - 1;
                             for (int j = left_col; j < right_col; j++)
@@ -1621,7 +1621,7 @@ public partial class BaseFile
                                 {
                                     if (curVal < minVal)
                                     {
-                                        ref_col = j;
+                                        ref_col = j - left_col;
                                         minVal = curVal;
                                     }
                                 }
@@ -1673,7 +1673,7 @@ public partial class BaseFile
 
     private void ExpandTreads()
     {
-        Matrix<byte> tempNewMatrix = new Matrix<byte>(MaskData.size());
+        Matrix<byte> tempNewMatrix = new Matrix<byte>(MaskData);
         double minDepVal = pCloud_Low + 5;
         // Populate the new matrix with the original values
         int numDepths = DepthsList.Count;
@@ -1745,9 +1745,9 @@ public partial class BaseFile
                     }
                 }
             }
-
-            MaskData = tempNewMatrix;
         }
+
+        MaskData = tempNewMatrix;
     }
 
     public void WinterAnalysis()
