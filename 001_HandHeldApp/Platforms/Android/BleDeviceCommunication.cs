@@ -245,6 +245,7 @@ namespace RaltaVik
                 if (connected)
                 {
                     connected = false;
+                    gatt.Close();
                     StatusChanged?.Invoke(this, new StatusChangedEventArgs(false));
                 }
             }

@@ -70,7 +70,9 @@ namespace HandHeldApp {
                 InitializeComponent();
                 System.Threading.Thread.CurrentThread.Name = "UIThread";
             }
-            catch (Exception ee) { }
+            catch (Exception ee) {
+                XamarinHelpers.Log($"InitializeComponent: {ee.Message}", null);
+            }
 
             Current = this;
 
@@ -111,7 +113,7 @@ namespace HandHeldApp {
                 await XamarinHelpers.PrepareFileSystem();
             }
             catch (Exception ex) {
-
+                XamarinHelpers.Log($"PrepareFileSystem: {ex.Message}", null);
             }
 
             try {
@@ -307,7 +309,7 @@ namespace HandHeldApp {
                     request.Timeout = 3000; //3s
                     request.ReadWriteTimeout = 3000;
 
-                    var response = (HttpWebResponse) await request.GetResponseAsync();
+                    using var response = (HttpWebResponse) await request.GetResponseAsync();
 
                     if (Connectivity.NetworkAccess.HasFlag(NetworkAccess.Internet) && response.StatusCode == HttpStatusCode.NoContent && !response.IsFromCache) {
                         // Anyway wait for other services are warmed up...
@@ -337,7 +339,10 @@ namespace HandHeldApp {
             catch (PermissionException) {
                 await Template.Current.DisplayAlert(Current.Translations.PermissionFailedPopup, Current.Translations.FailedPopup, Current.Translations.OkPopup);
             }
-            catch (Exception) {
+            catch (Exception ex) {
+                XamarinHelpers.Log(ex);
+                if (Navigation.CurrentPage is Views.BarcodeScanner)
+                    await Navigation.PopAsync();
             }
 
             return null;
@@ -391,6 +396,7 @@ namespace HandHeldApp {
                         return Task.CompletedTask;
                     }
                     catch (Exception ex) {
+                        XamarinHelpers.Log(ex);
                     }
                     return Task.CompletedTask;
                 }
@@ -528,12 +534,16 @@ namespace HandHeldApp {
                     SaveMetaData = true, CompressionQuality = 95, MaxWidthHeight = 1920, PhotoSize = PhotoSize.MaxWidthHeight
                 }).ConfigureAwait(true);
 
+                using (result)
+                using (var stream = result.GetStream())
                 using (var ms = new MemoryStream()) {
-                    result.GetStream().CopyTo(ms);
+                    stream.CopyTo(ms);
                     var arr = ms.ToArray();
                     if (arr.Length < 100)
                         return null;
-                    return SKImage.FromEncodedData(arr).Encode().ToArray();
+                    using (var image = SKImage.FromEncodedData(arr))
+                    using (var data = image.Encode())
+                        return data.ToArray();
                 }
             }
             catch (PermissionException) {

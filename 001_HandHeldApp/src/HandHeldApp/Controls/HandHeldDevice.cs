@@ -151,7 +151,7 @@ namespace HandHeldApp.Controls
 						{
 							break;
 						}
-						Thread.Sleep(200);
+						await Task.Delay(200);
 					}
 
 					Connected(this);
@@ -363,6 +363,7 @@ namespace HandHeldApp.Controls
 
 		public static void Connected(HandHeldDevice device)
 		{
+			device.LastUsed = DateTime.Now;
 			AppSettings.Current.ConnectHistory.RemoveAll(x => device.Name == x.Name);
 			AppSettings.Current.ConnectHistory.Insert(0, device);
 			AppSettings.Current.ConnectToLastDirect = device.Name;
@@ -373,7 +374,6 @@ namespace HandHeldApp.Controls
 			}
 			AppSettings.Current.Save();
 
-			device.LastUsed = DateTime.Now;
 			App.ConnectedHandHeld = device;
 		}
 	}

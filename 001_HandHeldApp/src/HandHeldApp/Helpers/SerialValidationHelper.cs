@@ -5,7 +5,7 @@ namespace HandHeldApp.Helpers
 	
 	public class SerialValidationHelper
 	{
-		private static Regex SerialRegex = new(@"[678]\d{7}");
+		private static Regex SerialRegex = new(@"^[678]\d{7}$");
 
 		public static bool IsValidSerial(string serial)
 		{

@@ -56,7 +56,7 @@ public class Translation
 	{
 		doc = new XmlDocument();
 		
-		var stream = await FileSystem.OpenAppPackageFileAsync("Translations/" + language + "/strings.xml");
+		using var stream = await FileSystem.OpenAppPackageFileAsync("Translations/" + language + "/strings.xml");
 		doc.Load(stream);
 		return new Translation()
 		{

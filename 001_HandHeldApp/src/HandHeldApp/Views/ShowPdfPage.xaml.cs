@@ -113,7 +113,12 @@ public partial class ShowPdfPage : Template
             {
                 // Arbitrary sleep so the show can catch up and display the overlay
                 await Task.Delay(2000);
-                var html = await Task.Run(() => LanneVia.ReportMaker.MakeHTMLCar(_workingScan, optionsPrintFourTyres, index));
+                var fourTyres = optionsPrintFourTyres;
+                var html = await Task.Run(() => LanneVia.ReportMaker.MakeHTMLCar(_workingScan, fourTyres, index));
+                if (fourTyres != optionsPrintFourTyres)
+                {
+                    return await GetPageHtml(pageIndex);
+                }
                 _pageCache[index] = html;
             }
             finally
@@ -287,6 +292,11 @@ public partial class ShowPdfPage : Template
             string currentSource = LanneVia.ReportMaker.MakeHTMLCar(_workingScan, optionsPrintFourTyres, pageIndex);
             _WebViewerPage.Source = new HtmlWebViewSource { Html = currentSource };
 
+            if (pagePdfs.Count < LanneVia.ReportMaker.reportPages.Count)
+            {
+                throw new IOException("A report page could not be converted to PDF");
+            }
+
             // Combine the pages
             PdfSharp.Pdf.PdfDocument outputDocument = new PdfSharp.Pdf.PdfDocument();
             foreach (var pagePath in pagePdfs)
@@ -324,6 +334,7 @@ public partial class ShowPdfPage : Template
         catch (Exception ex)
         {
             RaltaVik._Xamarin.XamarinHelpers.Log(ex);
+            await this.DisplayAlert(App.Current.Translations.FailedPopup, App.Current.Translations.CannotPrintPopup, App.Current.Translations.OkPopup);
         }
         finally
         {

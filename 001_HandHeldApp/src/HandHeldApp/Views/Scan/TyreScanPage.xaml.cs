@@ -145,6 +145,7 @@ public partial class TyreScanPage : Template
             {
                 saveSwitch = false;
                 SeasonSwitch.IsToggled = CurrentTyre.Meta.Season == TyreSeason.Winter;
+                saveSwitch = true;
                 Scanned();
             }
         }

@@ -198,6 +198,10 @@ public partial class LanneviaLoginPage : Template
                     catch (Exception e)
                     {
                         XamarinHelpers.Log(e);
+                        XamarinHelpers.RunOnMainThread(() =>
+                        {
+                            DisplayAlert(App.Current.Translations.LanneviaLogin.Failed, e.Message, App.Current.Translations.OkPopup);
+                        });
                     }
                 });
             }
@@ -230,6 +234,8 @@ public partial class LanneviaLoginPage : Template
         }
         catch (Exception ex)
         {
+            XamarinHelpers.Log(ex);
+            await DisplayAlert(App.Current.Translations.FailedPopup, ex.Message, App.Current.Translations.OkPopup);
             return;
         }
     }

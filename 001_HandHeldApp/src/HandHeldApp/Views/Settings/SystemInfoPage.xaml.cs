@@ -30,7 +30,6 @@ namespace HandHeldApp.Views
 
             try
             {
-                App.HandHeldDriver.FirmwareUpdateStatusChanged += HandHeldDriver_FirmwareUpdateStatusChanged;
                 DowngradeButtonToRelease.AddTappedEvent((o, e) => ToggleDowngradeVisibility(), 1);
 
                 // search and replace for BLE translations
@@ -65,6 +64,18 @@ namespace HandHeldApp.Views
                     this.DowngradeButtonToRelease.Opacity = 0;
                 }
             }
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            App.HandHeldDriver.FirmwareUpdateStatusChanged += HandHeldDriver_FirmwareUpdateStatusChanged;
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            App.HandHeldDriver.FirmwareUpdateStatusChanged -= HandHeldDriver_FirmwareUpdateStatusChanged;
         }
 
         ~SystemInfoPage()
